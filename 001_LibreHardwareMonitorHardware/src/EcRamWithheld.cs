@@ -1,0 +1,15 @@
+namespace LibreHardwareMonitor.Hardware;
+
+/// <summary>
+/// Reason a reading was held back; None means it was reported.
+/// </summary>
+public enum EcRamWithheld : byte
+{
+    None,
+    ChipBusy,
+    ChipUnreadable,
+    MonitoringOff,
+    VoltageSourceDiffers,
+    ScaleUnconfirmed,
+    FanMapUnconfirmed,
+}

@@ -1,0 +1,11 @@
+namespace LibreHardwareMonitor.Hardware;
+
+/// <summary>
+/// Only Sent means something was transmitted.
+/// </summary>
+public enum ResendOutcome
+{
+    Sent,
+    NothingKept,
+    BusBusy,
+}
