@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.Versioning;
 using System.Threading;
-using LibreHardwareMonitor.Utilities;
 
 namespace LibreHardwareMonitor.Hardware;
 

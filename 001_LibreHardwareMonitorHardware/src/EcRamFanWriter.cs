@@ -341,7 +341,7 @@ public sealed class EcRamFanWriter
 
 			// A new channel gets the Take sequence, which presumably sets its enable bit; a held
 			// channel only gets its duty rewritten.
-			EcRamSequenceOp op = alreadyHeld ? EcRamSequenceOp.Write : EcRamSequenceOp.Take;
+			EcRamSequenceOp op = alreadyHeld ? EcRamSequenceOp.SetDuty : EcRamSequenceOp.Take;
 
 			if (!_sequences().TryExpand(effective, op, index, raw, modeA00, enable80F, _steps, out int count, out string expansionError, _port.RequestAvailable))
 			{
@@ -560,8 +560,3 @@ public sealed class EcRamFanWriter
 		_port.Release();
 	}
 }
-
-/// <summary>
-/// What the EC-RAM driver reports about its chip and its transactions.
-/// </summary>
-public sealed record EcRamDriverInfo(uint FlagsAccepted, byte Pair, byte Scheme, byte ChipIdHi, byte ChipRev, ushort Base, ushort BaseConflicts, uint ReadsOk, uint ReadsBusy, uint ReadsRefused, uint LostOwnership, uint LongestWaitUs);

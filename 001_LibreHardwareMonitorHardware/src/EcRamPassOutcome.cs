@@ -11,4 +11,10 @@ public enum EcRamPassOutcome
     NotIdentified,
     DriverLacks,
     NoDriver,
+    // The EC-RAM family is switched off in this build, so no pass is made.
+    FamilySwitchedOff,
+    // The names the service reads the outcomes under.
+    Read = Ok,
+    ReadUnsupported = DriverLacks,
+    DriverUnavailable = NoDriver,
 }

@@ -155,7 +155,7 @@ public static class EcRamReader
 	}
 
 	/// <summary>One mode byte, or null when it could not be read.</summary>
-	private static byte? ReadModeByte(byte pair, ushort address)
+	internal static byte? ReadModeByte(byte pair, ushort address)
 	{
 		var one = new byte[ModeByteLength];
 		// The cast to byte keeps only the low eight bits as the offset. For example, 0x80F gives

@@ -93,6 +93,11 @@ namespace LibreHardwareMonitor.Hardware
             return map == EcRamFanMap.Series800 ? Enable800 : ClassicMode;
         }
 
+        /// <summary>
+        /// The register carrying one channel's start bit: the layout's enable register.
+        /// </summary>
+        public static ushort EnableRegister(EcRamFanMap map, int index) => EnableRegister(map);
+
         public static bool IsDutyRegister(ushort address)
         {
             if (address == Series800DutySys7)

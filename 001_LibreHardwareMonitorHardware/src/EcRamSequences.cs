@@ -47,22 +47,22 @@ namespace LibreHardwareMonitor.Hardware
         /// </summary>
         private static readonly IReadOnlyList<EcRamTemplateStep> ClassicTake = new[]
         {
-            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, slots: EcRamSlot.Reg | EcRamSlot.Duty),
-            new EcRamTemplateStep(EcRamStepKind.SetBit, EcRamSequenceRules.ClassicMode, 0, slots: EcRamSlot.Bit),
+            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, Slots: EcRamSlot.Reg | EcRamSlot.Duty),
+            new EcRamTemplateStep(EcRamStepKind.SetBit, EcRamSequenceRules.ClassicMode, 0, Slots: EcRamSlot.Bit),
             new EcRamTemplateStep(EcRamStepKind.Verb, 0, 0x80),
-            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, timeoutMs: 50),
-            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, slots: EcRamSlot.Reg | EcRamSlot.Duty),
+            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, TimeoutMs: 50),
+            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, Slots: EcRamSlot.Reg | EcRamSlot.Duty),
             new EcRamTemplateStep(EcRamStepKind.Verb, 0, 0x40),
-            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, timeoutMs: 50),
+            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, TimeoutMs: 50),
         };
 
         private static readonly IReadOnlyList<EcRamTemplateStep> ClassicSetDuty = new[]
         {
             new EcRamTemplateStep(EcRamStepKind.Verb, 0, 0x80),
-            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, timeoutMs: 50),
-            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, slots: EcRamSlot.Reg | EcRamSlot.Duty),
+            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, TimeoutMs: 50),
+            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, Slots: EcRamSlot.Reg | EcRamSlot.Duty),
             new EcRamTemplateStep(EcRamStepKind.Verb, 0, 0x40),
-            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, timeoutMs: 50),
+            new EcRamTemplateStep(EcRamStepKind.Wait, 0, 0, TimeoutMs: 50),
         };
 
         /// <summary>
@@ -70,13 +70,13 @@ namespace LibreHardwareMonitor.Hardware
         /// </summary>
         private static readonly IReadOnlyList<EcRamTemplateStep> Series800Take = new[]
         {
-            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, slots: EcRamSlot.Reg | EcRamSlot.Duty),
-            new EcRamTemplateStep(EcRamStepKind.SetBit, EcRamSequenceRules.Enable800, 0, slots: EcRamSlot.Bit),
+            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, Slots: EcRamSlot.Reg | EcRamSlot.Duty),
+            new EcRamTemplateStep(EcRamStepKind.SetBit, EcRamSequenceRules.Enable800, 0, Slots: EcRamSlot.Bit),
         };
 
         private static readonly IReadOnlyList<EcRamTemplateStep> DutyOnly = new[]
         {
-            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, slots: EcRamSlot.Reg | EcRamSlot.Duty),
+            new EcRamTemplateStep(EcRamStepKind.Write, 0, 0, Slots: EcRamSlot.Reg | EcRamSlot.Duty),
         };
 
         /// <summary>

@@ -79,6 +79,9 @@ public sealed class EcRamSequenceSet
 
 	public bool HandBackIsWhole(EcRamFanMap map) => For(map, EcRamSequenceOp.HandBack).Any(s => s.Kind == EcRamStepKind.HandBack);
 
+	/// <summary>One channel's hand-back gives back the whole board.</summary>
+	public bool HandBackIsWhole(EcRamFanMap map, int index) => HandBackIsWhole(map);
+
 	/// <summary>Whether the 800-series take sets the channel's enable bit.</summary>
 	public bool Series800TakeSetsEnable => TakeSetsEnable(EcRamFanMap.Series800);
 
@@ -86,6 +89,26 @@ public sealed class EcRamSequenceSet
 	public bool TakeSetsEnable(EcRamFanMap map) =>
 		For(map, EcRamSequenceOp.Take).Any(s => s.Kind == EcRamStepKind.SetBit
 			&& s.Slots.HasFlag(EcRamSlot.Bit) && s.Address == EcRamSequenceRules.EnableRegister(map));
+
+	/// <summary>The take sets this channel's enable bit: the layout's take does and the channel has a bit.</summary>
+	public bool TakeSetsEnable(EcRamFanMap map, int index) =>
+		TakeSetsEnable(map) && EcRamSequenceRules.ChannelBit(map, index) is not null;
+
+	/// <summary>Expands one channel's block; a block that asks the chip by verb needs the
+	/// driver's request capability.</summary>
+	public bool TryExpand(
+		EcRamFanMap map, EcRamSequenceOp op, int index, byte duty,
+		byte? modeA00, byte? enable80F, Span<EcRamStep> into, out int count, out string? why, bool requestAvailable)
+	{
+		if (!requestAvailable && For(map, op).Any(s => s.Kind == EcRamStepKind.Verb))
+		{
+			count = 0;
+			why = "the driver offers no request verb";
+			return false;
+		}
+
+		return TryExpand(map, op, index, duty, modeA00, enable80F, into, out count, out why);
+	}
 
 	/// <summary>Expands one channel's block for the write path: each step's checks run at
 	/// the expansion, before any register moves.</summary>
@@ -202,7 +225,7 @@ public sealed class EcRamSequenceSet
 
 			// Filled addresses are checked after slot substitution, because a {reg} slot only
 			// becomes a real register here.
-			if (into[i].Op is EcRamStepKind.Read or EcRamStepKind.Write or EcRamStepKind.Poll or EcRamStepKind.Restore
+			if ((EcRamStepKind)into[i].Op is EcRamStepKind.Read or EcRamStepKind.Write or EcRamStepKind.Poll or EcRamStepKind.Restore
 				&& EcRamSequenceRules.CheckFilledAddress(into[i]) is { } refusal)
 			{
 				why = refusal;

@@ -12,4 +12,9 @@ public enum EcRamWithheld : byte
     VoltageSourceDiffers,
     ScaleUnconfirmed,
     FanMapUnconfirmed,
+    // The names the service reads the reasons under.
+    NotYetRead = ChipBusy,
+    ReadYieldedNothing = ChipUnreadable,
+    FamilySwitchedOff = MonitoringOff,
+    SourceDiffers = VoltageSourceDiffers,
 }

@@ -55,6 +55,51 @@ public static class GpuFastLane
 		}
 	}
 
+	/// <summary>The per-call ceiling: a call whose median run is longer is slow.</summary>
+	public const double SlowCallMs = 2.0;
+
+	/// <summary>How many timed runs the median of a call is taken over.</summary>
+	public const int TimedRuns = 20;
+
+	private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IHardware, (FastLaneCall Call, double Ms)[]> s_slowed = new();
+
+	/// <summary>
+	/// The fast-lane calls proven slow on this card, each with its median time. Measured on the
+	/// first ask for a card and kept for the card's lifetime; empty for hardware without a fast lane.
+	/// </summary>
+	public static IEnumerable<(FastLaneCall Call, double Ms)> SlowedCalls(IHardware hardware) =>
+		s_slowed.GetValue(hardware, MeasureSlowedCalls);
+
+	private static (FastLaneCall Call, double Ms)[] MeasureSlowedCalls(IHardware hardware)
+	{
+		// Each run times every part once; a part whose name is not a call is not judged.
+		var runs = new Dictionary<FastLaneCall, List<double>>();
+		for (int run = 0; run < TimedRuns; run++)
+		{
+			foreach (var (section, ms) in TimeFastParts(hardware))
+			{
+				if (!Enum.TryParse(section, out FastLaneCall call))
+					continue;
+				if (!runs.TryGetValue(call, out var times))
+					runs[call] = times = new List<double>(TimedRuns);
+				times.Add(ms);
+			}
+		}
+
+		return runs
+			.Select(r => (Call: r.Key, Ms: Median(r.Value)))
+			.Where(r => r.Ms > SlowCallMs)
+			.ToArray();
+	}
+
+	/// <summary>The middle value; for an even count, the mean of the two middle values.</summary>
+	internal static double Median(IReadOnlyList<double> values)
+	{
+		var sorted = values.OrderBy(v => v).ToArray();
+		int mid = sorted.Length / 2;
+		return sorted.Length % 2 == 1 ? sorted[mid] : (sorted[mid - 1] + sorted[mid]) / 2;
+	}
+
 	/// <summary>
 	/// The same breakdown for the full update.
 	/// </summary>

@@ -857,6 +857,9 @@ internal sealed class EcRamDriverPort : IEcRamControlPort
     public void Release() => PortIoBackend.ReleaseEcRamControl();
     public EcRamTransactResult Transact(ReadOnlySpan<EcRamStep> steps) => PortIoBackend.EcRamTransact(steps);
     public bool KeepAlive(out uint leaseExpiries) => PortIoBackend.EcRamKeepAlive(out leaseExpiries);
+    public bool RequestAvailable => PortIoBackend.EcRamControlAvailable;
+    public (byte? modeA00, byte? enable80F) ReadEnableBytes(byte pair) =>
+        (EcRamReader.ReadModeByte(pair, EcRamReader.ModeA00First), EcRamReader.ReadModeByte(pair, EcRamReader.Enable80FFirst));
 
     /// <summary>
     /// There is a single shared instance, and all of its state lives in PortIoBackend's statics.

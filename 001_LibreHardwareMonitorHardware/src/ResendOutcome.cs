@@ -8,4 +8,7 @@ public enum ResendOutcome
     Sent,
     NothingKept,
     BusBusy,
+    // The names the service reads the outcomes under.
+    Done = Sent,
+    Busy = BusBusy,
 }

@@ -35,6 +35,9 @@ internal sealed class AdapterDescriptor
     /// <summary>False when WMI's Status field was "Error" (the device failed to start). An offline row
     /// stays in the enumeration.</summary>
     public required bool Present { get; init; }
+
+    /// <summary>The WMI <c>PNPDeviceID</c>, the instance id the GPU sleep plan is keyed by.</summary>
+    public string? PnpId { get; init; }
 }
 
 /// <summary>
@@ -84,7 +87,7 @@ internal static class GpuAdapterEnumerator
             var query = new ObjectQuery(
                 "SELECT Name, AdapterCompatibility, AdapterRAM, PNPDeviceID, Status, Availability FROM Win32_VideoController");
             // Timeout bounds how long the enumeration waits for a driver's answer.
-            var options = new EnumerationOptions { ReturnImmediately = true,
+            var options = new System.Management.EnumerationOptions { ReturnImmediately = true,
                 Timeout = QueryTimeout };
 
             using var searcher = new ManagementObjectSearcher(scope, query, options);
@@ -153,6 +156,7 @@ internal static class GpuAdapterEnumerator
                         TierScore = ComputeTierScore(vendor, classification, adapterRam),
                         // Only "Error" marks an adapter as not present.
                         Present = present,
+                        PnpId = pnp,
                     });
 
                     index++;

@@ -23,7 +23,7 @@ internal sealed class HeldLog : ILogger
 
     public HeldLog(ILogger now) => _inner = now;
 
-    public IDisposable? BeginScope<TState>(TState state) => null;
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
     /// <summary>
     /// Every level but None counts as enabled, so the wrapped logger's own filter decides what it
     /// writes.

@@ -567,9 +567,9 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
             // guard, so a reset caused by the change is explained rather than
             // counted as a new one.
             _adapterWatcher = new DisplayAdapterWatcher(new DisplayAdapterWatcher.Sinks(
-                displayDriverChanging: OnDisplayDriverChanging,
-                adapterEvent: _ => guard.NoteAdapterEvent(),
-                driverSignatureChanged: sig =>
+                Changing: OnDisplayDriverChanging,
+                Activity: _ => guard.NoteAdapterEvent(),
+                Signature: sig =>
                 {
                     if (guard.NoteDriverSignature(sig))
                         OnDisplayDriverChanging(null, "an installed display driver's version changed", false);
@@ -643,7 +643,7 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
             Result = cpuFallbackWanted ? SensorBundleReader.ReadCpuFallback() : null,
         };
         timer.Mark("cpu-fallback");
-        GpuUnlockedReads pre = GpuUnlockedReads.Read(timer, abortAfterPerfFailure: false);
+        GpuUnlockedReads pre = GpuUnlockedReads.Read(timer, readAdl: false);
         GpuSleepPlan plan = PlanGpuSleep(pre.Perf);
         timer.Mark("gpu-sleep");
         // NVAPI and ADL reads go before the computer lock, so a driver stall
@@ -691,9 +691,9 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
             _sleepingNodes = gpuHoldReason is not null ? new Dictionary<IHardware, string>()
                 : SleepingNodes(plan);
             BundleResult result = SensorBundleReader.Read(_computer, _initFailureReason, settleMs, out sampledAtQpc,
-                gpuLock: _gpuLock, timing: timer, passMemory: _passMemory, gpuHoldReason: gpuHoldReason,
-                adapters: adapters, cpuFallback: cpuFallback, unlocked: reads, gpuQuiet: quietVendors,
-                gpuPlan: plan);
+                gpuLock: _gpuLock, timer: timer, memory: _passMemory, gpuHoldReason: gpuHoldReason,
+                adapterList: adapters, cpuFallback: cpuFallback, gpuReads: reads, gpuVendorQuiet: quietVendors,
+                sleepPlan: plan);
             result = result with { GpuSleep = WithAsleepNames(plan.Status, result) };
             result = AsusFanReadings.WithReadings(result, asus);
             // The fallback answer, the settled flag and the timing are stored only after the
@@ -757,7 +757,7 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
         // Without a per-adapter list, the top-level GPU carries the name.
         if (discovered.Count == 0 && GpuReasonsDead(bundle.Gpu?.FailureReason) && !string.IsNullOrEmpty(bundle.Gpu?.Name))
             discovered.Add(bundle.Gpu!.Name!);
-        return status.Value with { Asleep = discovered.Distinct(StringComparer.OrdinalIgnoreCase).ToArray() };
+        return status with { Asleep = discovered.Distinct(StringComparer.OrdinalIgnoreCase).ToArray() };
     }
 
     internal static bool GpuReasonsDead(string? reason) => reason is "gpu_asleep" or "gpu_resting";
@@ -1191,6 +1191,32 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
             return EcRamManualOnChip(ecRamPass.FanMap, ecRamPass.ModeA00, ecRamPass.Enable80F, index,
                 series800UsesEnable);
         return bankSelectMode is { } mode ? BankSelectModeIsManual(mode) : null;
+    }
+
+    /// <summary>
+    /// Whether the chip still reads one channel as manual after a handback: the chip is read
+    /// again and answered as <see cref="ManualOnChip"/> answers for EnumerateChannels. Null when
+    /// there is no control or nothing answers. The caller holds _computerLock and the ISA bus.
+    /// </summary>
+    private static bool? ReadsManual(IHardware? hardware, ISensor? controlSensor)
+    {
+        if (hardware is null || controlSensor?.Control is not { } control) return null;
+        try
+        {
+            ChipReadability.Update(hardware);
+            string name = hardware.Name ?? "";
+            string device = hardware.Identifier.ToString();
+            bool superIo = hardware.HardwareType == HardwareType.SuperIO;
+            return ManualOnChip(ChipToken.IsMatch(name), true, ChipReadability.ChipReason(device),
+                Finite(controlSensor.Value),
+                superIo && EcRamChipToken.IsMatch(name) ? ChipReadability.LatestEcRamPass(device) : null,
+                controlSensor.Index, EcRamSequences.Current.Series800TakeSetsEnable,
+                superIo && BankSelectChipToken.IsMatch(name) ? ControlModeWord.Read(control) : null);
+        }
+        catch
+        {
+            return null;
+        }
     }
 
     /// <summary>

@@ -1,8 +1,8 @@
 /*
- * Builds the replies the service writes back to clients: a success and an error record for system
- * specifications, and the same pair for history ranges. Each record's static For factory sets the
+ * Builds the replies the service writes back to clients: a success and an error record for history
+ * ranges (the system-specification pair is in Lanverel.SensorService.cs). Each record's static For factory sets the
  * Type tag, so callers pass only the request id and the payload or error details. The tag tells
- * the client which of the four shapes it received.
+ * the client which of the two shapes it received.
  */
 namespace Lanverel.SensorService;
 
@@ -13,32 +13,6 @@ using Lanverel.SensorService.Lhm;
 //
 //  Every response echoes its request's id.
 // =======================================================================================
-
-/// <summary>The service's answer with a whole system specification.</summary>
-/// <param name="Id">The request's id.</param>
-/// <param name="Payload">The assembled specification — see <see cref="Lhm.SystemInfoResult"/>.</param>
-internal sealed record SystemSpecsOk(string Type, string Id, SystemInfoResult Payload)
-{
-    /// <summary>
-    /// The tag "systemSpecs.ok" is fixed inside the factory, so it cannot disagree with the record
-    /// type.
-    /// </summary>
-    public static SystemSpecsOk For(string id, SystemInfoResult payload) =>
-        new("systemSpecs.ok", id, payload);
-}
-
-/// <summary>
-/// The service's answer when a specification cannot be produced — a code plus a message.
-/// </summary>
-internal sealed record SystemSpecsErr(string Type, string Id, string Code, string Message)
-{
-    /// <summary>
-    /// The code and message pass through unchanged; only the tag "systemSpecs.err" is supplied
-    /// here.
-    /// </summary>
-    public static SystemSpecsErr For(string id, string code, string message) =>
-        new("systemSpecs.err", id, code, message);
-}
 
 /// <summary>The payload of a history range answer: the stored readings of one metric.</summary>
 /// <param name="Metric">Which metric of the sensor these readings belong to.</param>

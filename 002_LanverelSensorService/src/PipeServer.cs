@@ -177,6 +177,9 @@ internal sealed partial class PipeServer : BackgroundService
     // HRESULT ERROR_PIPE_NOT_CONNECTED: the client closed between accept and the first read.
     private const int HResultPipeNotConnected = unchecked((int)0x800700E9);
 
+    // COR_E_IO: how a broken pipe surfaces where the pipe is a Unix socket (EPIPE carries no code of its own).
+    private const int HResultIo = unchecked((int)0x80131620);
+
     // Sessions reported per fps list.
     internal const int FpsRunsPerList = 50;
 
@@ -254,9 +257,9 @@ internal sealed partial class PipeServer : BackgroundService
                 var since = root.TryGetProperty("since", out var s) && s.ValueKind == JsonValueKind.Number &&
                             s.TryGetInt64(out var sv) ? sv : -1L;
                 // EventsSince gives the next sequence value, the events and per-rule statuses,
-                // whether events were missed, and whether more are waiting; the seq field of the
+                // whether more are waiting, and whether events were missed; the seq field of the
                 // reply carries that next value.
-                var (next, events, statuses, missed, more) = alerts.EventsSince(since);
+                var (next, events, statuses, more, missed) = alerts.EventsSince(since);
                 return Ok(new JsonObject
                 {
                     ["seq"] = next,
@@ -848,9 +851,9 @@ internal sealed partial class PipeServer : BackgroundService
     // An I/O failure with one of the disconnect codes on a pipe whose client is gone.
     internal static bool ClientGone(Exception ex, Stream pipe)
     {
-        // Only these three disconnect codes qualify; any other IOException or exception type is a
+        // Only these disconnect codes qualify; any other IOException or exception type is a
         // real error.
-        if (ex is not IOException { HResult: HResultBrokenPipe or HResultNoData or HResultPipeNotConnected })
+        if (ex is not IOException { HResult: HResultBrokenPipe or HResultNoData or HResultPipeNotConnected or HResultIo })
             return false;
         // The pipe must also report that it is no longer connected, so the same code on a live
         // pipe, or on a non-pipe stream as used in tests, is still treated as an error.

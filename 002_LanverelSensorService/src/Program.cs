@@ -111,7 +111,7 @@ internal class Program
                     : $"{n.State} {n.Vendor} {n.ChipId}{(n.Reason is { } r2 ? " (" + r2 + ")" : "")}"))));
             Console.WriteLine($"DRIVER={driver.Status} | PRESENT={driver.Present} | WRITE={driver.CanWriteFans} | FLOOR={driver.DutyFloorPercent}%");
             Console.WriteLine($"FOREIGN={(foreign.Found ? foreign.Name : "-")} | ADVISORY={foreign.Advisory}");
-            foreach (var ch in tempSource.EnumerateChannels(includeBaseboard: true))
+            foreach (var ch in tempSource.EnumerateChannels(true))
             {
                 // A channel the map does not know prints "not tested".
                 var paired = map.Output(ch.ChannelId);
@@ -149,16 +149,25 @@ internal class Program
                 int exit;
                 try
                 {
-                    var sci = new ProcessStartInfo(
-                        Path.Combine(Environment.SystemDirectory, "sc.exe"),
-                        "query LanverelSensor");
-                    // Output is redirected so the query's text does not reach this console; only
-                    // the exit code is used.
-                    sci.UseShellExecute = false; sci.CreateNoWindow = true;
-                    sci.RedirectStandardOutput = true; sci.RedirectStandardError = true;
-                    using var proc = Process.Start(sci)!;
-                    proc.WaitForExit();
-                    exit = proc.ExitCode;
+                    // Off Windows the service control manager is the stand-in's, asked in-process:
+                    // sc.exe's exit codes such as 1060 do not fit a Linux exit status.
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        exit = Lanverel.StandIn.ServiceControlManager.Sc("query LanverelSensor", out _);
+                    }
+                    else
+                    {
+                        var sci = new ProcessStartInfo(
+                            Path.Combine(Environment.SystemDirectory, "sc.exe"),
+                            "query LanverelSensor");
+                        // Output is redirected so the query's text does not reach this console; only
+                        // the exit code is used.
+                        sci.UseShellExecute = false; sci.CreateNoWindow = true;
+                        sci.RedirectStandardOutput = true; sci.RedirectStandardError = true;
+                        using var proc = Process.Start(sci)!;
+                        proc.WaitForExit();
+                        exit = proc.ExitCode;
+                    }
                 }
                 catch (Exception e)
                 {
@@ -316,8 +325,8 @@ internal class Program
             // The marker depends only on the root: with the root secured, the failure can only be
             // the sensor folder.
             Handshake.EnsureLoaded(
-                sensorFolderSecured: folders.SensorFolderSecured,
-                refusalMarker: folders.RootSecured ? "service_folder_unsecured" : "data_folder_unsecured");
+                programDataSecured: folders.SensorFolderSecured,
+                keptBecause: folders.RootSecured ? "service_folder_unsecured" : "data_folder_unsecured");
         }
         catch (Exception e)
         {

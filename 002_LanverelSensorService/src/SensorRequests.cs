@@ -36,28 +36,4 @@ internal sealed record ForegroundOk(string Type, string Id)
     public static ForegroundOk For(string id) => new("foreground.ok", id);
 }
 
-// == Checks =========
-
-/// <summary>Check reply carrying a status payload; the reply type is supplied by the caller.</summary>
-internal sealed record CheckOk(string Type, string Id, CheckStatusResult Payload)
-{
-    public static CheckOk For(string type, string id, CheckStatusResult payload)
-        => new(type, id, payload);
-}
-
-/// <summary>
-/// Check error reply with an error code, a message and an optional
-/// retry delay in seconds.
-/// </summary>
-internal sealed record CheckErr(
-    string Type, string Id, string Code, string Message,
-    long? RetryAfterS = null)
-{
-    /// <summary>
-    /// RetryAfterS stays null unless the caller passes a delay, so an error without one carries no
-    /// retry hint.
-    /// </summary>
-    public static CheckErr For(
-        string type, string id, string code, string message, long? retryAfterS = null)
-        => new(type, id, code, message, retryAfterS);
-}
+// == Checks: CheckOk / CheckErr are in ChecksCommands.cs ==

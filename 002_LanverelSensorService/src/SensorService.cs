@@ -16,23 +16,6 @@ using Microsoft.Data.Sqlite;
 
 namespace Lanverel.SensorService;
 
-/// <summary>
-/// Trailing members default to null, so positional constructions that stop at ProcessGpu still
-/// compile. New members must go after them to keep that working.
-/// </summary>
-internal sealed record BundleResult(
-    int SchemaVersion,
-    CpuTemperatureResult Cpu,
-    CpuPowerResult CpuPower,
-    GpuResult Gpu,
-    GpuAdapterResult[] Gpus,
-    StorageTempResult[] Storage,
-    Dictionary<uint, float> ProcessGpu,
-    SampleInfo? Sample = null,
-    SensorReadingResult[]? Readings = null,
-    FanSnapshotResult? Fans = null,
-    FastLaneResult? FastLane = null);
-
 internal sealed record SensorReadingResult(
     string Id,
     string Kind,

@@ -7,5 +7,5 @@ public enum ThermalTargetSource
 {
     NotRead,
     ReadFailed,
-    Register,
+    Msr,
 }

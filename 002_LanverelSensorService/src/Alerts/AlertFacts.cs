@@ -239,7 +239,7 @@ internal static class AlertFacts
         return o;
     }
 
-    public static JsonObject NvmeWhy(string name, string why, string reason)
+    public static JsonObject NvmeWhy(string name, string why, string? reason = null)
     {
         var o = K("nvme-why");
         o["name"] = name;

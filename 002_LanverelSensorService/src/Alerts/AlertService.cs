@@ -146,6 +146,12 @@ internal sealed class AlertService : BackgroundService
         _whea = new WheaReader(logger);
     }
 
+    /// <summary>
+    /// A rule fired: its id, its label, when, the rule as it fired and the unit of its value.
+    /// Raised on the alert thread after the event is in the feed.
+    /// </summary>
+    public event Action<string, string, long, JsonObject, string>? RuleFired;
+
     public AlertStore Store => _store;
     public bool ControlLicensed => _gate.Current.ControlLicensed;
 
@@ -274,6 +280,10 @@ internal sealed class AlertService : BackgroundService
             foreach (var fe in fired) Push(fe, now);
             _statuses = _engine.Statuses(rules);
         }
+        foreach (var fe in fired)
+            if (fe.Type == "fired" && fe.Focused is { } rule)
+                RuleFired?.Invoke(fe.RuleId, rule["label"]?.GetValue<string>() ?? "", now, (JsonObject)rule.DeepClone(),
+                    fe.Entry?["unit"]?.GetValue<string>() ?? "");
         // _lastFlush starts at 0, so the first evaluated tick flushes.
         if (now - _lastFlush >= FlushEveryMs)
         {

@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.Logging;
 
-namespace Lanverel.SensorService.Capture;
+namespace Lanverel.SensorService.Fps.Capture;
 
 /// <summary>
 /// The live present-capture source, over LanverelPresent.dll. The

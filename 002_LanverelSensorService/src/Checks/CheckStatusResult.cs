@@ -12,6 +12,12 @@ internal sealed record CheckStatusResult(
     string? EndReason,
     CheckResult? Result)
 {
+    /// <summary>The answer with nothing run yet: only the state, an empty plan.</summary>
+    public CheckStatusResult(string state)
+        : this(state, null, null, [], null, null, false, null, null)
+    {
+    }
+
     // CheckManager.State as its "idle" / "running" / "cooldown" / "done" string.
     public string State { get; init; } = State;
 

@@ -54,7 +54,7 @@ internal static class SessionForensicsLoader
 
     private static Series Load(HistoryStore store, long sessionId, string metric, string lane)
     {
-        var data = store.QuerySessionSeries(sessionId, metric, lane);
+        var data = store.QuerySessionSeries(sessionId, metric, lane, null, null, 0);
         return Series.From(metric, data.TsMs, data.Values);
     }
 }

@@ -11,7 +11,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using Lanverel.SensorService.Fps.Capture;
-using Lanverel.SensorService.Hardware;
 using Lanverel.SensorService.Licensing;
 using Lanverel.SensorService.Sampling;
 using Microsoft.Extensions.Hosting;

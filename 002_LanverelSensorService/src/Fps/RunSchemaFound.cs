@@ -6,4 +6,4 @@ namespace Lanverel.SensorService.Fps;
 /// <param name="Kind">The store the schema was found in.</param>
 /// <param name="Version">The schema version the store held.</param>
 /// <param name="Raw">A sample of the incompatible store's content.</param>
-internal sealed record RunSchemaFound(RunSchemaKind Kind, int Version, string Raw);
+internal sealed record RunSchemaFound(RunSchemaKind Kind, int Version, string? Raw);

@@ -177,7 +177,7 @@ internal sealed class RunStore : IDisposable
             // The stored schema is read before anything is written, so a file from a newer build
             // or with an unreadable version is left exactly as found.
             var found = RunSchema.Read(conn);
-            if (found.Kind is RunSchemaKind.Newer or RunSchemaKind.Unusable)
+            if (found.Kind is RunSchemaKind.Newer or RunSchemaKind.Unreadable)
             {
                 var reason = found.Kind == RunSchemaKind.Newer ? "newer_schema" : "unreadable_schema";
                 conn.Dispose();

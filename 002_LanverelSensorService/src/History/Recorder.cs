@@ -190,7 +190,7 @@ internal sealed class Recorder : BackgroundService
             if (!_gate.Current.ControlLicensed || !_store.IsOpen || _store.GetPaused()) return;
             var becauseOf = _journalDue ?? "stop";
             _journalDue = null;
-            _journal.Check(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), becauseOf, read: false);
+            _journal.Check(DateTimeOffset.UtcNow.ToUnixTimeSeconds(), becauseOf);
         }
         catch (Exception ex)
         {
@@ -462,7 +462,7 @@ internal sealed class Recorder : BackgroundService
             if (_journalDue is { } due)
             {
                 _journalDue = null;
-                _journal.Check(tsUtc, due, read: false);
+                _journal.Check(tsUtc, due);
             }
             // The journal is shown every bundle, including repeated ones; the samples above use
             // only new snapshots.

@@ -95,8 +95,6 @@ internal sealed class RegistryIdentitySource : IChangeIdentitySource
 
     static IReadOnlyDictionary<string, object>? ReadLocalMachineKey(string path)
     {
-        if (!OperatingSystem.IsWindows())
-            throw new PlatformNotSupportedException();
         using var hive = Microsoft.Win32.RegistryKey.OpenBaseKey(
             Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
         using var key = hive.OpenSubKey(path);

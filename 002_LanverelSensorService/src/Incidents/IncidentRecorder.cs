@@ -72,6 +72,25 @@ internal sealed class IncidentRecorder : BackgroundService
     /// </summary>
     private int _clearRequested; // 1 = drain this store after the pump’s sample work
 
+    /// <summary>
+    /// The service's recorder: records into the history directory while Control is licensed and
+    /// history is open and not paused, keeps incidents as long as history keeps its samples, and
+    /// takes its triggers from the sampler, the alert rules and the hardware-error log.
+    /// </summary>
+    public IncidentRecorder(
+        ILogger<IncidentRecorder> logger,
+        Lanverel.SensorService.Licensing.LicenseGate gate,
+        Lanverel.SensorService.History.HistoryStore history,
+        Lanverel.SensorService.Sampling.SensorSampler sampler,
+        Lanverel.SensorService.Alerts.AlertService alerts)
+        : this(logger, ProductionDir(gate, history, out var paused), () => KeepMs(history), IncidentOptions.Default,
+            paused: paused)
+    {
+        _sampler = sampler;
+        _alerts = alerts;
+        _hardwareErrors = new HardwareErrorWatch(Raise, logger);
+    }
+
     internal IncidentRecorder(
         ILogger? logger,
         Func<string?> recordingDir,
@@ -119,9 +138,9 @@ internal sealed class IncidentRecorder : BackgroundService
         // Cache the pause flag for a few seconds — GetPaused is its own round-trip to the store.
         var checkedAt = long.MinValue / 2;
         // The cached flag and its timestamp live in the closure, so they persist between calls;
-        // the directory delegate reaches them through isPaused.
+        // the directory delegate reaches them through the same delegate as isPaused.
         var paused = false;
-        isPaused = () =>
+        Func<bool> pausedNow = () =>
         {
             if (!gate.Current.ControlLicensed || !history.IsOpen)
             {
@@ -141,9 +160,10 @@ internal sealed class IncidentRecorder : BackgroundService
             }
             return paused;
         };
+        isPaused = pausedNow;
 
         // The && chain only asks isPaused once the licence and open history are confirmed.
-        return () => gate.Current.ControlLicensed && history.IsOpen && !isPaused()
+        return () => gate.Current.ControlLicensed && history.IsOpen && !pausedNow()
             ? history.DirectoryPath
             : null;
     }
@@ -205,7 +225,7 @@ internal sealed class IncidentRecorder : BackgroundService
     /// </summary>
     private void OnRuleFired(string ruleId, string label, long atMs, JsonObject rule, string unit)
         => Raise(new IncidentTrigger("alert", "alert:" + ruleId, atMs, RuleId: ruleId, Label: label,
-            RuleSnapshot: rule, Unit: unit));
+            Rule: rule, Unit: unit));
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {

@@ -15,7 +15,9 @@ internal sealed record IncidentTrigger(
     long? SinceMs = null,
     string? With = null,
     JsonObject? Rule = null,
-    string? Unit = null)
+    string? Unit = null,
+    string? RuleId = null,
+    long? ChainedToMs = null)
 {
     // Deliberately not init-only, unlike the positional members.
     public int Repeats { get; set; }

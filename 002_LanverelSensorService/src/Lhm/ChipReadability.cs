@@ -80,11 +80,12 @@ internal static class ChipReadability
             return;
         }
 
-        // Hardware that is neither an EC nor Super I/O is updated with nothing recorded, so it
-        // never has a reason.
+        // Hardware that is neither an EC nor Super I/O is updated with nothing recorded here, so it
+        // never has a chip reason; a GPU node's WDDM misses are recorded by WddmReadability.
         if (hw.HardwareType != HardwareType.SuperIO)
         {
-            hw.Update();
+            if (WddmReadability.IsGpuNode(hw.HardwareType)) WddmReadability.Update(hw);
+            else hw.Update();
             return;
         }
 
@@ -584,6 +585,21 @@ internal static class ChipReadability
         public string Name { get; }
 
         public string? Reason => Volatile.Read(in _reason);
+
+        /// <summary>
+        /// Keeps the pass's reason (null for a clean pass) and counts busy and failed passes; true
+        /// only on the first pass of each reason, so each is logged once.
+        /// </summary>
+        public bool Record(string? reason)
+        {
+            Volatile.Write(ref _reason, reason);
+            return reason switch
+            {
+                ChipBusy => Interlocked.Increment(ref _busyPasses) == 1,
+                ChipReadFailed => Interlocked.Increment(ref _thrownPasses) == 1,
+                _ => false,
+            };
+        }
     }
 
     private sealed class EcRamChip

@@ -331,15 +331,15 @@ sealed class EcRamDiagnosticsService : BackgroundService
         long busyReadsWithData, IReadOnlyList<ChipReadability.EcRamChipView> chips, EcRamCapture.CaptureView view,
         IReadOnlyList<string> msiPrograms)
         => new(
-            Stamp: EcRamCapture.Iso(now),
+            CapturedAt: EcRamCapture.Iso(now),
             FamilyOn: familyOn,
             Driver: info is null ? null : new BoardChipDriver(
                 FlagsAccepted: info.FlagsAccepted,
                 Pair: info.Pair,
                 Scheme: info.Scheme switch { 1 => "exact", 2 => "masked", _ => "none" },
-                ChipIdHi: info.ChipIdHi.ToString("X2"),
+                ChipId: info.ChipIdHi.ToString("X2"),
                 ChipRev: info.ChipRev.ToString("X2"),
-                BaseAddress: "0x" + info.Base.ToString("X4"),
+                Base: "0x" + info.Base.ToString("X4"),
                 BaseConflicts: (int)info.BaseConflicts,
                 ReadsOk: (long)info.ReadsOk,
                 ReadsBusy: (long)info.ReadsBusy,
@@ -351,9 +351,9 @@ sealed class EcRamDiagnosticsService : BackgroundService
             Firmware: view.Firmware,
             SelfCheck: view.SelfCheck,
             MsiPrograms: msiPrograms,
-            Ranges: EcRamRanges.ChangeLog.Select(r => new BoardChipRangeInfo(
+            ChangeLogRanges: EcRamRanges.ChangeLog.Select(r => new BoardChipRangeInfo(
                 r.Name, EcRamHex.Address(r.First), r.Length)).ToArray(),
-            Stats: view.Stats);
+            Capture: view.Stats);
 
     /// <summary>Project one chip's capture onto the wire: hex strings, voltages, the live-tach lists.</summary>
     private static BoardChipChip ToWire(ChipReadability.EcRamChipView chip)
@@ -362,13 +362,13 @@ sealed class EcRamDiagnosticsService : BackgroundService
         return new BoardChipChip(
             Identifier: chip.Identifier,
             Name: chip.Name,
-            Cause: chip.Latest.Cause,
+            LatestCause: chip.Latest.Cause,
             ChipReason: chip.Latest.ChipReason,
             PassesByCause: chip.PassesByCause,
             FanMap: pass?.FanMap.ToString(),
-            Tachs1: pass is null ? null : LiveTachs(pass, 0x148, 0x14E),
-            Tachs2: pass is null ? null : LiveTachs(pass, 0x152, 0x15E),
-            Config: pass?.Config is { } config ? EcRamHex.Of(0x1C0, config.AsSpan(64, 16)) : null,
+            ClassicTachsLive: pass is null ? null : LiveTachs(pass, 0x148, 0x14E),
+            Series800TachsLive: pass is null ? null : LiveTachs(pass, 0x152, 0x15E),
+            FaninCfg: pass?.Config is { } config ? EcRamHex.Of(0x1C0, config.AsSpan(64, 16)) : null,
             Voltages: pass?.Sensors is null ? null : Voltages(pass));
     }
 
@@ -422,13 +422,13 @@ sealed class EcRamDiagnosticsService : BackgroundService
             // Volts is the value the pass decoded, while BoardVolts is recomputed here from the
             // raw bytes; both go out.
             wire[index] = new BoardChipVoltage(
-                Index: index,
-                Address: EcRamHex.Address(word),
+                Slot: index,
+                Register: EcRamHex.Address(word),
                 Raw: high.ToString("X2") + low.ToString("X2"),
-                How: ChipReadability.Token(pass.VoltagesWithheld[index]),
-                Volts: pass.Voltages[index],
-                BoardVolts: volts,
-                CpuVolts: setpoint ? volts * 2 : null);
+                Withheld: ChipReadability.Token(pass.VoltagesWithheld[index]),
+                Value: pass.Voltages[index],
+                Candidate: volts,
+                Doubled: setpoint ? volts * 2 : null);
         }
 
         return wire;

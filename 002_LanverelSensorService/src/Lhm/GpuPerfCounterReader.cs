@@ -485,6 +485,29 @@ public static partial class GpuPerfCounterReader
     }
 
     /// <summary>
+    /// Parses an engine instance name of any engine type into its adapter LUID, process id,
+    /// engine class and whether it is a 3D engine. A name without an engine type or a LUID
+    /// parses as <c>null</c>.
+    /// </summary>
+    internal static EngineIdentity? ParseAnyEngineInstance(string instance)
+    {
+        var fullType = FullEngTypeRegex.Match(instance);
+        var guidMatch = EngineInstanceRegex.Match(instance);
+        if (!fullType.Success || !guidMatch.Success) { return null; }
+
+        uint? pid = null;
+        var pidMatch = PidRegex.Match(instance);
+        if (pidMatch.Success && uint.TryParse(pidMatch.Groups["pid"].Value, out var parsed))
+        {
+            pid = parsed;
+        }
+
+        return new EngineIdentity(guidMatch.Value, pid,
+            GpuEngineClass.Classify(fullType.Groups["type"].Value),
+            ParseEngineInstance(instance) is not null);
+    }
+
+    /// <summary>
     /// Dedicated VRAM in use on the adapter with the given LUID, in MB, or <c>null</c>
     /// when the category, the counter or the adapter is absent, or the value is negative.
     /// </summary>

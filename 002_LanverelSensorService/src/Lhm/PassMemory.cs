@@ -31,4 +31,19 @@ internal sealed class PassMemory
             if (result.Status == "ok") okIds.Add(result.Id);
         _okLastPass = okIds;
     }
+
+    /// <summary>The GPU rows of the last pass that read the GPU.</summary>
+    private SensorReadingResult[] _gpuLastRead = [];
+
+    /// <summary>Keeps an unheld pass's GPU rows, so a held pass can still name them.</summary>
+    public void RememberGpu(IEnumerable<SensorReadingResult> readings) =>
+        _gpuLastRead = readings.Where(r => r.Id.StartsWith("gpu.", StringComparison.Ordinal)).ToArray();
+
+    /// <summary>
+    /// A held pass's readings: its own rows, plus the last read GPU rows sent as unavailable with
+    /// the hold's reason, so a held GPU reads as withheld rather than as gone.
+    /// </summary>
+    public SensorReadingResult[] WithGpuHeld(IEnumerable<SensorReadingResult> readings, string reason) =>
+        readings.Concat(_gpuLastRead.Select(r => r with { Status = "unavailable", Value = null, Reason = reason }))
+            .ToArray();
 }

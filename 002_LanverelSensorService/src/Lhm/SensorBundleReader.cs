@@ -194,26 +194,26 @@ internal static class SensorBundleReader
             // from the LHM failure. Example: a null lhmFailureReason gives
             // "lhm_init_failed_no_fallback".
             return new BundleResult(
-                schemaVersion: 4,
-                cpu: cpuOnly ?? new CpuTemperatureResult(
+                4,
+                cpuOnly ?? new CpuTemperatureResult(
                     null,
                     null,
                     "lanverel-sensor-service",
                     "none",
                     "unavailable",
                     (lhmFailureReason ?? "lhm_init_failed") + "_no_fallback"),
-                cpuPower: null,
-                gpu: gpuNull,
-                gpuAdapters: adaptersNull,
-                storage: Array.Empty<StorageTempResult>(),
-                processGpuUtil: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                sample: null,
-                readings: readingsNull,
-                fans: null,
-                fast: null,
-                processGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                gpuSleep: null,
-                throttleHeld: null);
+                null,
+                gpuNull,
+                adaptersNull,
+                Array.Empty<StorageTempResult>(),
+                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                null,
+                readingsNull,
+                null,
+                null,
+                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                null,
+                null);
         }
 
         try
@@ -349,20 +349,20 @@ internal static class SensorBundleReader
             timer?.Mark("fans");
 
             var bundle = new BundleResult(
-                schemaVersion: 4,
-                cpu: cpu,
-                cpuPower: cpuPower,
-                gpu: gpu,
-                gpuAdapters: adapters,
-                storage: storage,
-                processGpuUtil: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                sample: null,
-                readings: readings,
-                fans: fans,
-                fast: null,
-                processGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                gpuSleep: null,
-                throttleHeld: null);
+                4,
+                cpu,
+                cpuPower,
+                gpu,
+                adapters,
+                storage,
+                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                null,
+                readings,
+                fans,
+                null,
+                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                null,
+                null);
             return bundle;
         }
         catch (UnauthorizedAccessException)
@@ -371,20 +371,20 @@ internal static class SensorBundleReader
             // and storage, readings and fans are dropped. The GPU headline and adapters are still
             // rebuilt from the native sources and shared counters, as on the null-computer path.
             return new BundleResult(
-                schemaVersion: 4,
-                cpu: new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "requires_elevation", "requires_elevation"),
-                cpuPower: null,
-                gpu: MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
-                gpuAdapters: BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
-                storage: Array.Empty<StorageTempResult>(),
-                processGpuUtil: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                sample: null,
-                readings: null,
-                fans: null,
-                fast: null,
-                processGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                gpuSleep: null,
-                throttleHeld: null);
+                4,
+                new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "requires_elevation", "requires_elevation"),
+                null,
+                MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
+                BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
+                Array.Empty<StorageTempResult>(),
+                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                null,
+                null,
+                null,
+                null,
+                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                null,
+                null);
         }
         catch (Exception ex)
         {
@@ -392,20 +392,20 @@ internal static class SensorBundleReader
             // "service_error:IOException", and otherwise returns the same reduced bundle as the
             // access-denied case.
             return new BundleResult(
-                schemaVersion: 4,
-                cpu: new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "unavailable", $"service_error:{ex.GetType().Name}"),
-                cpuPower: null,
-                gpu: MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
-                gpuAdapters: BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
-                storage: Array.Empty<StorageTempResult>(),
-                processGpuUtil: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                sample: null,
-                readings: null,
-                fans: null,
-                fast: null,
-                processGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                gpuSleep: null,
-                throttleHeld: null);
+                4,
+                new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "unavailable", $"service_error:{ex.GetType().Name}"),
+                null,
+                MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
+                BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
+                Array.Empty<StorageTempResult>(),
+                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                null,
+                null,
+                null,
+                null,
+                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                null,
+                null);
         }
     }
 

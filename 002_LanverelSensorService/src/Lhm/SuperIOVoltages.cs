@@ -6,6 +6,7 @@
  */
 using System.Collections;
 using System.Reflection;
+using LibreHardwareMonitor.Hardware;
 
 namespace Lanverel.SensorService.Lhm;
 

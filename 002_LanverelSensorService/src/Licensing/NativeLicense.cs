@@ -133,6 +133,22 @@ internal static class NativeLicense
         return NativeLibrary.GetExport(Library(), name);
     }
 
+    /// <summary>The ABI version the loaded library implements.</summary>
+    internal static unsafe uint lanverel_license_abi_version() =>
+        ((delegate* unmanaged<uint>)Export(nameof(lanverel_license_abi_version)))();
+
+    /// <summary>The fingerprint this machine presents for a bound one; 32 bytes in, 32 out, 0 on success.</summary>
+    internal static unsafe int lanverel_machine_fingerprint_for(byte* bound32, byte* out32) =>
+        ((delegate* unmanaged<byte*, byte*, int>)Export(nameof(lanverel_machine_fingerprint_for)))(bound32, out32);
+
+    /// <summary>Verifies a relayed verdict envelope and fills its fields.</summary>
+    internal static unsafe int lanverel_verdict_verify(byte* bytes, nuint length, AkVerdictInfo* info) =>
+        ((delegate* unmanaged<byte*, nuint, AkVerdictInfo*, int>)Export(nameof(lanverel_verdict_verify)))(bytes, length, info);
+
+    /// <summary>Verifies a licence envelope at <paramref name="now"/> and fills its fields.</summary>
+    internal static unsafe int lanverel_license_verify(byte* bytes, nuint length, long now, AkLicenseInfo* info) =>
+        ((delegate* unmanaged<byte*, nuint, long, AkLicenseInfo*, int>)Export(nameof(lanverel_license_verify)))(bytes, length, now, info);
+
     /// <summary>
     /// Compares the marshalled size and field offsets of both records with
     /// the contract; returns a description of the first mismatch, or null.

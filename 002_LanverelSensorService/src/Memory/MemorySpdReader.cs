@@ -8,7 +8,6 @@
  */
 using System.Management;
 using System.Text.RegularExpressions;
-using Lanverel.SensorService.LibreHm;
 
 namespace Lanverel.SensorService.Memory;
 

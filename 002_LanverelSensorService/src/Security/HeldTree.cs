@@ -31,13 +31,13 @@ internal static class HeldTree
     private const uint AttributeDirectory = 0x10;
 
     /// <summary>The one trust every standing arrangement is proved against: what the services folder is.</summary>
-    /// <remarks><para>The parent is taken as verified.</para>
+    /// <remarks><para>Only the services' own accounts are trusted; administrators get no standing.</para>
     /// <para>Built once from the identity the service runs under, or the one given, instead of asked on every look.</para></remarks>
     internal static FolderRule ServicesOwn(SecurityIdentifier? self = null)
     {
         // An explicit identity lets a caller check against an account other than the running one.
         var identity = self ?? ProcessAccount.Current.Sid;
-        var trust = new DataDirectoryTakeBack.Trust(identity, TakeBackNative.Instance, legitParentVerified: true);
+        var trust = new DataDirectoryTakeBack.Trust(identity, TakeBackNative.Instance, servicesOwnOnly: true);
         // The returned rule ignores its path argument and judges only the entry's look against the
         // captured trust.
         return (look, _) => DataDirectoryTakeBack.WhyNotTheServicesFolder(look, trust);

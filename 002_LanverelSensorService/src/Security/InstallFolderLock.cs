@@ -139,11 +139,15 @@ internal static class InstallFolderLock
             folder,
             log,
             TakeBackNative.Instance,
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            Environment.GetFolderPath(Environment.SpecialFolder.Windows),
+            KnownFolder(Environment.SpecialFolder.ProgramFiles),
+            KnownFolder(Environment.SpecialFolder.Windows),
             ours: PackageFiles.Lanverel,
             installed: installed);
     }
+
+    /// <summary>A shell folder's path; off Windows, the stand-in machine's (Linux has neither folder).</summary>
+    private static string KnownFolder(Environment.SpecialFolder folder) =>
+        OperatingSystem.IsWindows() ? Environment.GetFolderPath(folder) : Lanverel.StandIn.ShellFolders.Path(folder);
 
     /// <summary>The previous install location, trimmed of quotes, or nothing for an empty value, a <c>.</c> or an unresolved property reference.</summary>
     internal static string? Previous(string previous)

@@ -33,14 +33,164 @@ internal sealed class GpuResetGuard
     private bool _baselined;
     private DateTime? _baselineIncidentUtc;
 
+    /// <summary>The longest a driver change holds the GPU before it is reopened with what is present.</summary>
+    public static readonly TimeSpan MaxDriverChangeHold = TimeSpan.FromMinutes(5);
+
+    /// <summary>How long after the last driver-change or adapter event the driver counts as settled.</summary>
+    public static readonly TimeSpan DriverSettle = TimeSpan.FromSeconds(10);
+
+    /// <summary>How long after a rebuild or reopen the vendor libraries are left alone.</summary>
+    public static readonly TimeSpan VendorQuietAfter = TimeSpan.FromSeconds(10);
+
+    public const string DriverChangingReason = "driver_changing";
+
+    /// <summary>Monotonic milliseconds for the driver-change hold and the vendor quiet time.</summary>
+    private readonly Func<long> _clockMs;
+    private readonly GpuResetSeen? _seen;
+    /// <summary>The reset moment already counted by an earlier run, from the GpuResetSeen record.</summary>
+    private readonly DateTime? _takenUpTo;
+    private bool _changing;
+    private string? _changeAdapter;
+    private long _changeStartedMs;
+    private long _lastChangeEventMs;
+    private bool _adapterEventSinceChange;
+    private bool _gpuClosed;
+    private long? _reopenedMs;
+    private string? _lastSignature;
+
     public GpuResetGuard(
         Func<StabilityReport> read,
         ILogger? logger = null,
-        Func<DateTime>? utcNow = null)
+        Func<DateTime>? utcNow = null,
+        Func<long>? clockMs = null,
+        GpuResetSeen? seen = null)
     {
         _read = read;
         _logger = logger;
         _utcNow = utcNow ?? (() => DateTime.UtcNow);
+        _clockMs = clockMs ?? (() => Environment.TickCount64);
+        _seen = seen;
+        _takenUpTo = seen?.Load();
+    }
+
+    /// <summary>True from the start of a display-driver change until the GPU is reopened.</summary>
+    public bool DriverChanging
+    {
+        get { lock (_lock) return _changing; }
+    }
+
+    /// <summary>True while a driver change is under way and the GPU has not been closed for it.</summary>
+    public bool NeedsGpuClose
+    {
+        get { lock (_lock) return _changing && !_gpuClosed; }
+    }
+
+    /// <summary>The fast lane reads the GPU only while no driver change holds it.</summary>
+    public bool FastLaneMayReadGpu
+    {
+        get { lock (_lock) return !_changing; }
+    }
+
+    /// <summary>
+    /// A display driver is about to change. True only for the call that starts the pause; a
+    /// later call during the same change only restarts the settle time.
+    /// </summary>
+    public bool BeginDriverChange(string? adapter)
+    {
+        lock (_lock)
+        {
+            _lastChangeEventMs = _clockMs();
+            if (_changing) return false;
+            _changing = true;
+            _changeAdapter = adapter;
+            _changeStartedMs = _lastChangeEventMs;
+            _adapterEventSinceChange = false;
+            _gpuClosed = false;
+            return true;
+        }
+    }
+
+    /// <summary>The GPU was closed before the driver stopped.</summary>
+    public void MarkGpuClosed()
+    {
+        lock (_lock) _gpuClosed = true;
+    }
+
+    /// <summary>An adapter arrived or a removal was called off: during a change, the driver is
+    /// coming back.</summary>
+    public void NoteAdapterEvent()
+    {
+        lock (_lock)
+        {
+            if (!_changing) return;
+            _adapterEventSinceChange = true;
+            _lastChangeEventMs = _clockMs();
+        }
+    }
+
+    /// <summary>
+    /// The installed drivers' signature, polled. True when it differs from the last known one; an
+    /// unreadable (null) signature and the first one read change nothing.
+    /// </summary>
+    public bool NoteDriverSignature(string? signature)
+    {
+        if (signature is null) return false;
+        lock (_lock)
+        {
+            var changed = _lastSignature is not null && _lastSignature != signature;
+            _lastSignature = signature;
+            return changed;
+        }
+    }
+
+    /// <summary>
+    /// The pass's GPU plan. During a driver change the GPU is held until the driver has settled
+    /// and its adapter is present again (or an adapter arrived), or until MaxDriverChangeHold;
+    /// then it is reopened, and resets the change caused are taken up without a rebuild.
+    /// Otherwise a new reset asks for a rebuild, and that pass holds the GPU under the reset
+    /// reason. Vendor libraries stay quiet for VendorQuietAfter after a rebuild or reopen.
+    /// </summary>
+    public GpuPassPlan PlanPass(Func<string, bool> isPresent)
+    {
+        bool changing;
+        string? adapter;
+        lock (_lock)
+        {
+            changing = _changing;
+            adapter = _changeAdapter;
+        }
+        // Asked outside the lock: the adapter list is a Configuration Manager call.
+        var present = changing && adapter is not null && isPresent(adapter);
+        long now = _clockMs();
+        if (changing)
+        {
+            bool closed, timedOut;
+            lock (_lock)
+            {
+                timedOut = now - _changeStartedMs >= (long)MaxDriverChangeHold.TotalMilliseconds;
+                var settled = now - _lastChangeEventMs >= (long)DriverSettle.TotalMilliseconds;
+                var back = settled && (adapter is null || present || _adapterEventSinceChange);
+                if (!back && !timedOut)
+                    return new GpuPassPlan(false, false, false, false, _latest?.LastIncidentUtc, DriverChangingReason, true);
+                closed = _gpuClosed;
+                _changing = false;
+                _changeAdapter = null;
+                _gpuClosed = false;
+                _reopenedMs = now;
+            }
+            // A reset the change itself caused is explained by it: taken up, no rebuild.
+            TryTakeRebuild(out _, out var last);
+            return new GpuPassPlan(true, closed, timedOut, false, last, null, true);
+        }
+
+        var rebuild = TryTakeRebuild(out var reason, out var lastIncident);
+        bool quiet;
+        lock (_lock)
+        {
+            if (rebuild) _reopenedMs = now;
+            quiet = _reopenedMs is { } at && now - at < (long)VendorQuietAfter.TotalMilliseconds;
+        }
+        return new GpuPassPlan(false, false, false, rebuild, lastIncident, rebuild ? reason : null, quiet);
     }
 
     /// <summary>Synchronous read. A freshly started process can use it to know about
@@ -102,10 +252,11 @@ internal sealed class GpuResetGuard
             if (!_baselined)
             {
                 // Example: at 12:00, an incident at 11:57 is fresh and one at 11:50 is not. Either
-                // way it becomes the baseline.
-                bool fresh = incident >= _utcNow() - RecentResetWindow;
+                // way it becomes the baseline. One an earlier run already counted is not fresh.
+                bool fresh = incident >= _utcNow() - RecentResetWindow && !(incident <= _takenUpTo);
                 _baselined = true;
                 _baselineIncidentUtc = incident;
+                _seen?.Save(incident.Value);
                 return fresh;
             }
             // The comparison is strict, so reading the same incident again asks for nothing.
@@ -114,6 +265,7 @@ internal sealed class GpuResetGuard
             if (incident > (_baselineIncidentUtc ?? DateTime.MinValue))
             {
                 _baselineIncidentUtc = incident;
+                _seen?.Save(incident.Value);
                 return true;
             }
             return false;

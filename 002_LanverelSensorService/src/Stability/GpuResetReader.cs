@@ -246,9 +246,9 @@ internal sealed class GpuResetReader
         {
             return new StabilityReport(
                 Available: true,
-                Since: null,
-                UnexpectedResets: 0, DisplayRecoveries: 0, AppHangs: 0,
-                LastReset: null, Recent: []);
+                Reason: null,
+                IncidentsSinceBoot: 0, Incidents24h: 0, Incidents7d: 0,
+                LastIncidentUtc: null, Recent: []);
         }
 
         // Runs are formed only over time-ordered events.
@@ -299,11 +299,11 @@ internal sealed class GpuResetReader
         // as since boot; incidents were built in time order, so the last one is the latest.
         return new StabilityReport(
             Available: true,
-            Since: null,
-            UnexpectedResets: incidents.Count(i => i.WhenUtc >= bootUtc),
-            DisplayRecoveries: incidents.Count(i => i.WhenUtc >= since),
-            AppHangs: incidents.Count(i => i.WhenUtc >= since7),
-            LastReset: incidents[^1].WhenUtc,
+            Reason: null,
+            IncidentsSinceBoot: incidents.Count(i => i.WhenUtc >= bootUtc),
+            Incidents24h: incidents.Count(i => i.WhenUtc >= since),
+            Incidents7d: incidents.Count(i => i.WhenUtc >= since7),
+            LastIncidentUtc: incidents[^1].WhenUtc,
             Recent: incidents.OrderByDescending(static i => i.WhenUtc).Take(MaxRecent).ToArray());
     }
 

@@ -7,7 +7,7 @@ namespace Lanverel.SensorService.Stability;
 internal readonly record struct ResetEvent(
     DateTime WhenUtc,
     ResetKind Kind,
-    string Detail,
+    string? Detail,
     string? Report = null,
     DateTime? DumpUtc = null,
     DateTime? DumpUtcLater = null);

@@ -8,4 +8,4 @@ internal sealed record ResetIncident(
     DateTime WhenUtc,
     int EventCount,
     ResetKind Worst,
-    string Detail);
+    string? Detail);

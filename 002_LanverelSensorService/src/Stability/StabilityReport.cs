@@ -11,7 +11,7 @@ namespace Lanverel.SensorService.Stability;
 /// </summary>
 internal sealed record StabilityReport(
     bool Available,
-    string Reason,
+    string? Reason,
     int IncidentsSinceBoot,
     int Incidents24h,
     int Incidents7d,

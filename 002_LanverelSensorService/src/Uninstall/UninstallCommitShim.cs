@@ -20,7 +20,23 @@ internal static class UninstallCommitShim
         "Lanverel.SensorService." + stagingFolder + ".exe";
 
     /// <summary>Keeps a copy of the running binary as the commit step.</summary>
-    internal static bool Keep(string stagingFolder, TextWriter log) => Keep(Environment.ProcessPath, stagingFolder, log);
+    internal static bool Keep(string stagingFolder, TextWriter log) => Keep(OwnExecutable, stagingFolder, log);
+
+    /// <summary>
+    /// The service's own executable: the process's when it runs as itself, else the app host beside
+    /// the assembly (run as <c>dotnet Lanverel.SensorService.dll</c>, the process is the dotnet host,
+    /// which is never copied); null when there is none.
+    /// </summary>
+    internal static string? OwnExecutable
+    {
+        get
+        {
+            var name = typeof(UninstallCommitShim).Assembly.GetName().Name;
+            if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == name) return Environment.ProcessPath;
+            var host = Path.Combine(AppContext.BaseDirectory, name + (OperatingSystem.IsWindows() ? ".exe" : ""));
+            return File.Exists(host) ? host : null;
+        }
+    }
 
     internal static bool Keep(string? exe, string stagingFolder, TextWriter log)
     {
@@ -52,7 +68,7 @@ internal static class UninstallCommitShim
     /// <summary>msi-commit removes the copy once a removal has left it behind.</summary>
     internal static void Remove(string stagingFolder, TextWriter log)
     {
-        var exe = Environment.ProcessPath;
+        var exe = OwnExecutable;
         // Without a process path the staging file cannot be located, so nothing is removed or
         // logged.
         if (string.IsNullOrEmpty(exe)) { return; }

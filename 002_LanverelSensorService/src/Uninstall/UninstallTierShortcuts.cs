@@ -35,10 +35,10 @@ internal static class UninstallTierShortcuts
     internal const string StagingFolderName = "uninstall-shortcuts";
 
     /// <summary>The HKLM subkey holding the arrival record.</summary>
-    private const string ArrivalKeyPath = @"SOFTWARE\Jaltalia Technologies\Lanverel";
+    internal const string ArrivalKeyPath = @"SOFTWARE\Jaltalia Technologies\Lanverel";
 
     /// <summary>The uninstall registry's parent key for the product's Apps entries.</summary>
-    private const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    internal const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
     /// <summary>The sub-folder carrying the arrival record's two values.</summary>
     internal const string ArrivalFolderName = "arrival";
@@ -157,7 +157,7 @@ internal static class UninstallTierShortcuts
             {
                 // When the root cannot be held, held stays null and StageHeld deletes everything
                 // in place.
-                root = HeldTree.HoldRoot(machineData, rule, say, initialized: true);
+                root = HeldTree.HoldRoot(machineData, rule, say, mustPin: true);
                 if (root == null) return;
                 held = UninstallDataPurge.PrepareStaging(root, StagingFolderName, rule, say);
                 // If the commit step cannot be kept, staged copies would not be deleted after the
@@ -188,7 +188,7 @@ internal static class UninstallTierShortcuts
     /// The staging half, from a staging folder the caller has already held, or null to delete in
     /// place.
     /// </summary>
-    private static void StageHeld(
+    internal static void StageHeld(
         string? staging, string? installDir, IReadOnlyList<string> shortcutDirs, RegistryKey? hive,
         string arrivalKeyPath, string? appsRoot, string? productCode, TextWriter log)
     {
@@ -285,11 +285,11 @@ internal static class UninstallTierShortcuts
         {
             UninstallDataPurge.Privileged(() =>
             {
-                root = HeldTree.HoldRoot(machineData, rule, say, initialized: true);
+                root = HeldTree.HoldRoot(machineData, rule, say, mustPin: true);
                 if (root == null) return;
                 // RestoreHeld runs whenever a folder is held; when nothing was staged, its aside
                 // folders are absent and each part returns without doing anything.
-                held = HeldTree.Folder(root, StagingFolderName, root, rule, say, out bool exists, initialized: true);
+                held = HeldTree.Folder(root, StagingFolderName, root, rule, say, out bool exists, hold: true);
                 if (!exists) say("nothing staged; nothing to restore.");
             });
             if (held != null) RestoreHeld(held.Path, shortcutDirs, hive, arrivalKeyPath, appsRoot, log);

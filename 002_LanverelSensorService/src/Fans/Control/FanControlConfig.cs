@@ -3,10 +3,10 @@ namespace Lanverel.SensorService.Fans.Control;
 using Lanverel.SensorService.Fans.Calibration;
 
 /// <summary>
-/// Mode of a fan channel. None = firmware defaults; Manual = a fixed duty;
-/// TemperatureCurve = duty from a TempC→DutyPercent polyline; TriggerThreshold = load duty when
-/// hot, idle duty otherwise (with hysteresis); FollowChannel = mirror another channel's output;
-/// Target = drive duty toward a temperature target; Off = 0% output.
+/// Mode of a fan channel. Auto = firmware defaults; Manual = a fixed duty;
+/// Curve = duty from a TempC→DutyPercent polyline; Trigger = load duty when
+/// hot, idle duty otherwise (with hysteresis); Sync = mirror another channel's output;
+/// Target = drive duty toward a temperature target.
 /// </summary>
 internal enum FanChannelMode
 {
@@ -14,13 +14,12 @@ internal enum FanChannelMode
     /// Keep these numbers stable; a config stored with numeric mode values would otherwise read
     /// back as a different mode.
     /// </summary>
-    None = 0,
+    Auto = 0,
     Manual = 1,
-    TemperatureCurve = 2,
-    TriggerThreshold = 3,
-    FollowChannel = 4,
+    Curve = 2,
+    Trigger = 3,
+    Sync = 4,
     Target = 5,
-    Off = 6,
 }
 
 /// <summary>
@@ -31,12 +30,12 @@ internal static class FanChannelModes
 {
     /// <summary>
     /// True for modes whose output depends on a <see cref="FanTempSource"/> reading
-    /// (TemperatureCurve / TriggerThreshold / Target). Manual / Off / None /
-    /// FollowChannel are not; their output ignores the configured temp source.
+    /// (Curve / Trigger / Target). Manual / Auto /
+    /// Sync are not; their output ignores the configured temp source.
     /// </summary>
     public static bool IsTemperatureDriven(FanChannelMode mode)
-        => mode is FanChannelMode.TemperatureCurve
-            or FanChannelMode.TriggerThreshold
+        => mode is FanChannelMode.Curve
+            or FanChannelMode.Trigger
             or FanChannelMode.Target;
 }
 
@@ -47,8 +46,10 @@ internal enum FanTempSource
     /// Zero, so it is also the value any unset source field takes.
     /// </summary>
     Hottest = 0,
+    Cpu = 1,
+    Gpu = 2,
     /// <summary>Use <see cref="FanChannelConfig.SourceIds"/> per <see cref="FanChannelConfig.SourceCombine"/>.</summary>
-    Custom = 1,
+    Sensors = 3,
 }
 
 /// <summary>
@@ -77,7 +78,7 @@ internal sealed record FanChannelConfig
     /// <summary>FanControlSnapshot.Channels[].Id this config addresses.</summary>
     public string ChannelId { get; init; } = "";
     /// <summary>
-    /// No initializer, so a channel whose mode is never set falls back to None and stays on
+    /// No initializer, so a channel whose mode is never set falls back to Auto and stays on
     /// firmware defaults.
     /// </summary>
     public FanChannelMode Mode { get; init; }
@@ -87,17 +88,17 @@ internal sealed record FanChannelConfig
 
     public FanTempSource TempSource { get; init; } = FanTempSource.Hottest;
     /// <summary>
-    /// Only consulted when TempSource is Custom; with Hottest these IDs are ignored.
+    /// Only consulted when TempSource is Sensors; with Hottest these IDs are ignored.
     /// </summary>
     public string[] SourceIds { get; init; } = Array.Empty<string>();
 
-    /// <summary>How to aggregate <see cref="SourceIds"/> when <see cref="TempSource"/> is custom.</summary>
+    /// <summary>How to aggregate <see cref="SourceIds"/> when <see cref="TempSource"/> is Sensors.</summary>
     public FanSourceCombine SourceCombine { get; init; }
 
-    /// <summary>Used when <see cref="Mode"/> is <see cref="FanChannelMode.TemperatureCurve"/>.</summary>
+    /// <summary>Used when <see cref="Mode"/> is <see cref="FanChannelMode.Curve"/>.</summary>
     public FanCurvePoint[] Points { get; init; } = Array.Empty<FanCurvePoint>();
 
-    /// <summary>Used when <see cref="Mode"/> is <see cref="FanChannelMode.TriggerThreshold"/>.</summary>
+    /// <summary>Used when <see cref="Mode"/> is <see cref="FanChannelMode.Trigger"/>.</summary>
     public double TriggerOnC { get; init; } = 70;
     /// <summary>
     /// Sits below TriggerOnC to form the hysteresis band. With the defaults the channel goes to
@@ -108,7 +109,7 @@ internal sealed record FanChannelConfig
     public int IdleDutyPercent { get; init; } = 30;
     public int LoadDutyPercent { get; init; } = 80;
 
-    /// <summary>Used when <see cref="Mode"/> is <see cref="FanChannelMode.FollowChannel"/>.</summary>
+    /// <summary>Used when <see cref="Mode"/> is <see cref="FanChannelMode.Sync"/>.</summary>
     public string? LeaderChannelId { get; init; }
 
     /// <summary>
@@ -172,4 +173,10 @@ internal sealed record FanControlConfig
     /// Per-channel calibration data, persisted alongside the engine config. Empty by default.
     /// </summary>
     public FanChannelCalibration[] Calibrations { get; init; } = Array.Empty<FanChannelCalibration>();
+
+    /// <summary>
+    /// The channels fan control has driven at these settings (SavedSettingMarker). After a
+    /// restart a channel set but not listed here waits for the user to apply it.
+    /// </summary>
+    public string[] DrivenChannels { get; init; } = Array.Empty<string>();
 }

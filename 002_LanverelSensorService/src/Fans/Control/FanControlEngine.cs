@@ -1184,7 +1184,7 @@ internal sealed partial class FanControlEngine : BackgroundService
     private void PublishBlockedStatus(FanControlConfig config, DriverFanCapabilities caps,
         FanControlMachine machine, bool familyControllable, FanPairingState pairing, bool licensed,
         string? block, FanControlChannel[] channels, TemperatureSnapshot temps,
-        BoardChipNote[] chips)
+        BoardChipNote[] chips, IReadOnlyDictionary<string, FanChannelState>? driven = null)
     {
         var calibrations = CalibrationsFor(config, machine);
         // Never below 1 %, even when the driver reports no floor.
@@ -1201,40 +1201,12 @@ internal sealed partial class FanControlEngine : BackgroundService
         // During a run, the run's block replaces even a chip's own reason, so every channel reads
         // as pairing or calibrating.
         var run = block is "pairing" or "calibrating";
+        // The ordinary pass hands in the states it worked out; every other channel is built here.
         var channelStates = channels.Select(ch =>
-        {
-            var gate = PairGate(ch);
-            calibrations.TryGetValue(ch.ChannelId, out var cal);
-            // FloorsFor fills an entry for every channel passed in, so this lookup does not miss.
-            var floor = floors[ch.ChannelId];
-            return new FanChannelState
-            {
-                ChannelId = ch.ChannelId,
-                Label = ch.Label,
-                Source = ch.Source,
-                ConfiguredMode = config.Channels.FirstOrDefault(c => c.ChannelId == ch.ChannelId)?.Mode ?? FanChannelMode.Auto,
-                ActiveMode = FanChannelMode.Auto,
-                // A header the pairing gate refuses is not controllable at all.
-                Controllable = ch.Controllable && gate.Item1 is null,
-                BlockReason = run ? block : ChipsOwnBlock(ch) ?? block,
-                MeasuredDutyPercent = ch.MeasuredDutyPercent,
-                Rpm = ch.Rpm,
-                Unreadable = ch.Unreadable,
-                DutyWithheld = ch.DutyWithheld,
-                Header = ch.Header,
-                DeviceClass = gate.Item2,
-                Pairing = gate.Item3,
-                TachShownOn = _pairMap.ClaimedBy(ch.ChannelId),
-                // The paired tach's reading, or the header's own when nothing is paired.
-                RpmReadingId = FanReadingIds.Of(_pairMap.TachOf(ch.ChannelId) ?? ch.ChannelId),
-                CalibratedFloorPercent = cal.InUse?.FloorFor(driverFloor),
-                CalibratedUtc = cal.InUse?.MeasuredUtc,
-                CalibrationStale = cal.Stale,
-                FloorPercent = floor.Percent,
-                FloorFrom = floor.From,
-                CpuSide = cpuSide.Contains(ch.ChannelId),
-            };
-        }).ToArray();
+            driven != null && driven.TryGetValue(ch.ChannelId, out var drivenState)
+                ? drivenState
+                : ChannelBase(ch, config, calibrations, floors, cpuSide, driverFloor, run ? block : ChipsOwnBlock(ch) ?? block))
+            .ToArray();
         // The whole status is swapped in one assignment under _stateLock.
         lock (_stateLock)
         _status = new FanControlStatus
@@ -1268,6 +1240,47 @@ internal sealed partial class FanControlEngine : BackgroundService
             // When the restart brake switched control off, if it still stands.
             RestartBrakeUtc = brake,
             Config = viewed,
+        };
+    }
+
+    /// <summary>
+    /// A channel as the status shows it with the board in charge: its pairing, floors and
+    /// calibration facts, the given block reason, and Auto as its active mode.
+    /// </summary>
+    private FanChannelState ChannelBase(FanControlChannel ch, FanControlConfig config,
+        IReadOnlyDictionary<string, CalibrationFacts> calibrations, Dictionary<string, ChannelFloor> floors,
+        HashSet<string> cpuSide, int driverFloor, string? blockReason)
+    {
+        var gate = PairGate(ch);
+        calibrations.TryGetValue(ch.ChannelId, out var cal);
+        // FloorsFor fills an entry for every channel passed in, so this lookup does not miss.
+        var floor = floors[ch.ChannelId];
+        return new FanChannelState
+        {
+            ChannelId = ch.ChannelId,
+            Label = ch.Label,
+            Source = ch.Source,
+            ConfiguredMode = config.Channels.FirstOrDefault(c => c.ChannelId == ch.ChannelId)?.Mode ?? FanChannelMode.Auto,
+            ActiveMode = FanChannelMode.Auto,
+            // A header the pairing gate refuses is not controllable at all.
+            Controllable = ch.Controllable && gate.Item1 is null,
+            BlockReason = blockReason,
+            MeasuredDutyPercent = ch.MeasuredDutyPercent,
+            Rpm = ch.Rpm,
+            Unreadable = ch.Unreadable,
+            DutyWithheld = ch.DutyWithheld,
+            Header = ch.Header,
+            DeviceClass = gate.Item2,
+            Pairing = gate.Item3,
+            TachShownOn = _pairMap.ClaimedBy(ch.ChannelId),
+            // The paired tach's reading, or the header's own when nothing is paired.
+            RpmReadingId = FanReadingIds.Of(_pairMap.TachOf(ch.ChannelId) ?? ch.ChannelId),
+            CalibratedFloorPercent = cal.InUse?.FloorFor(driverFloor),
+            CalibratedUtc = cal.InUse?.MeasuredUtc,
+            CalibrationStale = cal.Stale,
+            FloorPercent = floor.Percent,
+            FloorFrom = floor.From,
+            CpuSide = cpuSide.Contains(ch.ChannelId),
         };
     }
 

@@ -94,9 +94,9 @@ internal sealed class FanControlReadings : Lanverel.SensorService.Sampling.IRead
 
             var key = FanKey(channel.Label);
             var device = channel.ChannelId;
-            var driving = channel.ActiveMode != FanControlMode.MotherboardOnly && channel.BlockReason is null;
+            var driving = channel.ActiveMode != FanChannelMode.Auto && channel.BlockReason is null;
             // If the channel is blocked, its BlockReason becomes the reason. Otherwise the only
-            // way not to be driving is MotherboardOnly mode, which gives "not_driving".
+            // way not to be driving is Auto mode, which gives "not_driving".
             var why = driving ? null : channel.BlockReason ?? "not_driving";
 
             readings.Add(Setpoint($"fan.{key}.duty.target", channel.TargetDutyPercent, driving, why, device, $"{channel.Label} commanded duty"));

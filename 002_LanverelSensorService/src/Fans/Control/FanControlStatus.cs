@@ -27,6 +27,8 @@ internal sealed record FanControlStatus
     public BoardChipNote[] Chips { get; init; } = Array.Empty<BoardChipNote>();
     public DateTime? PairedUtc { get; init; }
     public string? PairingStale { get; init; }
+    /// <summary>The identity parts the machine did not report, when that is why the pairing is stale.</summary>
+    public string[]? PairingMachineUnreported { get; init; }
 
     /// Non-null when another program is driving board fans on this machine:
     /// the driver applies last writer wins, so every write we run would
@@ -35,10 +37,13 @@ internal sealed record FanControlStatus
     public string? ForeignWriter { get; init; }
 
     public bool Enabled { get; init; }
-    public string ProfileName { get; init; } = "";
-    public string BlockReason { get; init; } = "";
+    public string? ProfileName { get; init; }
+    /// <summary>Null while fan control may drive; otherwise why every channel is with the board.</summary>
+    public string? BlockReason { get; init; }
     public double EmergencyTempC { get; init; }
     public FanChannelState[] Channels { get; init; } = Array.Empty<FanChannelState>();
+    /// <summary>The calibrated case-side fan whose floor every case-side fan is held at, if any.</summary>
+    public FanFloorSource? CaseFanFloor { get; init; }
     /// <summary>
     /// Entries are not only live feeds: an option can be stale, inactive or unsupported, so a
     /// client checks each Status, or ValueC for number-or-not, before showing it as a reading.
@@ -47,6 +52,9 @@ internal sealed record FanControlStatus
     public string? CpuTempWithheld { get; init; }
     public string? CpuTempProvider { get; init; }
     public string? ConfigProblem { get; init; }
+    public Said? ConfigProblemSay { get; init; }
+    /// <summary>When the restart brake switched fan control off, while it stands.</summary>
+    public DateTime? RestartBrakeUtc { get; init; }
 
     /// The saved profile, verbatim — what the Control page seeds its editor
     /// from on the page's first load. Posting this back is a round trip by
@@ -69,18 +77,3 @@ internal sealed record FanTempSourceOption(
     string Status,
     double? ValueC,
     string? Reason);
-
-/// What one fan channel's last tach answer said about what was driven on it
-/// — the answer the device itself gave, persisted verbatim so a changed
-/// splitter is reported as DIFFERENT rather than guessed at.
-internal sealed record FanChannelPairing(
-    string Outcome,
-    string? TachId,
-    int? BaselineRpm,
-    int? RaisedRpm,
-    string? Detail,
-    string? DeviceClassFrom,
-    string? PumpHint,
-    DateTime? KeptFromUtc = null,
-    string? KeptBecause = null,
-    DateTime? AnswerKeptFromUtc = null);

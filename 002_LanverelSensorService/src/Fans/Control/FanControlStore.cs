@@ -33,6 +33,8 @@ internal sealed class FanControlStore
     // Why the file held on disk was refused, when it was. Kept past the first read so
     // later reads can still report it.
     private string? _loadProblem;
+    private Said? _loadProblemSay;
+    private long _settingsGeneration;
 
     /// <summary>
     /// Why the configuration on disk was not applied, or null when it was applied or
@@ -41,6 +43,23 @@ internal sealed class FanControlStore
     public string? LoadProblem
     {
         get { lock (_lock) return _loadProblem; }
+    }
+
+    /// <summary>
+    /// <see cref="LoadProblem"/> with its receipt, for a client that words it itself.
+    /// </summary>
+    public Said? LoadProblemSay
+    {
+        get { lock (_lock) return _loadProblemSay; }
+    }
+
+    /// <summary>
+    /// Advanced by every settings save and every delete, so a reader can tell a genuine
+    /// change of the user's settings from a re-read of the same ones.
+    /// </summary>
+    public long SettingsGeneration
+    {
+        get { lock (_lock) return _settingsGeneration; }
     }
 
     public FanControlStore(ILogger logger)
@@ -100,6 +119,7 @@ internal sealed class FanControlStore
                 if (_redirected(DirectoryPath))
                 {
                     _loadProblem = "the fan-control directory is redirected";
+                    _loadProblemSay = new Said("fans.service.config.redirected", _loadProblem);
                     return _cached = new FanControlConfig();
                 }
                 // A missing file is not a problem: the result is an empty configuration and
@@ -113,6 +133,7 @@ internal sealed class FanControlStore
                 {
                     _logger.LogWarning("fan-control config parsed to null; treating as unconfigured");
                     _loadProblem = "the saved configuration is empty";
+                    _loadProblemSay = new Said("fans.service.config.empty", _loadProblem);
                     return _cached = new FanControlConfig();
                 }
                 // Only version 1 is accepted.
@@ -123,16 +144,18 @@ internal sealed class FanControlStore
                     _logger.LogWarning("fan-control config version {Version} is not {Expected}; not applying it",
                         config.Version, 1);
                     _loadProblem = $"the saved configuration is version {config.Version}, which this build does not read";
+                    _loadProblemSay = new Said("fans.service.config.version", _loadProblem).With("version", config.Version);
                     return _cached = new FanControlConfig();
                 }
 
                 // A file that does not validate is refused rather than applied, and
                 // the reason is kept.
-                var problem = FanControlConfigValidator.Validate(config);
-                if (problem is not null)
+                var problemSay = FanControlConfigValidator.ValidateSaid(config);
+                if (problemSay?.En is { } problem)
                 {
                     _logger.LogWarning("fan-control config on disk is not acceptable ({Problem}); not applying it", problem);
                     _loadProblem = problem;
+                    _loadProblemSay = problemSay;
                     return _cached = new FanControlConfig();
                 }
 
@@ -144,6 +167,7 @@ internal sealed class FanControlStore
                 // firmware by returning an empty configuration.
                 _logger.LogWarning(ex, "fan-control config unreadable; fans stay under firmware control");
                 _loadProblem = "the saved configuration could not be read";
+                _loadProblemSay = new Said("fans.service.config.unreadable", _loadProblem);
                 return _cached = new FanControlConfig();
             }
         }
@@ -192,6 +216,7 @@ internal sealed class FanControlStore
                 }
                 // What is being saved now is not what was refused.
                 _loadProblem = null;
+                _loadProblemSay = null;
 
                 // A temp file left by an interrupted save is removed first, since CreateNew throws
                 // when the file already exists.
@@ -217,7 +242,7 @@ internal sealed class FanControlStore
 
     /// <summary>
     /// Replaces every preference but keeps the calibration map, which is owned by
-    /// <see cref="SaveCalibration"/>.
+    /// <see cref="SaveCalibration"/>, and the driven list, which the engine keeps.
     /// </summary>
     public void SaveSettings(FanControlConfig settings)
     {
@@ -228,7 +253,25 @@ internal sealed class FanControlStore
             // Any calibrations carried in the settings argument are ignored; the stored map always
             // wins.
             var calibrations = Load().Calibrations ?? [];
-            Save(settings with { Calibrations = calibrations });
+            // The driven list is the engine's mark, not a preference: it is kept the same way.
+            Save(settings with { Calibrations = calibrations, DrivenChannels = Load().DrivenChannels ?? [] });
+            _settingsGeneration++;
+        }
+    }
+
+    /// <summary>
+    /// Saves <paramref name="marked"/>, the same settings with the driven channels listed,
+    /// only while <paramref name="expected"/> is still the configuration in use; null when
+    /// another save came between. The settings generation does not move: nothing the user
+    /// set has changed.
+    /// </summary>
+    public FanControlConfig? ReplaceDrivenChannels(FanControlConfig expected, FanControlConfig marked)
+    {
+        lock (_lock)
+        {
+            if (!ReferenceEquals(Load(), expected)) return null;
+            Save(marked);
+            return _cached;
         }
     }
 
@@ -309,6 +352,8 @@ internal sealed class FanControlStore
             _loaded = true;
             // A deleted configuration is not a refused one.
             _loadProblem = null;
+            _loadProblemSay = null;
+            _settingsGeneration++;
             try
             {
                 // A redirected directory is left untouched, while memory is still empty.

@@ -12,6 +12,30 @@ using System.Linq;
 
 namespace Lanverel.SensorService.Fans.Control;
 
+/// <summary>
+/// What the curve decided for one tick, and why. Everything the caller needs to log,
+/// and nothing it could use to act differently.
+/// </summary>
+/// <param name="DutyPercent">Percent to write.</param>
+/// <param name="SpinUpActive">Step 1 windowed kick is in flight.</param>
+/// <param name="RampLimited">Step 6 limited the change.</param>
+/// <param name="HysteresisHeld">Step 7 held the previous target.</param>
+/// <param name="CurveDutyPercent">The curve point before holds and ramps, for logs.</param>
+/// <param name="TriggerLatched">A Trigger channel's edge latch. False for other modes.</param>
+/// <param name="RaiseActive">A Raise is holding full speed, waiting for RPM to follow (step 3.5).</param>
+/// <param name="NotTurning">The Raise window elapsed without the tach reporting a spin (step 3.5). False while RaiseActive.</param>
+/// <param name="TargetDirection">Sign of the tick's change to a Target channel's duty: one when it rose, minus one when it fell, zero when held.</param>
+internal readonly record struct FanCurveDecision(
+    int DutyPercent,
+    bool SpinUpActive,
+    bool RampLimited,
+    bool HysteresisHeld,
+    int CurveDutyPercent,
+    bool TriggerLatched = false,
+    bool RaiseActive = false,
+    bool NotTurning = false,
+    int TargetDirection = 0);
+
 internal static class FanCurve
 {
     internal const double StopFloorStepPercent = 5.0;

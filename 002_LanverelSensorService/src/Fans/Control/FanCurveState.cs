@@ -84,6 +84,16 @@ internal sealed class FanCurveState
         StopFloorPercent = Math.Max(StopFloorPercent ?? 0, Math.Clamp(floorPercent, 0, 100));
     }
 
+    /// <summary>
+    /// Forgets the learnt stop floor and the lowest turning duty, for a channel whose
+    /// calibration now says where it stops.
+    /// </summary>
+    public void ClearStopFloor()
+    {
+        StopFloorPercent = null;
+        LowestTurningDuty = null;
+    }
+
     /// <summary>Keeps the lowest duty at which the fan has been seen turning.</summary>
     public void SeenTurningAt(double duty)
     {

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Lanverel.SensorService.Fans.Control;
-using Lanverel.SensorService.Utilities;
 
 namespace Lanverel.SensorService.Fans.Pairing;
 

@@ -553,7 +553,7 @@ internal sealed class FrameAggregator
     }
 
     /// <summary>Linear interpolation between order statistics of an ascending array.</summary>
-    private static double Percentile(double[] sorted, double p)
+    internal static double Percentile(double[] sorted, double p)
     {
         // Callers never pass an empty array. For five values at p 0.99, the rank is 3.96, so the
         // result is sorted[3] plus 0.96 of the step to sorted[4].
@@ -569,7 +569,7 @@ internal sealed class FrameAggregator
     /// The 1%/0.1% "low" figure: fps = 1000 / mean of the slowest
     /// ceil(n × fraction) frame times (the PresentMon / CapFrameX convention).
     /// </summary>
-    private static double LowFps(double[] sorted, double fraction)
+    internal static double LowFps(double[] sorted, double fraction)
     {
         // At least one frame time is always averaged. For 250 frame times at 1%, ceil(2.5) = 3
         // slowest are averaged.

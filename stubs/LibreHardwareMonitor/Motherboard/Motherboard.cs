@@ -1,0 +1,92 @@
+// Stand-in for the upstream LibreHardwareMonitor library's board node (Motherboard, Manufacturer,
+// Model) and Super I/O node (SuperIOHardware), written from this repository's callers only. The
+// machine file entry's "manufacturer" names the maker; the Super I/O chips sit in its "sub" list.
+using LibreHardwareMonitor.Hardware.Motherboard.Lpc;
+
+namespace LibreHardwareMonitor.Hardware.Motherboard;
+
+public enum Manufacturer
+{
+    Unknown,
+    ASRock,
+    ASUS,
+    Biostar,
+    Gigabyte,
+    MSI
+}
+
+/// <summary>Board models the fork's name tables are keyed by.</summary>
+public enum Model
+{
+    Unknown,
+    B650M_PG_CF,
+    B650_AORUS_ELITE_AX,
+    X670E_AORUS_MASTER,
+    Z790_AORUS_ELITE_AX,
+    Z790_AORUS_MASTER,
+    Z890_AORUS_ELITE_WIFI7,
+    ROG_STRIX_Z890_F_GAMING_WIFI,
+    MAG_B650_TOMAHAWK_WIFI,
+    MAG_Z790_TOMAHAWK_WIFI
+}
+
+public class Motherboard : Hardware
+{
+    internal Motherboard(string name, Identifier identifier, ISettings settings) : base(name, identifier, settings)
+    {
+    }
+
+    public override HardwareType HardwareType => HardwareType.Motherboard;
+
+    public Manufacturer Manufacturer =>
+        Enum.TryParse(Spec["manufacturer"]?.GetValue<string>(), true, out Manufacturer maker) ? maker : Manufacturer.Unknown;
+}
+
+/// <summary>A Super I/O chip's node: its sensors, the voltages it declares and the chip it reads.</summary>
+internal sealed class SuperIOHardware : Hardware
+{
+    private readonly SimulatedSuperIo _superIO;
+
+    internal SuperIOHardware(string name, Identifier identifier, ISettings settings) : base(name, identifier, settings) =>
+        _superIO = new SimulatedSuperIo(this);
+
+    public override HardwareType HardwareType => HardwareType.SuperIO;
+
+    /// <summary>The voltage sensors the chip declares, read by the service through reflection.</summary>
+    private IEnumerable<ISensor> _voltages = Array.Empty<ISensor>();
+
+    /// <summary>One pass runs under the ISA bus mutex, as every port access to the chip does.</summary>
+    public override void Update()
+    {
+        if (!Mutexes.WaitIsaBus(10))
+            return;
+        try
+        {
+            base.Update();
+            _voltages = OwnSensors().Where(s => s.SensorType == SensorType.Voltage).ToArray();
+        }
+        finally
+        {
+            Mutexes.ReleaseIsaBus();
+        }
+    }
+
+    private sealed class SimulatedSuperIo : ISuperIO
+    {
+        private readonly SuperIOHardware _hardware;
+
+        internal SimulatedSuperIo(SuperIOHardware hardware) => _hardware = hardware;
+
+        public float?[] Voltages
+        {
+            get
+            {
+                Sensor[] inputs = _hardware.OwnSensors().Where(s => s.SensorType == SensorType.Voltage).ToArray();
+                float?[] values = new float?[inputs.Length == 0 ? 0 : inputs.Max(s => s.Index) + 1];
+                foreach (Sensor input in inputs)
+                    values[input.Index] = input.Value;
+                return values;
+            }
+        }
+    }
+}

@@ -1,0 +1,2 @@
+// The test project has no implicit xunit using; DataRootCollection.cs needs one to compile.
+global using Xunit;
