@@ -13,14 +13,14 @@ namespace Lanverel.SensorService.Sampling;
 /// </summary>
 internal sealed class SensorSampler : BackgroundService
 {
-    /// <summary>The slow interval while a client is present: about 1 Hz.</summary>
-    internal static readonly TimeSpan PresentInterval = TimeSpan.FromSeconds(1);
+    /// <summary>The slow interval while a client is present and watching the readings move.</summary>
+    internal static readonly TimeSpan PresentInterval = TimeSpan.FromMilliseconds(500);
 
     /// <summary>
-    /// The slow interval with nobody watching. It stays well under the 5 s after which the fan
-    /// engine treats a sample as stale.
+    /// The slow interval with nobody watching: 1 Hz, the pace alerts and incidents are written
+    /// for, and well under the 5 s after which the fan engine treats a sample as stale.
     /// </summary>
-    internal static readonly TimeSpan IdleInterval = TimeSpan.FromSeconds(2);
+    internal static readonly TimeSpan IdleInterval = TimeSpan.FromSeconds(1);
 
     public static TimeSpan DefaultFastInterval { get; } = TimeSpan.FromMilliseconds(250);
 

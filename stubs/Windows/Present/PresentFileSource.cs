@@ -7,13 +7,15 @@
 //   "presentEvents": { "file": "/tmp/lanverel-presents.txt" }
 // One present a line, fields separated by spaces or commas:
 //   pid presentMs displayMs gpuBusyMs mode type dropped [cpuStartMs [pcStartMs]]
-// Times are milliseconds on the writer's own clock (any origin, one clock for the whole file);
+// Times are milliseconds on the writer's own clock (any origin);
 // displayMs, cpuStartMs and pcStartMs 0 mean unknown. mode is a present mode (HardwareFlip,
 // HardwareCompositedWindowedFlip, HardwareComposed, ComposedCopy, Unknown, or its number), type a
 // frame type (Application, Repeated, Generated, Unspecified, or its number), dropped 0/1 or
 // true/false. Lines starting with '#' and blank lines are skipped.
 // Only lines appended after Start are read. The first present read fixes the clock: it is released
-// at once, and every later present when its time, counted from the first one's, has come.
+// at once, and every later present when its time, counted from the first one's, has come. A present
+// read while none is waiting whose time has passed by more than a second starts the clock anew, so
+// a writer may append batches each on a clock of its own, one after the other has been released.
 using System.Diagnostics;
 using System.Globalization;
 using System.Text;
@@ -120,7 +122,7 @@ internal sealed class PresentFileSource : IPresentSource
         double cpuStartMs = 0, pcStartMs = 0;
         if (f.Length > 7) double.TryParse(f[7], NumberStyles.Float, CultureInfo.InvariantCulture, out cpuStartMs);
         if (f.Length > 8) double.TryParse(f[8], NumberStyles.Float, CultureInfo.InvariantCulture, out pcStartMs);
-        if (!_haveOrigin)
+        if (!_haveOrigin || (_pending.Count == 0 && Qpc(presentMs) < _qpcNow() - _qpcHz))
         {
             _haveOrigin = true;
             _originMs = presentMs;

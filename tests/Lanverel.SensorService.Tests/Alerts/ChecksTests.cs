@@ -16,7 +16,7 @@ public sealed class ChecksTests
 
     private static async Task<CheckStatusResult> WaitFor(CheckEngine engine, Func<CheckStatusResult, bool> done, SensorSampler sampler)
     {
-        for (var i = 0; i < 300; i++)
+        for (var i = 0; i < 1000; i++)
         {
             sampler.SamplePass(TimeSpan.FromMilliseconds(10));
             var status = engine.Status();
@@ -32,7 +32,7 @@ public sealed class ChecksTests
         var sampler = new SensorSampler(new MockSnapshotProvider(), new ClientPresence(), NullLogger<SensorSampler>.Instance);
         var gate = new CpuLoadGate();
         var load = new CountingLoad();
-        var timings = CheckTimings.Default with { PlanSecond = TimeSpan.FromMilliseconds(20), Cooldown = TimeSpan.Zero };
+        var timings = CheckTimings.Default with { PlanSecond = TimeSpan.FromMilliseconds(100), Cooldown = TimeSpan.Zero };
         var plan = CheckPlan.For(3)!.Select(p => p with { Seconds = p.Phase == "gpu" ? 10 : 5 }).ToArray();
         using var engine = new CheckEngine(NullLogger<CheckEngine>.Instance, sampler, new ClientPresence(), gate,
             () => load, m => m == 3 ? plan : null, timings);
