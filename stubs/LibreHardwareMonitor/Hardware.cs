@@ -35,6 +35,9 @@ public abstract class Hardware : IHardware
 
     internal ISettings Settings { get; }
 
+    /// <summary>Whether a control's duty reads while the chip's own curve drives it.</summary>
+    internal virtual bool ReportsAutoDuty => true;
+
     /// <summary>This node's entry in the machine file, looked up by identifier each time.</summary>
     internal JsonObject Spec => StandInMachineTree.Find(Identifier.ToString()) ?? new JsonObject();
 
@@ -136,7 +139,9 @@ public class Sensor : ISensor
     {
         if (SensorType == SensorType.Control && Control is Control control)
         {
-            Value = control.ControlMode == ControlMode.Software ? control.SoftwareValue : control.DefaultDuty(pass);
+            control.AutoDuty = control.DefaultDuty(pass);
+            Value = control.ControlMode == ControlMode.Software ? control.SoftwareValue
+                : Hardware.ReportsAutoDuty ? control.AutoDuty : null;
             return;
         }
 
@@ -186,6 +191,7 @@ public class Control : IControl
     internal static Control Attach(Sensor sensor, ISettings settings)
     {
         Control control = new(sensor, settings, 0, 100);
+        control.AutoDuty = control.DefaultDuty(1);
         ControlHandBack.Register(control, () => { control.SetDefault(); return ResendOutcome.Sent; }, () => ResendOutcome.Sent);
         ControlModeWord.Register(control, () => control.ControlMode == ControlMode.Software ? (byte)0
             : control.Model["modeWord"] is JsonValue word && word.TryGetValue(out int value) ? (byte)value : null);
@@ -200,8 +206,11 @@ public class Control : IControl
             ? Sensor.Number(seq[(int)(Math.Max(0, pass - 1) % seq.Count)]) ?? 0
             : Sensor.Number(Model["defaultDuty"]) ?? 0;
 
+    /// <summary>The duty the chip's own curve gives on the latest pass.</summary>
+    internal float AutoDuty { get; set; }
+
     /// <summary>The duty the output drives now.</summary>
-    internal float Duty => ControlMode == ControlMode.Software ? SoftwareValue : _sensor.Value ?? DefaultDuty(1);
+    internal float Duty => ControlMode == ControlMode.Software ? SoftwareValue : AutoDuty;
 
     public void SetDefault()
     {

@@ -52,6 +52,9 @@ internal sealed class SuperIOHardware : Hardware
 
     public override HardwareType HardwareType => HardwareType.SuperIO;
 
+    /// <summary>An ITE chip reads no duty while its own curve drives the fan; the others read the curve's duty.</summary>
+    internal override bool ReportsAutoDuty => !(Spec["chip"]?.GetValue<string>() ?? "").StartsWith("IT", StringComparison.OrdinalIgnoreCase);
+
     /// <summary>The voltage sensors the chip declares, read by the service through reflection.</summary>
     private IEnumerable<ISensor> _voltages = Array.Empty<ISensor>();
 

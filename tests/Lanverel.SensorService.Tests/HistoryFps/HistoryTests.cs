@@ -76,4 +76,12 @@ public sealed class HistoryTests : IDisposable
         Assert.Equal(("resume", 2_000L), (change.How, change.SeenUnix));
         Assert.Equal(HistoryReasons.AdaptersUnlisted, Assert.Single(changes.Reads, r => r.Kind == ChangeKind.GpuDriver).Unread);
     }
+
+    [Fact]
+    public void The_production_identity_source_reads_the_Windows_build_and_the_BIOS_from_the_registry()
+    {
+        var source = new RegistryIdentitySource();
+        Assert.NotNull(source.Read(ChangeKind.Windows).Identities);
+        Assert.NotNull(source.Read(ChangeKind.Bios).Identities);
+    }
 }
