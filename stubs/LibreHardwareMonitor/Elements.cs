@@ -32,7 +32,6 @@ public enum SensorType
     Clock,
     Temperature,
     Load,
-    Frequency,
     Fan,
     Flow,
     Control,
@@ -40,12 +39,7 @@ public enum SensorType
     Factor,
     Data,
     SmallData,
-    Throughput,
-    TimeSpan,
-    Energy,
-    Noise,
-    Conductivity,
-    Humidity
+    Throughput
 }
 
 public enum ControlMode

@@ -95,8 +95,6 @@ public abstract class Hardware : IHardware
     {
         lock (_sensors) return _sensors.ToArray();
     }
-
-    public override string ToString() => Name;
 }
 
 public class Sensor : ISensor

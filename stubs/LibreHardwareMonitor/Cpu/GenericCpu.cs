@@ -1,7 +1,9 @@
 // Stand-in for the upstream LibreHardwareMonitor library's CPU node (GenericCpu, CpuId, Vendor),
 // written from this repository's callers only. The machine file entry's "cpuid" gives vendor,
 // family, model, cores and threads per core; "msr" holds the model-specific registers the chip
-// answers (address -> 64-bit value, e.g. "0x1A2").
+// answers (address -> 64-bit value, e.g. "0x1A2"). A pass reads each core's own register pinned
+// to that core, as the per-core reads of a real CPU are, within the fork's core-pin budget.
+using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -37,6 +39,50 @@ public class GenericCpu : Hardware
     }
 
     public override HardwareType HardwareType => HardwareType.Cpu;
+
+    /// <summary>IA32_THERM_STATUS, the per-core register a pass reads on each core.</summary>
+    private const uint Ia32ThermStatus = 0x19C;
+
+    /// <summary>
+    /// One pass: each core's own register is read pinned to that core, within the pass's pin
+    /// budget (a pin the budget refuses skips that core), then the sensors advance.
+    /// </summary>
+    public override void Update()
+    {
+        int processors = Math.Min(Environment.ProcessorCount, 64);
+        int cores = CpuId.Length;
+        for (int core = 0; core < cores; core++)
+        {
+            if (!CorePinBudget.TryBeginPin())
+                continue;
+            long started = Stopwatch.GetTimestamp();
+            GroupAffinity target = new(0, 1UL << (core % processors));
+            GroupAffinity previous = CorePinBudget.Pin(target);
+            double waitMs = 0;
+            try
+            {
+                // The read is only good on the core it was pinned to.
+                while (previous != GroupAffinity.Undefined && CorePinBudget.CurrentProcessorIndex() != CorePinBudget.ProcessorIndexOf(target)
+                       && CorePinBudget.ElapsedMs(started) < 5)
+                    Thread.Yield();
+                waitMs = CorePinBudget.ElapsedMs(started);
+                if (!CorePinBudget.RefuseRead())
+                {
+                    long read = Stopwatch.GetTimestamp();
+                    ReadMsr(Ia32ThermStatus, out _);
+                    CorePinBudget.RecordDriverCall(CorePinBudget.ElapsedMs(read));
+                }
+            }
+            finally
+            {
+                CorePinBudget.Unpin(previous);
+                CorePinBudget.EndPin(waitMs);
+                CorePinBudget.LeavePin();
+            }
+        }
+
+        base.Update();
+    }
 
     /// <summary>One group per core, one entry per hardware thread.</summary>
     public CpuId[][] CpuId

@@ -33,27 +33,14 @@ public static class Kernel32
 
     public readonly struct IOControlCode
     {
-        public IOControlCode(uint deviceType, uint function, Access access)
-            : this(deviceType, function, Method.Buffered, access)
-        {
-        }
-
-        public IOControlCode(uint deviceType, uint function, Method method, Access access) =>
-            Code = (deviceType << 16) | ((uint)access << 14) | (function << 2) | (uint)method;
+        /// <summary>CTL_CODE with buffered transfer: device type, access, function.</summary>
+        public IOControlCode(uint deviceType, uint function, Access access) =>
+            Code = (deviceType << 16) | ((uint)access << 14) | (function << 2);
 
         public uint Code { get; }
 
-        public enum Method : uint
-        {
-            Buffered = 0,
-            InDirect = 1,
-            OutDirect = 2,
-            Neither = 3
-        }
-
         public enum Access : uint
         {
-            Any = 0,
             Read = 1,
             Write = 2
         }
