@@ -160,6 +160,14 @@ internal sealed class StandInHardware : Hardware
         HardwareType = type;
 
     public override HardwareType HardwareType { get; }
+
+    /// <summary>An embedded controller's pass goes as its entry's "pass" says; a busy or failed pass reads nothing.</summary>
+    public override void Update()
+    {
+        if (HardwareType != HardwareType.EmbeddedController
+            || Motherboard.Lpc.EC.AcpiEcBackend.CountPass(Spec["pass"]?.GetValue<string>()))
+            base.Update();
+    }
 }
 
 /// <summary>Finds the machine file's entry for a node by its identifier.</summary>

@@ -14,12 +14,14 @@ internal static class NativeKernel32
 {
     private const string FileName = "libkernel32.dll.so";
 
+#pragma warning disable CA2255 // the library registers its own native stand-in as it loads
     [ModuleInitializer]
     internal static void Register()
     {
         if (!OperatingSystem.IsWindows())
             AssemblyLoadContext.Default.ResolvingUnmanagedDll += Resolve;
     }
+#pragma warning restore CA2255
 
     private static IntPtr Resolve(Assembly assembly, string name)
     {

@@ -35,12 +35,27 @@ public static class StandInMachine
                     _root = stamp == DateTime.MinValue
                         ? new JsonObject()
                         : JsonNode.Parse(File.ReadAllText(path)) as JsonObject ?? new JsonObject();
+                    Materialize(_root);
                     _loadedPath = path;
                     _loadedStamp = stamp;
                 }
                 return _root;
             }
         }
+    }
+
+    /// <summary>
+    /// Builds every object and array of a parsed tree now, under the lock: a parsed node builds
+    /// its children on first access, which is not safe from several threads at once.
+    /// </summary>
+    private static void Materialize(JsonNode? node)
+    {
+        if (node is JsonObject obj)
+            foreach (var property in obj)
+                Materialize(property.Value);
+        else if (node is JsonArray array)
+            foreach (JsonNode? item in array)
+                Materialize(item);
     }
 
     /// <summary>One top-level section of the machine file, or null where the file has none.</summary>

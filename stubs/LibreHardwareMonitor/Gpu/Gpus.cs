@@ -28,8 +28,8 @@ public abstract class GenericGpu : Hardware
     {
         long started = Stopwatch.GetTimestamp();
         double cost = Sensor.Number((Spec["fastLane"] as JsonObject)?[part]) ?? 0;
-        while (Stopwatch.GetElapsedTime(started).TotalMilliseconds < cost)
-            Thread.SpinWait(64);
+        if (cost > 0)
+            Thread.Sleep(TimeSpan.FromMilliseconds(cost));
         foreach (Sensor sensor in OwnSensors().Where(s => s.SensorType == type))
             sensor.Advance(pass);
         return Stopwatch.GetElapsedTime(started).TotalMilliseconds;
