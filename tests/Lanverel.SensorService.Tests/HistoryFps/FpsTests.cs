@@ -220,7 +220,8 @@ public sealed class FpsTests : IDisposable
             conn.Open();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = RunSchema.Schema1Tables + "INSERT INTO sessions (started_unix_ms, anchor_unix_ms, anchor_qpc_ticks, qpc_frequency_hz, trigger, hardware_rate, hardware_interval_ms) VALUES (1, 1, 1, 1, 'manual', 'clarity', 1000);";
-            if (marker.Length > 0) cmd.CommandText += $"INSERT INTO meta (key, value) VALUES ('fps_run_schema', '{marker}');";
+            if (marker.Length > 0) cmd.CommandText += "INSERT INTO meta (key, value) VALUES ('fps_run_schema', $marker);";
+            cmd.Parameters.AddWithValue("$marker", marker);
             cmd.ExecuteNonQuery();
         }
         using var store = new RunStore(NullLogger.Instance, d => Directory.CreateDirectory(d).Exists);
