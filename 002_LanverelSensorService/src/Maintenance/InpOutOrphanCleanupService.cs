@@ -6,9 +6,9 @@
  * verdict is kept in SensorService\maintenance\inpoutx64-orphan.json, so later starts skip the
  * check; a scan that did not complete is tried again next start.
  */
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
+using Lanverel.SensorService.Driver;
 using Lanverel.SensorService.Licensing;
 using Lanverel.SensorService.Security;
 using Microsoft.Extensions.Hosting;
@@ -83,7 +83,7 @@ internal sealed class InpOutOrphanCleanupService : BackgroundService
 
     private OrphanEvidence Gather(bool markerExists)
     {
-        var exit = Sc("qc " + ServiceName, out var output);
+        var exit = LanverelDriverInstaller.Sc("qc " + ServiceName, out var output);
         var serviceExists = exit == 0;
         string? image = null;
         foreach (var line in output.Split('\n'))
@@ -149,7 +149,7 @@ internal sealed class InpOutOrphanCleanupService : BackgroundService
 
     private bool Delete()
     {
-        var exit = Sc("delete " + ServiceName, out var output);
+        var exit = LanverelDriverInstaller.Sc("delete " + ServiceName, out var output);
         if (exit == 0)
         {
             _logger.LogWarning("removed the leftover inpoutx64 driver service");
@@ -157,19 +157,5 @@ internal sealed class InpOutOrphanCleanupService : BackgroundService
         }
         _logger.LogWarning("could not remove the leftover inpoutx64 driver service (sc exit {Exit}): {Output}", exit, output.Trim());
         return false;
-    }
-
-    /// <summary>Runs one sc.exe command; its exit code, with what it printed.</summary>
-    private static int Sc(string arguments, out string output)
-    {
-        if (!OperatingSystem.IsWindows()) return Lanverel.StandIn.ServiceControlManager.Sc(arguments, out output);
-        var start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe"), arguments)
-        {
-            UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
-        };
-        using var process = Process.Start(start)!;
-        output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return process.ExitCode;
     }
 }

@@ -21,14 +21,5 @@ internal sealed class ClientPresence
         _arrived.Set();
     }
 
-    public void Leave()
-    {
-        // A Leave without its Enter never takes the count below zero.
-        int seen;
-        do
-        {
-            seen = Volatile.Read(ref _count);
-            if (seen <= 0) return;
-        } while (Interlocked.CompareExchange(ref _count, seen - 1, seen) != seen);
-    }
+    public void Leave() => Interlocked.Decrement(ref _count);
 }

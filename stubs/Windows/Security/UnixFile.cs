@@ -92,7 +92,7 @@ internal static class UnixFile
         var st = LStat(path);
         var kept = Kept(path);
         var owner = OwnerOf(path, st, kept);
-        var dacl = kept?.Dacl ?? FromMode(st, owner);
+        var dacl = kept?.Dacl ?? FromMode(path, st, owner);
         return new SecurityDescriptorText(owner, dacl, kept?.Protected ?? false);
     }
 
@@ -154,8 +154,11 @@ internal static class UnixFile
         return mode;
     }
 
-    /// <summary>A DACL read from the mode bits: the owner's bits for the owner, the other bits for Users.</summary>
-    private static RawAcl FromMode(in Stat st, SecurityIdentifier owner)
+    /// <summary>
+    /// A DACL read from the mode bits: the owner's bits for the owner, the other bits for Users where
+    /// its folder lets others in (a folder others may not search bars them from what it holds).
+    /// </summary>
+    private static RawAcl FromMode(string path, in Stat st, SecurityIdentifier owner)
     {
         var folder = IsDirectory(st);
         var inherit = folder ? AceFlags.ObjectInherit | AceFlags.ContainerInherit : AceFlags.None;
@@ -164,7 +167,8 @@ internal static class UnixFile
         var acl = new RawAcl(GenericAcl.AclRevision, 2);
         var ownerRights = Rights((st.Mode >> 6) & 7, folder) | 0xD0000; // the owner may change permissions and owner
         acl.InsertAce(acl.Count, new CommonAce(inherit, AceQualifier.AccessAllowed, ownerRights, owner, false, null));
-        var otherRights = Rights(st.Mode & 7, folder);
+        var otherRights = Path.GetDirectoryName(path) is { Length: > 0 } parent && TryLStat(parent, out var up) && (up.Mode & 1) == 0
+            ? 0 : Rights(st.Mode & 7, folder);
         if (otherRights != 0)
             acl.InsertAce(acl.Count, new CommonAce(inherit, AceQualifier.AccessAllowed, otherRights,
                 new SecurityIdentifier(Sids.Users), false, null));

@@ -21,13 +21,9 @@ public sealed class FanControlEngineTests : IDisposable
         if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
     }
 
-    /// <summary>The simulated board behind the provider's fan surface.</summary>
-    private sealed class Board : ISnapshotProvider, IFanControlSurface
+    /// <summary>A chip that keeps one fan at a fixed speed under software control whatever is handed back.</summary>
+    private sealed class StuckBoard : ISnapshotProvider, IFanControlSurface
     {
-        public readonly SimulatedFans Fans = new();
-        /// <summary>A chip that keeps a fan manual whatever is handed back.</summary>
-        public bool Stuck { get; init; }
-
         public BundleResult ReadBundle() => throw new IOException("no sensors in this test");
         public SmartDiskResult[] QuerySmart() => throw new NotSupportedException();
         public CpuBoostResult QueryCpuBoost() => throw new NotSupportedException();
@@ -36,25 +32,16 @@ public sealed class FanControlEngineTests : IDisposable
         public Lhm.SystemInfoResult QuerySystemSpecs(string clientUserSid) => throw new NotSupportedException();
 
         public FanControlMachine DescribeMachine() => new("Vendor", "Board", ["NCT6799D"], "1.0", ["NCT6799D 0xD428 @ 0x2E"]);
-        public FanControlChannel[] EnumerateChannels(bool refresh = true) => Fans.Channels();
+        public FanControlChannel[] EnumerateChannels(bool refresh = true) =>
+            [new("c/1", "System Fan", "Nuvoton NCT6799D", true, 60, 1100, true, true, null, null, true, false, null, false, false)];
         public BoardChipNote[] DescribeChips() => [];
-        public FanWriteResult SetDuty(string channelId, int dutyPercent, bool reassert)
-        {
-            Fans.Write(channelId, dutyPercent);
-            return FanWriteResult.Success;
-        }
-        public FanWriteResult RestoreAuto(string channelId)
-        {
-            if (Stuck) return FanWriteResult.Fail("handback_unconfirmed");
-            Fans.HandBack(channelId);
-            return FanWriteResult.Success;
-        }
+        public FanWriteResult SetDuty(string channelId, int dutyPercent, bool reassert) => FanWriteResult.Success;
+        public FanWriteResult RestoreAuto(string channelId) => FanWriteResult.Fail("handback_unconfirmed");
         public FanWriteResult ResendHandBack(string channelId) => RestoreAuto(channelId);
-        public FanHandBack[] RestoreAllAuto() =>
-            Fans.Outputs.Where(o => o.Manual).Select(o => new FanHandBack(o.Id, RestoreAuto(o.Id))).ToArray();
+        public FanHandBack[] RestoreAllAuto() => [new FanHandBack("c/1", RestoreAuto("c/1"))];
     }
 
-    private FanControlEngine Engine(Board board, Action<string>? terminate = null, Func<(long, long)>? clocks = null) =>
+    private FanControlEngine Engine(ISnapshotProvider board, Action<string>? terminate = null, Func<(long, long)>? clocks = null) =>
         new(NullLogger<FanControlEngine>.Instance, _gate,
             new FanControlStore(NullLogger.Instance, _dir, _ => true, _ => false), board,
             new PairingStore(NullLogger.Instance, _dir, _ => true), null, new FanControlBrake(NullLogger.Instance, Path.Combine(_dir, "brake.json")))
@@ -63,41 +50,33 @@ public sealed class FanControlEngineTests : IDisposable
             ReadClocks = clocks ?? (() => (Environment.TickCount64, Environment.TickCount64)),
         };
 
-    private static Board TwoFans(bool stuck = false)
-    {
-        var board = new Board { Stuck = stuck };
-        board.Fans.Outputs.Add(new() { Id = "c/0", Label = "CPU Fan", TachOf = "c/0", RpmAt = SimulatedFans.CaseFan });
-        board.Fans.Outputs.Add(new() { Id = "c/1", Label = "System Fan", TachOf = "c/1", RpmAt = SimulatedFans.CaseFan });
-        board.Fans.Settle();
-        return board;
-    }
-
     [Fact]
     public void UnlicensedPassPublishesTheBlockWithTheBoardsChannels()
     {
-        var engine = Engine(TwoFans());
+        // The stand-in machine's board, through the provider Program.cs gives the engine.
+        using var provider = new LhmSnapshotProvider(NullLogger<LhmSnapshotProvider>.Instance);
+        var engine = Engine(provider);
         engine.Tick();
         var status = engine.Status;
         Assert.False(status.ControlLicensed);
         Assert.Equal("not_licensed", status.BlockReason);
-        Assert.Equal("Vendor", status.BoardVendor);
-        Assert.Equal(new[] { "c/0", "c/1" }, status.Channels.Select(c => c.ChannelId));
-        Assert.All(status.Channels, c => Assert.True(c.Rpm > 400));
-        Assert.All(status.Channels, c => Assert.Equal(FanChannelMode.Auto, c.ActiveMode));
+        Assert.Equal("Gigabyte", status.BoardVendor);
+        var board = status.Channels.Where(c => c.ChannelId.StartsWith("/lpc/it8688e/0/")).ToArray();
+        Assert.Equal(5, board.Length);
+        Assert.All(board, c => Assert.True(c.Rpm > 0));
+        Assert.All(board, c => Assert.Equal(("not_licensed", FanChannelMode.Auto), (c.BlockReason, c.ActiveMode)));
         Assert.Equal("not_licensed", engine.StartPairing().Refused);
-        Assert.Equal("not_licensed", engine.StartCalibration("c/0").Refused);
-        Assert.Equal("not_licensed", engine.TakeBack("c/0").Code);
+        Assert.Equal("not_licensed", engine.StartCalibration("/lpc/it8688e/0/0").Refused);
+        Assert.Equal("not_licensed", engine.TakeBack("/lpc/it8688e/0/0").Code);
     }
 
     [Fact]
     public void FanHeldAfterItsHandBackEndsTheService()
     {
         // A fan left under software control that the chip will not let go of: the unlicensed pass
-        // hands it back, and three read-backs later the service is ended and the brake noted.
-        var board = TwoFans(stuck: true);
-        board.Fans.Write("c/1", 60);
+        // hands it back, and three read-backs later the service is ended.
         string? ended = null;
-        var engine = Engine(board, message => ended = message);
+        var engine = Engine(new StuckBoard(), message => ended = message);
         for (var i = 0; i < 4 && ended is null; i++) engine.Tick();
         Assert.Contains("c/1", ended);
     }
@@ -105,11 +84,12 @@ public sealed class FanControlEngineTests : IDisposable
     [Fact]
     public void StalledTickWhileHoldingEscalates()
     {
-        var board = TwoFans(stuck: true);
-        board.Fans.Write("c/1", 60);
+        // A duty written through the provider: the pass finds the fan held by software.
+        using var provider = new LhmSnapshotProvider(NullLogger<LhmSnapshotProvider>.Instance);
+        Assert.True(provider.SetDuty("/lpc/it8688e/0/1", 60, reassert: false).Ok);
         long now = 1_000;
         string? ended = null;
-        var engine = Engine(board, message => ended = message, () => (now, now));
+        var engine = Engine(provider, message => ended = message, () => (now, now));
         engine.Tick();
         engine.CheckWatchdog();
         Assert.Null(ended);

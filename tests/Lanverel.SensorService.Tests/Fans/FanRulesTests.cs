@@ -90,37 +90,29 @@ public sealed class FanRulesTests : IDisposable
     [Fact]
     public void PairingRunFindsEachOutputsFanAcrossIndexes()
     {
-        // Output 0 drives the fan on tach 1 and output 1 the fan on tach 0; output 2 is a pump.
-        var board = new SimulatedFans();
-        board.Outputs.Add(new() { Id = "c/0", Label = "Fan #1", TachOf = "c/1", RpmAt = SimulatedFans.CaseFan });
-        board.Outputs.Add(new() { Id = "c/1", Label = "Fan #2", TachOf = "c/0", RpmAt = SimulatedFans.CaseFan });
-        board.Outputs.Add(new() { Id = "c/2", Label = "Fan #3", TachOf = "c/2", RpmAt = d => 2000 + 7.5 * (d - 40) });
-        board.Settle();
-        var run = new PairingRun(["c/0", "c/1", "c/2"]);
+        // The stand-in machine's board: output 2 drives the fan on tach 3 and output 3 the fan on
+        // tach 2; output 4 is a pump the board already runs at full speed.
+        using var board = new LhmSnapshotProvider(NullLogger<LhmSnapshotProvider>.Instance);
+        var outputs = board.EnumerateChannels().Where(c => c.Controllable && c.OnBoard).Select(c => c.ChannelId).ToArray();
+        var run = new PairingRun(outputs);
         var at = T0;
-        for (var i = 0; i < 1000 && !run.Finished; i++)
+        for (var i = 0; i < 2000 && !run.Finished && !run.Aborted; i++)
         {
-            foreach (var action in run.Step(at, board.Channels()))
+            foreach (var action in run.Step(at, board.EnumerateChannels(true)))
             {
-                if (action.Kind == PairingActionKind.Raise) board.Write(action.OutputId, PairingRules.RaiseDutyPercent);
-                else board.HandBack(action.OutputId);
+                var written = action.Kind == PairingActionKind.Raise
+                    ? board.SetDuty(action.OutputId, PairingRules.RaiseDutyPercent, true)
+                    : board.RestoreAuto(action.OutputId);
+                Assert.True(written.Ok, written.FailureReason);
             }
-            board.Advance(PairingRules.Step);
             at += PairingRules.Step;
         }
-        Assert.True(run.Finished);
-        var tachs = run.Outcomes.ToDictionary(o => o.OutputId, o => o.TachId);
-        Assert.Equal("c/1", tachs["c/0"]);
-        Assert.Equal("c/0", tachs["c/1"]);
-        // The pump barely rises from a fast baseline: its signature says pump.
-        var pump = run.Outcomes.Single(o => o.OutputId == "c/2");
-        Assert.Equal(PairingOutcomeKind.Paired, pump.Kind);
-        var output = new FanPairingOutput
-        {
-            OutputId = "c/2", Outcome = PairingOutcomeToken.Paired, TachId = pump.TachId,
-            BaselineRpm = pump.BaselineRpm, RaisedRpm = pump.RaisedRpm,
-        };
-        Assert.Equal("signature", PumpSignature.HintFor(output, "Fan #3"));
+        Assert.True(run.Finished, run.AbortReason);
+        var outcomes = run.Outcomes.ToDictionary(o => o.OutputId);
+        Assert.Equal("/lpc/it8688e/0/0", outcomes["/lpc/it8688e/0/0"].TachId);
+        Assert.Equal("/lpc/it8688e/0/3", outcomes["/lpc/it8688e/0/2"].TachId);
+        Assert.Equal("/lpc/it8688e/0/2", outcomes["/lpc/it8688e/0/3"].TachId);
+        Assert.Equal(PairingOutcomeKind.AlreadyNearFull, outcomes["/lpc/it8688e/0/4"].Kind);
 
         // The pair map shows each output the speed of the fan it drives.
         var map = FanPairMap.From(new FanPairingResult
@@ -132,40 +124,52 @@ public sealed class FanRulesTests : IDisposable
                 BaselineRpm = o.BaselineRpm, RaisedRpm = o.RaisedRpm,
             }).ToArray(),
         });
-        var raw = board.Channels();
+        var raw = board.EnumerateChannels(false);
         var shown = map.Apply(raw);
-        Assert.Equal(raw.Single(c => c.ChannelId == "c/1").Rpm, shown.Single(c => c.ChannelId == "c/0").Rpm);
+        Assert.Equal(raw.Single(c => c.ChannelId == "/lpc/it8688e/0/3").Rpm, shown.Single(c => c.ChannelId == "/lpc/it8688e/0/2").Rpm);
+    }
+
+    [Theory]
+    // a pump barely rises from a fast baseline; a case fan nearly doubles; the board's name alone
+    [InlineData(2000, 2300, "Fan #5", "signature")]
+    [InlineData(820, 1536, "Fan #1", null)]
+    [InlineData(820, 1536, "PUMP", "board_name")]
+    public void PumpIsToldBySignatureOrName(int baseline, int raised, string label, string? hint)
+    {
+        var output = new FanPairingOutput
+        {
+            OutputId = "c/2", Outcome = PairingOutcomeToken.Paired, TachId = "c/2",
+            BaselineRpm = baseline, RaisedRpm = raised,
+        };
+        Assert.Equal(hint, PumpSignature.HintFor(output, label));
     }
 
     [Fact]
     public void CalibrationWalksDownToWhereTheFanStops()
     {
-        var board = new SimulatedFans();
-        board.Outputs.Add(new()
-        {
-            Id = "c/1", Label = "Fan #2", TachOf = "c/1", RpmAt = SimulatedFans.CaseFan,
-            StopDuty = 30, StartDuty = 40,
-        });
-        board.Settle();
-        var machine = new FanPairingMachine { BoardVendor = "V", BoardModel = "M", BiosVersion = "1", Chips = ["NCT6799D"] };
-        var run = new CalibrationRun("c/1", "c/1", 20, machine);
+        // Fan #2 of the stand-in machine stops under 25 %.
+        const string id = "/lpc/it8688e/0/1";
+        using var board = new LhmSnapshotProvider(NullLogger<LhmSnapshotProvider>.Instance);
+        var machine = FanPairingMachine.Of(board.DescribeMachine());
+        var run = new CalibrationRun(id, id, 20, machine);
         var at = T0;
         for (var i = 0; i < 4000 && !run.Finished && !run.Aborted; i++)
         {
-            foreach (var action in run.Step(at, board.Channels()[0]))
+            foreach (var action in run.Step(at, board.EnumerateChannels(true).Single(c => c.ChannelId == id)))
             {
-                if (action.Kind == CalibrationActionKind.Write) board.Write("c/1", action.DutyPercent);
-                else board.HandBack("c/1");
+                var written = action.Kind == CalibrationActionKind.Write
+                    ? board.SetDuty(id, action.DutyPercent, true)
+                    : board.RestoreAuto(id);
+                Assert.True(written.Ok, written.FailureReason);
             }
-            board.Advance(PairingRules.Step);
             at += PairingRules.Step;
         }
         Assert.True(run.Finished, run.AbortReason);
         var result = run.Result!;
-        Assert.Equal(30, result.HoldDutyPercent);
-        Assert.Equal(29, result.StopDutyPercent);
-        Assert.True(result.StartDutyPercent >= 40);
-        Assert.Equal(30, result.FloorFor(20));
+        Assert.Equal(25, result.HoldDutyPercent);
+        Assert.Equal(24, result.StopDutyPercent);
+        Assert.Equal(25, result.StartDutyPercent);
+        Assert.Equal(25, result.FloorFor(20));
         Assert.True(result.Machine!.Matches(machine));
     }
 

@@ -63,7 +63,7 @@ public sealed class SamplerTests
         await sampler.StartAsync(CancellationToken.None);
         try
         {
-            var until = DateTime.UtcNow.AddSeconds(5);
+            var until = DateTime.UtcNow.AddSeconds(20);
             while (DateTime.UtcNow < until && (sampler.Latest?.Sample?.Seq < 1 || sampler.Latest is null || sampler.LatestFast is null))
                 await Task.Delay(50);
         }

@@ -39,8 +39,9 @@ internal sealed partial class FanControlEngine
         }
         if (!ReferenceEquals(config, _overriddenFor))
         {
-            // The settings changed: the channels the user changed are in force from now, and the
-            // out-of-band verdicts on them are worked out afresh.
+            // The settings changed: the channels the user changed are in force from now, a fixed
+            // speed another program left on them may be taken back, and the out-of-band verdicts
+            // on them are worked out afresh.
             var changed = _overriddenFor is { } previous
                 ? ChangedChannels(previous, config)
                 : new HashSet<string>(StringComparer.Ordinal);
@@ -48,6 +49,7 @@ internal sealed partial class FanControlEngine
             {
                 _overridden.Remove(id);
                 _appliedThisRun.Add(id);
+                lock (_stateLock) _consent.Add(id);
                 _verifier.Reset(id);
             }
             _overriddenFor = config;
@@ -193,7 +195,7 @@ internal sealed partial class FanControlEngine
                     states[id] = baseState with
                     {
                         ConfiguredMode = mode,
-                        BlockReason = "temp_unavailable",
+                        BlockReason = "no_temperature",
                         SourcesUnavailable = source.Unavailable,
                     };
                     continue;

@@ -1178,8 +1178,9 @@ internal sealed partial class FanControlEngine : BackgroundService
 
     /// <summary>
     /// Builds and publishes the status while control is blocked or a run is on: every channel shows
-    /// as Auto with the block reason, its pairing, floors and calibration facts. The floors come
-    /// from FloorsFor, so the published floors always match what control would use.
+    /// as Auto with the block reason, its pairing, floors and calibration facts. The ordinary pass
+    /// hands in the states it worked out as driven. The floors come from FloorsFor, so the
+    /// published floors always match what control would use.
     /// </summary>
     private void PublishBlockedStatus(FanControlConfig config, DriverFanCapabilities caps,
         FanControlMachine machine, bool familyControllable, FanPairingState pairing, bool licensed,
@@ -1201,7 +1202,6 @@ internal sealed partial class FanControlEngine : BackgroundService
         // During a run, the run's block replaces even a chip's own reason, so every channel reads
         // as pairing or calibrating.
         var run = block is "pairing" or "calibrating";
-        // The ordinary pass hands in the states it worked out; every other channel is built here.
         var channelStates = channels.Select(ch =>
             driven != null && driven.TryGetValue(ch.ChannelId, out var drivenState)
                 ? drivenState
