@@ -85,7 +85,6 @@ public sealed class RawAcl : GenericAcl
     public override int Count => _aces.Count;
     public override GenericAce this[int index] { get => _aces[index]; set => _aces[index] = value; }
     public void InsertAce(int index, GenericAce ace) => _aces.Insert(index, ace);
-    public void RemoveAce(int index) => _aces.RemoveAt(index);
 }
 
 /// <summary>A descriptor read from this stand-in's binary form.</summary>
@@ -181,14 +180,6 @@ public abstract class CommonObjectSecurity
         Owner = identity as SecurityIdentifier ?? throw new IdentityNotMappedException("only SIDs are mapped here");
 
     public byte[] GetSecurityDescriptorBinaryForm() => new SecurityDescriptorText(Owner, Dacl, Protected).ToBytes();
-
-    public void SetSecurityDescriptorBinaryForm(byte[] binaryForm)
-    {
-        var sd = SecurityDescriptorText.Parse(binaryForm);
-        Owner = sd.Owner;
-        Dacl = sd.Dacl;
-        Protected = sd.Protected;
-    }
 }
 
 public abstract class FileSystemSecurity : CommonObjectSecurity

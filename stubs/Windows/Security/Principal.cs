@@ -79,8 +79,6 @@ public class WindowsIdentity : IDisposable
 
     public static Task RunImpersonatedAsync(SafeAccessTokenHandle safeAccessTokenHandle, Func<Task> func) => func();
 
-    public static Task<T> RunImpersonatedAsync<T>(SafeAccessTokenHandle safeAccessTokenHandle, Func<Task<T>> func) => func();
-
     public void Dispose() { }
 }
 

@@ -1,6 +1,7 @@
 using Lanverel.SensorService.Fans.Control;
 using Lanverel.SensorService.Fans.Pairing;
 using Lanverel.SensorService.Licensing;
+using Lanverel.SensorService.Sampling;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -41,10 +42,17 @@ public sealed class FanControlEngineTests : IDisposable
         public FanHandBack[] RestoreAllAuto() => [new FanHandBack("c/1", RestoreAuto("c/1"))];
     }
 
-    private FanControlEngine Engine(ISnapshotProvider board, Action<string>? terminate = null, Func<(long, long)>? clocks = null) =>
+    /// <summary>
+    /// Temperatures come from the sampler, as Program.cs joins them; one that never sampled keeps
+    /// the test off the bundle reader, which allows one pass at a time in the process.
+    /// </summary>
+    private FanControlEngine Engine(ISnapshotProvider board, Action<string>? terminate = null, Func<(long, long)>? clocks = null,
+        SensorSampler? sampler = null) =>
         new(NullLogger<FanControlEngine>.Instance, _gate,
             new FanControlStore(NullLogger.Instance, _dir, _ => true, _ => false), board,
-            new PairingStore(NullLogger.Instance, _dir, _ => true), null, new FanControlBrake(NullLogger.Instance, Path.Combine(_dir, "brake.json")))
+            new PairingStore(NullLogger.Instance, _dir, _ => true),
+            sampler ?? new SensorSampler(board, new ClientPresence(), NullLogger<SensorSampler>.Instance),
+            new FanControlBrake(NullLogger.Instance, Path.Combine(_dir, "brake.json")))
         {
             Terminate = terminate ?? (_ => throw new InvalidOperationException("terminated")),
             ReadClocks = clocks ?? (() => (Environment.TickCount64, Environment.TickCount64)),
@@ -68,6 +76,29 @@ public sealed class FanControlEngineTests : IDisposable
         Assert.Equal("not_licensed", engine.StartPairing().Refused);
         Assert.Equal("not_licensed", engine.StartCalibration("/lpc/it8688e/0/0").Refused);
         Assert.Equal("not_licensed", engine.TakeBack("/lpc/it8688e/0/0").Code);
+    }
+
+    [Fact]
+    public void PairedChannelsReadOnTheBusWithTheirBlock()
+    {
+        // A pairing kept for the stand-in machine makes Fan #1 controllable; its readings join
+        // the sampler's bundle, unavailable for the licence. The sampler reads the mock provider,
+        // so this pass does not meet another test's pass on the stand-in machine.
+        using var provider = new LhmSnapshotProvider(NullLogger<LhmSnapshotProvider>.Instance);
+        new PairingStore(NullLogger.Instance, _dir, _ => true).SaveResult(FanPairingMachine.Of(provider.DescribeMachine()),
+            new FanPairingResult
+            {
+                FinishedUtc = DateTime.UtcNow, RulesVersion = PairingRules.Version,
+                Outputs = [new() { OutputId = "/lpc/it8688e/0/0", Outcome = PairingOutcomeToken.Paired, TachId = "/lpc/it8688e/0/0", DeviceClass = "fan" }],
+            });
+        var sampler = new SensorSampler(new MockSnapshotProvider(), new ClientPresence(), NullLogger<SensorSampler>.Instance);
+        var engine = Engine(provider, sampler: sampler);
+        _ = new FanControlReadings(engine, sampler);
+        engine.Tick();
+        sampler.SamplePass(SensorSampler.PresentInterval);
+        var target = Assert.Single(sampler.Latest!.Readings!, r => r.Id == "fan.1.duty.target");
+        Assert.Equal(("unavailable", "not_licensed"), (target.Status, target.Reason));
+        Assert.DoesNotContain(sampler.Latest.Readings!, r => r.Id == "fan.2.duty.target");
     }
 
     [Fact]
