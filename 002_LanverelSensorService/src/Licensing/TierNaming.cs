@@ -166,7 +166,7 @@ internal sealed class TierNaming
     /// <summary>The machine-wide folders the installer puts shortcuts in: the Start menu's programs and the desktop.</summary>
     internal static IReadOnlyList<string> DefaultShortcutDirs() =>
         new[] { Environment.SpecialFolder.CommonPrograms, Environment.SpecialFolder.CommonDesktopDirectory }
-            .Select(f => OperatingSystem.IsWindows() ? Environment.GetFolderPath(f) : Lanverel.StandIn.ShellFolders.Path(f))
+            .Select(Security.InstallFolderLock.KnownFolder)
             // A folder the machine does not have is left out, never read as the current directory.
             .Where(d => d.Length > 0)
             .ToList();

@@ -139,7 +139,7 @@ internal sealed class InpOutOrphanCleanupService : BackgroundService
         if (string.IsNullOrWhiteSpace(image)) return null;
         var path = image.Trim('"');
         if (path.StartsWith(@"\??\", StringComparison.Ordinal)) path = path[4..];
-        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var windows = InstallFolderLock.KnownFolder(Environment.SpecialFolder.Windows);
         if (path.StartsWith(@"\SystemRoot\", StringComparison.OrdinalIgnoreCase))
             path = Path.Combine(windows, path[12..]);
         else if (path.StartsWith(@"System32\", StringComparison.OrdinalIgnoreCase))

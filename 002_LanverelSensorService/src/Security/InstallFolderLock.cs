@@ -146,7 +146,7 @@ internal static class InstallFolderLock
     }
 
     /// <summary>A shell folder's path; off Windows, the stand-in machine's (Linux has neither folder).</summary>
-    private static string KnownFolder(Environment.SpecialFolder folder) =>
+    internal static string KnownFolder(Environment.SpecialFolder folder) =>
         OperatingSystem.IsWindows() ? Environment.GetFolderPath(folder) : Lanverel.StandIn.ShellFolders.Path(folder);
 
     /// <summary>The previous install location, trimmed of quotes, or nothing for an empty value, a <c>.</c> or an unresolved property reference.</summary>

@@ -84,17 +84,12 @@ internal sealed class TakeBackNative : ITakeBackNative
         SecurityIdentifier? before = null;
         try { before = UnixFile.Read(path).Owner; }
         catch (Exception e) when (e is UnauthorizedAccessException or IOException) { }
-        try
-        {
-            UnixFile.Write(path, owner, dacl, isProtected: true);
-            return new TakenFolder(true, true, before, null);
-        }
-        catch (Exception e) when (e is UnauthorizedAccessException or IOException)
-        {
-            // The owner could not be set; the permissions are set on their own where they may be.
-            try { UnixFile.Write(path, null, dacl, isProtected: true); } catch (Exception) { }
-            return new TakenFolder(true, false, before, e.Message);
-        }
+        string? ownerProblem = null;
+        try { UnixFile.Write(path, owner, null, null); }
+        catch (Exception e) when (e is UnauthorizedAccessException or IOException) { ownerProblem = e.Message; }
+        // The permissions are set whether or not the owner could be; a failure to set them is thrown.
+        UnixFile.Write(path, null, dacl, isProtected: true);
+        return new TakenFolder(true, ownerProblem is null, before, ownerProblem);
     }
 
     // ---- handles ----------------------------------------------------------------------------
