@@ -28,8 +28,10 @@ public abstract class GenericGpu : Hardware
     {
         long started = Stopwatch.GetTimestamp();
         double cost = Sensor.Number((Spec["fastLane"] as JsonObject)?[part]) ?? 0;
-        if (cost > 0)
-            Thread.Sleep(TimeSpan.FromMilliseconds(cost));
+        // Waited out on the clock, not slept: a sleep rounds a fraction of a millisecond up to the timer's tick.
+        long until = started + (long)(cost * Stopwatch.Frequency / 1000);
+        while (Stopwatch.GetTimestamp() < until)
+            Thread.SpinWait(20);
         foreach (Sensor sensor in OwnSensors().Where(s => s.SensorType == type))
             sensor.Advance(pass);
         return Stopwatch.GetElapsedTime(started).TotalMilliseconds;
