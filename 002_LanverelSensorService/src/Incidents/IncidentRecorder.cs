@@ -84,7 +84,7 @@ internal sealed class IncidentRecorder : BackgroundService
         Lanverel.SensorService.Sampling.SensorSampler sampler,
         Lanverel.SensorService.Alerts.AlertService alerts)
         : this(logger, ProductionDir(gate, history, out var paused), () => KeepMs(history), IncidentOptions.Default,
-            paused: paused)
+            paused: paused, sleptMs: SleptSinceBoot)
     {
         _sampler = sampler;
         _alerts = alerts;
@@ -127,6 +127,13 @@ internal sealed class IncidentRecorder : BackgroundService
     public bool Recording => _recording;
 
     public ThrottleHeldResult[] ThrottleHeld => _verdict.Held;
+
+    /// <summary>The time slept since boot: how far the clock that counts through a sleep is ahead of the one that stops.</summary>
+    private static long SleptSinceBoot()
+    {
+        var (tickMs, qpcMs) = Lanverel.SensorService.Diagnostics.ResumeDetector.ReadSystemClocks();
+        return tickMs - qpcMs;
+    }
 
     /// <summary>The history directory while CONTROL is licensed, history is open and
     /// recording is not paused; null otherwise.</summary>

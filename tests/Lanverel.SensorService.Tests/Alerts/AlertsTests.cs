@@ -67,7 +67,7 @@ public sealed class AlertsTests : IDisposable
         try
         {
             JsonObject events = new();
-            for (var i = 0; i < 40 && events["events"] is not JsonArray { Count: > 0 }; i++)
+            for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until && events["events"] is not JsonArray { Count: > 0 };)
             {
                 await Task.Delay(100);
                 events = Answer(alerts, "alertEvents", """{"since":0}""");

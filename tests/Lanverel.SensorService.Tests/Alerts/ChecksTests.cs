@@ -16,7 +16,8 @@ public sealed class ChecksTests
 
     private static async Task<CheckStatusResult> WaitFor(CheckEngine engine, Func<CheckStatusResult, bool> done, SensorSampler sampler)
     {
-        for (var i = 0; i < 1000; i++)
+        // Bounded by the wall clock, not by a count of passes, so a loaded machine only makes it slower.
+        for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until;)
         {
             sampler.SamplePass(TimeSpan.FromMilliseconds(10));
             var status = engine.Status();

@@ -60,4 +60,29 @@ public sealed class IncidentsTests : IDisposable
         Assert.IsType<AlertVerbOk>(Answer(recorder, true, "incidentDelete", $$"""{"incidentId":"{{id}}"}"""));
         Assert.Equal("not_found", Assert.IsType<AlertVerbErr>(Answer(recorder, true, "incidentFrames", $$"""{"incidentId":"{{id}}"}""")).Code);
     }
+    [Theory]
+    [InlineData(110_000L, "woke_recently")]
+    [InlineData(0L, "seen_late")]
+    public void A_lead_in_missing_across_a_sleep_is_put_down_to_the_wake(long sleptAcross, string note)
+    {
+        Directory.CreateDirectory(_dir);
+        long slept = 0;
+        var recorder = new IncidentRecorder(NullLogger.Instance, () => _dir, () => null, IncidentOptions.Default, sleptMs: () => slept);
+        var sampler = new SensorSampler(new MockSnapshotProvider(), new ClientPresence(), NullLogger<SensorSampler>.Instance);
+        sampler.SamplePass(TimeSpan.FromSeconds(1));
+        var bundle = sampler.Latest!;
+        var t0 = bundle.Sample!.UnixMs;
+        BundleResult At(long ms) => bundle with { Sample = bundle.Sample with { UnixMs = ms } };
+        recorder.OnSample(At(t0));
+        recorder.Pump(t0);
+        // Two minutes pass between two samples, slept through or not.
+        slept += sleptAcross;
+        recorder.OnSample(At(t0 + 120_000));
+        recorder.Raise(new IncidentTrigger("alert", "alert:r", t0 + 125_000, Label: "hot", RuleId: "r"));
+        recorder.Pump(t0 + 125_000);
+        recorder.Pump(t0 + 125_000 + IncidentOptions.Default.PostMs + IncidentOptions.Default.GapMs + 1_000);
+
+        var incident = Assert.Single(Assert.IsType<AlertVerbOk>(Answer(recorder, true, "incidentList", "{}")).Payload!["incidents"]!.AsArray())!;
+        Assert.Contains(note, incident["notes"]!.AsArray().Select(n => (string)n!));
+    }
 }

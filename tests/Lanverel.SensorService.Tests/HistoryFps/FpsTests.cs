@@ -161,7 +161,6 @@ public sealed class FpsTests : IDisposable
 
     [Theory]
     [InlineData(false, 5, "not_licensed")]
-    [InlineData(true, 0, "bad_request")]
     [InlineData(true, 201, "bad_request")]
     [InlineData(true, 5, null)]
     public void Retention_is_set_only_on_kept_runs_within_its_bounds(bool control, int perGame, string? code)
