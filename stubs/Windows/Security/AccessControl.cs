@@ -176,9 +176,6 @@ public abstract class CommonObjectSecurity
 
     public IdentityReference? GetOwner(Type targetType) => Owner?.Translate(targetType);
 
-    public void SetOwner(IdentityReference identity) =>
-        Owner = identity as SecurityIdentifier ?? throw new IdentityNotMappedException("only SIDs are mapped here");
-
     public byte[] GetSecurityDescriptorBinaryForm() => new SecurityDescriptorText(Owner, Dacl, Protected).ToBytes();
 }
 

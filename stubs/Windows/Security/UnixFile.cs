@@ -11,7 +11,6 @@ namespace Lanverel.StandIn.Security;
 internal static class UnixFile
 {
     private const string SdAttribute = "trusted.lanverel.sd";
-    private const int ENODATA = 61;
 
     [StructLayout(LayoutKind.Sequential)]
     internal struct Stat
