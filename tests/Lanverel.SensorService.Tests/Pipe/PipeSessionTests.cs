@@ -48,6 +48,7 @@ public sealed class PipeSessionTests : IDisposable
         }
         File.SetUnixFileMode(DataRoot, _rootMode);
         lremovexattr(DataRoot, "trusted.lanverel.sd");
+        File.Delete(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _pipe));
     }
 
     private Process StartService()
