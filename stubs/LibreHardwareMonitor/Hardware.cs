@@ -79,7 +79,7 @@ public abstract class Hardware : IHardware
             {
                 sensor = new Sensor(name, index, type, this, Settings);
                 if (type == SensorType.Control && entry["control"] is JsonObject)
-                    sensor.Control = Control.Attach(sensor, Settings);
+                    sensor.Control = Control.Attach(sensor);
                 lock (_sensors) _sensors.Add(sensor);
                 sensor.Bind(entry);
                 SensorAdded?.Invoke(sensor);
@@ -116,7 +116,7 @@ public class Sensor : ISensor
 
     public int Index { get; }
 
-    public string Name { get; set; }
+    public string Name { get; }
 
     public SensorType SensorType { get; }
 
@@ -166,7 +166,7 @@ public class Control : IControl
 {
     private readonly Sensor _sensor;
 
-    internal Control(ISensor sensor, ISettings settings, float minSoftwareValue, float maxSoftwareValue)
+    internal Control(ISensor sensor, float minSoftwareValue, float maxSoftwareValue)
     {
         _sensor = (Sensor)sensor;
         MinSoftwareValue = minSoftwareValue;
@@ -186,9 +186,9 @@ public class Control : IControl
     /// A chip output: registers with the fork how its hand-back is sent again and, where its chip
     /// keeps a mode word per channel ("modeWord", the word of the chip's own curve), how that reads.
     /// </summary>
-    internal static Control Attach(Sensor sensor, ISettings settings)
+    internal static Control Attach(Sensor sensor)
     {
-        Control control = new(sensor, settings, 0, 100);
+        Control control = new(sensor, 0, 100);
         control.AutoDuty = control.DefaultDuty(1);
         ControlHandBack.Register(control, () => { control.SetDefault(); return ResendOutcome.Sent; }, () => ResendOutcome.Sent);
         ControlModeWord.Register(control, () => control.ControlMode == ControlMode.Software ? (byte)0

@@ -26,7 +26,7 @@ public sealed class PerformanceCounterCategory
         {
             var collection = new InstanceDataCollection();
             foreach (var (instance, sample) in CounterSource.Samples(CategoryName, counter) ?? [])
-                collection.Add(instance, new InstanceData(instance, sample));
+                collection.Add(instance, new InstanceData(sample));
             result.Add(counter, collection);
         }
         return result;
@@ -46,7 +46,6 @@ public sealed class PerformanceCounter : IDisposable
         CategoryName = categoryName;
         CounterName = counterName;
         InstanceName = instanceName;
-        ReadOnly = readOnly;
     }
 
     public string CategoryName { get; }
@@ -54,8 +53,6 @@ public sealed class PerformanceCounter : IDisposable
     public string CounterName { get; }
 
     public string InstanceName { get; }
-
-    public bool ReadOnly { get; }
 
     /// <summary>
     /// The counter's value now: a time-based counter gives its value since the previous call (0 on

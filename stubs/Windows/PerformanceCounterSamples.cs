@@ -52,13 +52,7 @@ public readonly struct CounterSample
 
 public class InstanceData
 {
-    public InstanceData(string instanceName, CounterSample sample)
-    {
-        InstanceName = instanceName;
-        Sample = sample;
-    }
-
-    public string InstanceName { get; }
+    public InstanceData(CounterSample sample) => Sample = sample;
 
     public CounterSample Sample { get; }
 

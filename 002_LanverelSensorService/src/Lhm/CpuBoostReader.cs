@@ -4,8 +4,8 @@ using LibreHardwareMonitor.Hardware;
 namespace Lanverel.SensorService.Lhm;
 
 /// <summary>
-/// Measures how far the CPU clocks up under an all-core load: one scalar integer loop per
-/// logical processor for a few seconds, while the CPU's per-core clock sensors are sampled under
+/// Measures how far the CPU clocks up under the check's all-core load (one busy thread per
+/// logical processor) for a few seconds, while the CPU's per-core clock sensors are sampled under
 /// the provider's computer lock. The peak is the highest core clock seen; the sustained clock and
 /// the per-core figures average the second half of the window, after the clocks have settled.
 /// </summary>
@@ -23,13 +23,9 @@ internal static class CpuBoostReader
             return new CpuBoostResult(false, "lhm_unavailable", null, null, null, Array.Empty<float>(), 0);
 
         var samples = new List<float[]>();
-        var stop = new ManualResetEventSlim(false);
-        var workers = Enumerable.Range(0, Environment.ProcessorCount)
-            .Select(_ => new Thread(() => Spin(stop)) { IsBackground = true, Name = "cpu-boost-load" })
-            .ToList();
-        workers.ForEach(w => w.Start());
-        try
+        using (var load = new Checks.AllCoreLoad())
         {
+            load.Start();
             long until = Stopwatch.GetTimestamp() + (long)(LoadFor.TotalSeconds * Stopwatch.Frequency);
             while (Stopwatch.GetTimestamp() < until)
             {
@@ -40,11 +36,6 @@ internal static class CpuBoostReader
                     if (clocks.Length > 0) samples.Add(clocks);
                 }
             }
-        }
-        finally
-        {
-            stop.Set();
-            workers.ForEach(w => w.Join());
         }
         return FromSamples(samples) with { CpuLoad = CpuLoad };
     }
@@ -89,21 +80,5 @@ internal static class CpuBoostReader
             }
         }
         return clocks.ToArray();
-    }
-
-    /// <summary>A plain integer loop that keeps one logical processor busy until told to stop.</summary>
-    private static void Spin(ManualResetEventSlim stop)
-    {
-        ulong x = 88172645463325252UL;
-        while (!stop.IsSet)
-        {
-            for (int i = 0; i < 100_000; i++)
-            {
-                x ^= x << 13;
-                x ^= x >> 7;
-                x ^= x << 17;
-            }
-        }
-        GC.KeepAlive(x);
     }
 }

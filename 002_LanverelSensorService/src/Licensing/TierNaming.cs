@@ -111,16 +111,7 @@ internal sealed class TierNaming
     internal static void RemoveTierShortcuts(TextWriter log, string? productCode = null)
     {
         var installDir = FindInstallDir(MachineUninstallLocation(), AppContext.BaseDirectory, File.Exists);
-        RegistryKey? hive = null;
-        try
-        {
-            hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        }
-        catch (Exception ex)
-        {
-            log.WriteLine($"msi-tier-shortcuts: could not open HKLM ({ex.GetType().Name}: {ex.Message}); the arrival record is left alone.");
-        }
-        using (hive)
+        using (var hive = UninstallTierShortcuts.OpenMachineHive(log))
         {
             UninstallTierShortcuts.StageHeld(null, installDir, DefaultShortcutDirs(), hive,
                 UninstallTierShortcuts.ArrivalKeyPath, UninstallTierShortcuts.UninstallRoot, productCode, log);

@@ -85,13 +85,7 @@ internal sealed class InpOutOrphanCleanupService : BackgroundService
     {
         var exit = LanverelDriverInstaller.Sc("qc " + ServiceName, out var output);
         var serviceExists = exit == 0;
-        string? image = null;
-        foreach (var line in output.Split('\n'))
-        {
-            var at = line.IndexOf("BINARY_PATH_NAME", StringComparison.Ordinal);
-            if (at >= 0 && line.IndexOf(':', at) is var colon and > 0)
-                image = line[(colon + 1)..].Trim();
-        }
+        var image = LanverelDriverInstaller.ImagePathIn(output);
         var resolved = Resolve(image);
         var exists = resolved is not null && File.Exists(resolved);
         long length = 0;

@@ -20,7 +20,7 @@ internal static class DataDirectoryStartup
         SensorFolderName,
         History.HistoryStore.DirectoryName,
         "FanControl",
-        "Alerts",
+        Alerts.AlertStore.DirectoryName,
         Stability.GpuSleepSettings.DirectoryName,
         "EcRamLab",
         "clutch",

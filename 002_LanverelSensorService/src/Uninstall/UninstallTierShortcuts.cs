@@ -581,7 +581,7 @@ internal static class UninstallTierShortcuts
     /// The 64-bit HKLM hive, or null when it could not be opened (the arrival record is then left
     /// alone).
     /// </summary>
-    private static RegistryKey? OpenMachineHive(TextWriter log)
+    internal static RegistryKey? OpenMachineHive(TextWriter log)
     {
         // Registry64 opens the 64-bit view of HKLM whatever the bitness of the process running the
         // custom action.

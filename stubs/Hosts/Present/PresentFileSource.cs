@@ -26,8 +26,6 @@ namespace Lanverel.StandIn;
 
 internal sealed class PresentFileSource : IPresentSource
 {
-    private readonly Func<long> _qpcNow;
-    private readonly long _qpcHz;
     private readonly Queue<PresentEvent> _pending = new();
     private readonly StringBuilder _partial = new();
     private string? _file;
@@ -36,14 +34,6 @@ internal sealed class PresentFileSource : IPresentSource
     private bool _haveOrigin;
     private double _originMs;
     private long _originQpc;
-
-    public PresentFileSource() : this(Stopwatch.GetTimestamp, Stopwatch.Frequency) { }
-
-    internal PresentFileSource(Func<long> qpcNow, long qpcFrequencyHz)
-    {
-        _qpcNow = qpcNow;
-        _qpcHz = qpcFrequencyHz;
-    }
 
     public string? Unavailable { get; private set; } = "capture_off";
 
@@ -75,7 +65,7 @@ internal sealed class PresentFileSource : IPresentSource
     {
         if (!_running) return 0;
         ReadAppended();
-        var now = _qpcNow();
+        var now = Stopwatch.GetTimestamp();
         var n = 0;
         while (_pending.Count > 0 && _pending.Peek().PresentQpc <= now)
         {
@@ -122,17 +112,17 @@ internal sealed class PresentFileSource : IPresentSource
         double cpuStartMs = 0, pcStartMs = 0;
         if (f.Length > 7) double.TryParse(f[7], NumberStyles.Float, CultureInfo.InvariantCulture, out cpuStartMs);
         if (f.Length > 8) double.TryParse(f[8], NumberStyles.Float, CultureInfo.InvariantCulture, out pcStartMs);
-        if (!_haveOrigin || (_pending.Count == 0 && Qpc(presentMs) < _qpcNow() - _qpcHz))
+        if (!_haveOrigin || (_pending.Count == 0 && Qpc(presentMs) < Stopwatch.GetTimestamp() - Stopwatch.Frequency))
         {
             _haveOrigin = true;
             _originMs = presentMs;
-            _originQpc = _qpcNow();
+            _originQpc = Stopwatch.GetTimestamp();
         }
         return new PresentEvent(pid, Qpc(presentMs), displayMs > 0 ? Qpc(displayMs) : 0, gpuBusyMs, mode, type, dropped,
             cpuStartMs > 0 ? Qpc(cpuStartMs) : 0, pcStartMs > 0 ? Qpc(pcStartMs) : 0);
     }
 
-    private long Qpc(double ms) => _originQpc + (long)Math.Round((ms - _originMs) * _qpcHz / 1000.0);
+    private long Qpc(double ms) => _originQpc + (long)Math.Round((ms - _originMs) * Stopwatch.Frequency / 1000.0);
 
     private static bool TryFlag(string text, out bool value)
     {

@@ -15,19 +15,12 @@ public enum Manufacturer
     MSI
 }
 
-/// <summary>Board models the fork's name tables are keyed by.</summary>
+/// <summary>Board models a reported board name resolves to (the fork's own examples).</summary>
 public enum Model
 {
     Unknown,
     B650M_PG_CF,
-    B650_AORUS_ELITE_AX,
-    X670E_AORUS_MASTER,
-    Z790_AORUS_ELITE_AX,
-    Z790_AORUS_MASTER,
-    Z890_AORUS_ELITE_WIFI7,
-    ROG_STRIX_Z890_F_GAMING_WIFI,
-    MAG_B650_TOMAHAWK_WIFI,
-    MAG_Z790_TOMAHAWK_WIFI
+    Z790_AORUS_MASTER
 }
 
 public class Motherboard : Hardware

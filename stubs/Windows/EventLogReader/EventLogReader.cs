@@ -25,7 +25,6 @@ namespace System.Diagnostics.Eventing.Reader;
 public enum PathType
 {
     LogName = 1,
-    FilePath = 2,
 }
 
 public class EventLogQuery

@@ -102,8 +102,6 @@ public class ManagementObjectCollection : IEnumerable, IDisposable
 
     internal ManagementObjectCollection(List<ManagementBaseObject> objects) => _objects = objects;
 
-    public int Count => _objects.Count;
-
     public ManagementObjectEnumerator GetEnumerator() => new(_objects);
 
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

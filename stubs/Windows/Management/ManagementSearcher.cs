@@ -44,14 +44,11 @@ public class ManagementObjectSearcher : IDisposable
     {
         Scope = scope;
         Query = query;
-        Options = options;
     }
 
     public ManagementScope Scope { get; }
 
     public ObjectQuery Query { get; }
-
-    public EnumerationOptions Options { get; }
 
     /// <summary>Runs the query now, against the machine file as it reads at this moment.</summary>
     public ManagementObjectCollection Get() => new(WmiRows.Query(Scope.Path, Query.QueryString));

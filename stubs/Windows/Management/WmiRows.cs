@@ -11,9 +11,8 @@
 //   "root\cimv2" is the default namespace). A class no key names answers "Invalid class".
 // - A row is an object of property values. Strings and booleans stay as they are. A number takes
 //   the CIM type the class declares for that property where the table below lists one (uint64 ->
-//   ulong, uint16 -> ushort, uint8 -> byte, uint8[] -> byte[]...), else uint32 (uint) for a whole
-//   number 0..4294967295, uint64 beyond, sint32 when negative, real64 when fractional. A value may
-//   also name its type itself: { "uint64": 17179869184 } or { "uint8[]": [1, 2, 3] }.
+//   ulong, uint16 -> ushort, uint8 -> byte, uint8[] -> byte[]), else uint32 (uint) for a whole
+//   number 0..4294967295, uint64 beyond, sint32 when negative, real64 when fractional.
 // - Keys starting with "__" are not properties: "__methods" holds method answers,
 //   "__methods": { "DSTS": [ { "in": { "Device_ID": 1114131 }, "out": { "device_status": 66560 } } ] },
 //   the first entry whose "in" values all equal the call's in-parameters gives the out-parameters.
@@ -37,13 +36,10 @@ internal static class WmiRows
     {
         ["Win32_PhysicalMemory.Capacity"] = "uint64",
         ["Win32_PhysicalMemory.FormFactor"] = "uint16",
-        ["Win32_PhysicalMemory.MemoryType"] = "uint16",
         ["Win32_PhysicalMemoryArray.Use"] = "uint16",
         ["Win32_PhysicalMemoryArray.MemoryDevices"] = "uint16",
         ["Win32_VideoController.Availability"] = "uint16",
         ["Win32_OperatingSystem.TotalVisibleMemorySize"] = "uint64",
-        ["Win32_OperatingSystem.FreePhysicalMemory"] = "uint64",
-        ["Win32_ComputerSystem.TotalPhysicalMemory"] = "uint64",
         ["Win32_DiskDrive.Size"] = "uint64",
         ["Win32_NetworkAdapter.Speed"] = "uint64",
         ["Win32_Processor.Architecture"] = "uint16",
@@ -52,10 +48,6 @@ internal static class WmiRows
         ["MSFT_PhysicalDisk.BusType"] = "uint16",
         ["MSFT_PhysicalDisk.HealthStatus"] = "uint16",
         ["MSFT_StorageReliabilityCounter.Wear"] = "uint8",
-        ["MSFT_StorageReliabilityCounter.Temperature"] = "uint8",
-        ["MSFT_StorageReliabilityCounter.TemperatureMax"] = "uint8",
-        ["MSFT_StorageReliabilityCounter.ReadErrorsTotal"] = "uint64",
-        ["MSFT_StorageReliabilityCounter.WriteErrorsTotal"] = "uint64",
         ["MSStorageDriver_FailurePredictData.VendorSpecific"] = "uint8[]",
     };
 
@@ -136,11 +128,6 @@ internal static class WmiRows
     internal static object? Value(JsonNode? node, string? cimType)
     {
         if (node is null) return null;
-        if (node is JsonObject typed && typed.Count == 1)
-        {
-            var (type, inner) = typed.First();
-            return Value(inner, type);
-        }
         if (node is JsonArray array)
         {
             var element = cimType is not null && cimType.EndsWith("[]", StringComparison.Ordinal) ? cimType[..^2] : null;
@@ -148,10 +135,6 @@ internal static class WmiRows
             return element switch
             {
                 "uint8" => items.Select(i => Convert.ToByte(i, CultureInfo.InvariantCulture)).ToArray(),
-                "uint16" => items.Select(i => Convert.ToUInt16(i, CultureInfo.InvariantCulture)).ToArray(),
-                "uint32" => items.Select(i => Convert.ToUInt32(i, CultureInfo.InvariantCulture)).ToArray(),
-                "uint64" => items.Select(i => Convert.ToUInt64(i, CultureInfo.InvariantCulture)).ToArray(),
-                "string" => items.Select(i => i?.ToString()).ToArray(),
                 _ when items.All(i => i is string) => items.Cast<string>().ToArray(),
                 _ when items.All(i => i is uint) => items.Cast<uint>().ToArray(),
                 _ => items,
@@ -159,7 +142,7 @@ internal static class WmiRows
         }
         var value = node.AsValue();
         var kind = value.GetValueKind();
-        if (kind is JsonValueKind.String) return cimType is null or "string" or "datetime" ? value.GetValue<string>() : ToCim(value.GetValue<string>(), cimType);
+        if (kind is JsonValueKind.String) return cimType is null ? value.GetValue<string>() : ToCim(value.GetValue<string>(), cimType);
         if (kind is JsonValueKind.True or JsonValueKind.False) return value.GetValue<bool>();
         var number = value.GetValue<decimal>();
         if (cimType is not null) return ToCim(number, cimType);
@@ -171,16 +154,8 @@ internal static class WmiRows
     private static object? ToCim(object raw, string cimType) => cimType switch
     {
         "uint8" => Convert.ToByte(raw, CultureInfo.InvariantCulture),
-        "sint8" => Convert.ToSByte(raw, CultureInfo.InvariantCulture),
         "uint16" => Convert.ToUInt16(raw, CultureInfo.InvariantCulture),
-        "sint16" => Convert.ToInt16(raw, CultureInfo.InvariantCulture),
-        "uint32" => Convert.ToUInt32(raw, CultureInfo.InvariantCulture),
-        "sint32" => Convert.ToInt32(raw, CultureInfo.InvariantCulture),
         "uint64" => Convert.ToUInt64(raw, CultureInfo.InvariantCulture),
-        "sint64" => Convert.ToInt64(raw, CultureInfo.InvariantCulture),
-        "real32" => Convert.ToSingle(raw, CultureInfo.InvariantCulture),
-        "real64" => Convert.ToDouble(raw, CultureInfo.InvariantCulture),
-        "boolean" => Convert.ToBoolean(raw, CultureInfo.InvariantCulture),
         _ => Convert.ToString(raw, CultureInfo.InvariantCulture),
     };
 

@@ -7,10 +7,8 @@
 //       "SOFTWARE\\Jaltalia Technologies\\Lanverel": {   // a key's full path under the hive
 //         "Arrival": "Control",                   // string            -> REG_SZ
 //         "Count": 3,                             // whole number      -> REG_DWORD (REG_QWORD when too big)
-//         "Names": ["a", "b"],                    // array of strings  -> REG_MULTI_SZ
 //         "Blob": { "kind": "Binary", "hex": "0a0b" },            // REG_BINARY
-//         "Size": { "kind": "QWord", "value": 8589934592 },       // also DWord, String, ExpandString
-//         "Path": { "kind": "ExpandString", "value": "%SystemRoot%" }
+//         "Size": { "kind": "QWord", "value": 8589934592 }        // also DWord, String
 //       }
 //     }
 //   }
@@ -32,28 +30,19 @@ namespace Microsoft.Win32;
 
 public enum RegistryHive
 {
-    ClassesRoot = unchecked((int)0x80000000),
-    CurrentUser = unchecked((int)0x80000001),
     LocalMachine = unchecked((int)0x80000002),
-    Users = unchecked((int)0x80000003),
 }
 
 public enum RegistryView
 {
-    Default = 0,
     Registry64 = 0x100,
-    Registry32 = 0x200,
 }
 
 public enum RegistryValueKind
 {
-    None = -1,
-    Unknown = 0,
     String = 1,
-    ExpandString = 2,
     Binary = 3,
     DWord = 4,
-    MultiString = 7,
     QWord = 11,
 }
 
@@ -78,13 +67,9 @@ public sealed class RegistryKey : IDisposable
         _writable = writable;
     }
 
-    public string Name => _hive + (_path.Length == 0 ? "" : "\\" + _path);
-
     public static RegistryKey OpenBaseKey(RegistryHive hKey, RegistryView view) => hKey switch
     {
         RegistryHive.LocalMachine => new RegistryKey("HKLM", "", writable: true),
-        RegistryHive.CurrentUser => new RegistryKey("HKCU", "", writable: true),
-        RegistryHive.Users => new RegistryKey("HKU", "", writable: true),
         _ => throw new ArgumentException("the stand-in registry has no hive " + hKey, nameof(hKey)),
     };
 
@@ -337,8 +322,6 @@ public sealed class RegistryKey : IDisposable
     {
         switch (node)
         {
-            case JsonArray array:
-                return (array.Select(e => e?.GetValue<string>() ?? "").ToArray(), RegistryValueKind.MultiString);
             case JsonObject o:
                 var kind = Enum.Parse<RegistryValueKind>(o["kind"]?.GetValue<string>() ?? "String", ignoreCase: true);
                 return kind switch
@@ -346,7 +329,6 @@ public sealed class RegistryKey : IDisposable
                     RegistryValueKind.Binary => (Convert.FromHexString(o["hex"]?.GetValue<string>() ?? ""), kind),
                     RegistryValueKind.DWord => (o["value"]!.GetValue<int>(), kind),
                     RegistryValueKind.QWord => (o["value"]!.GetValue<long>(), kind),
-                    RegistryValueKind.MultiString => (o["value"]!.AsArray().Select(e => e?.GetValue<string>() ?? "").ToArray(), kind),
                     _ => (o["value"]?.GetValue<string>() ?? "", kind),
                 };
             default:
@@ -356,14 +338,7 @@ public sealed class RegistryKey : IDisposable
         }
     }
 
-    private static JsonNode Encode(object value, RegistryValueKind kind) => kind switch
-    {
-        RegistryValueKind.String => JsonValue.Create(Convert.ToString(value))!,
-        RegistryValueKind.ExpandString => new JsonObject { ["kind"] = "ExpandString", ["value"] = Convert.ToString(value) },
-        RegistryValueKind.DWord => new JsonObject { ["kind"] = "DWord", ["value"] = Convert.ToInt32(value) },
-        RegistryValueKind.QWord => new JsonObject { ["kind"] = "QWord", ["value"] = Convert.ToInt64(value) },
-        RegistryValueKind.Binary => new JsonObject { ["kind"] = "Binary", ["hex"] = Convert.ToHexString((byte[])value) },
-        RegistryValueKind.MultiString => new JsonArray(((string[])value).Select(s => (JsonNode?)JsonValue.Create(s)).ToArray()),
-        _ => throw new ArgumentException("the stand-in registry does not keep values of kind " + kind, nameof(kind)),
-    };
+    private static JsonNode Encode(object value, RegistryValueKind kind) => kind == RegistryValueKind.String
+        ? JsonValue.Create(Convert.ToString(value))!
+        : throw new ArgumentException("the stand-in registry does not keep values of kind " + kind, nameof(kind));
 }

@@ -14,12 +14,7 @@ namespace System.Security.AccessControl;
 [Flags]
 public enum AccessControlSections
 {
-    None = 0,
-    Audit = 1,
-    Access = 2,
     Owner = 4,
-    Group = 8,
-    All = 15,
 }
 
 public abstract class GenericAce
@@ -42,8 +37,8 @@ public abstract class QualifiedAce : GenericAce
     }
 
     public AceQualifier AceQualifier { get; }
-    public int AccessMask { get; set; }
-    public SecurityIdentifier SecurityIdentifier { get; set; }
+    public int AccessMask { get; }
+    public SecurityIdentifier SecurityIdentifier { get; }
     public bool IsCallback { get; }
     public byte[]? GetOpaque() => _opaque;
 }
@@ -58,7 +53,7 @@ public abstract class GenericAcl : IEnumerable
 {
     public static readonly byte AclRevision = 2;
     public abstract int Count { get; }
-    public abstract GenericAce this[int index] { get; set; }
+    public abstract GenericAce this[int index] { get; }
     public AceEnumerator GetEnumerator() => new(this);
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -83,22 +78,17 @@ public sealed class RawAcl : GenericAcl
     public RawAcl(byte revision, int capacity) => _aces = new List<GenericAce>(capacity);
 
     public override int Count => _aces.Count;
-    public override GenericAce this[int index] { get => _aces[index]; set => _aces[index] = value; }
+    public override GenericAce this[int index] => _aces[index];
     public void InsertAce(int index, GenericAce ace) => _aces.Insert(index, ace);
 }
 
 /// <summary>A descriptor read from this stand-in's binary form.</summary>
 public sealed class RawSecurityDescriptor
 {
-    public RawSecurityDescriptor(byte[] binaryForm, int offset)
-    {
-        var sd = SecurityDescriptorText.Parse(binaryForm.AsSpan(offset).ToArray());
-        Owner = sd.Owner;
-        DiscretionaryAcl = sd.Dacl;
-    }
+    public RawSecurityDescriptor(byte[] binaryForm, int offset) =>
+        DiscretionaryAcl = SecurityDescriptorText.Parse(binaryForm.AsSpan(offset).ToArray()).Dacl;
 
-    public SecurityIdentifier? Owner { get; set; }
-    public RawAcl? DiscretionaryAcl { get; set; }
+    public RawAcl? DiscretionaryAcl { get; }
 }
 
 public abstract class AccessRule
@@ -142,8 +132,6 @@ public sealed class FileSystemAccessRule : AccessRule
 
     public FileSystemAccessRule(IdentityReference identity, FileSystemRights fileSystemRights, AccessControlType type)
         : this(identity, fileSystemRights, InheritanceFlags.None, PropagationFlags.None, type) { }
-
-    public FileSystemRights FileSystemRights => (FileSystemRights)AccessMask;
 
     // As Windows does: an allow grants Synchronize with it, a deny (short of full control) does not deny it.
     private static int MaskOf(FileSystemRights rights, AccessControlType type) =>

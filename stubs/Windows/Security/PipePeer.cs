@@ -1,13 +1,13 @@
 // Stand-in for what Windows tells of a named pipe's client (GetNamedPipeClientProcessId, the token
 // read by impersonating it): the pipe is a Unix socket here, and its peer credentials
-// (SO_PEERCRED: pid, uid, gid) name the client process and its account.
+// (SO_PEERCRED: pid, uid) name the client process and its account.
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 
 namespace Lanverel.SensorService.Security;
 
-internal sealed record PipePeer(int ProcessId, uint Uid, uint Gid)
+internal sealed record PipePeer(int ProcessId, uint Uid)
 {
     private const int SOL_SOCKET = 1, SO_PEERCRED = 17;
 
@@ -28,7 +28,7 @@ internal sealed record PipePeer(int ProcessId, uint Uid, uint Gid)
         var length = (uint)Marshal.SizeOf<UCred>();
         if (getsockopt(fd, SOL_SOCKET, SO_PEERCRED, out var cred, ref length) != 0 || cred.Pid <= 0)
             return null;
-        return new PipePeer(cred.Pid, cred.Uid, cred.Gid);
+        return new PipePeer(cred.Pid, cred.Uid);
     }
 
     /// <summary>The client account's token.</summary>

@@ -13,8 +13,6 @@ public sealed class PipeAccessRule : AccessRule
 {
     public PipeAccessRule(IdentityReference identity, PipeAccessRights rights, AccessControlType type)
         : base(identity, (int)rights, InheritanceFlags.None, PropagationFlags.None, type) { }
-
-    public PipeAccessRights PipeAccessRights => (PipeAccessRights)AccessMask;
 }
 
 public sealed class PipeSecurity : CommonObjectSecurity

@@ -67,8 +67,6 @@ public class WindowsIdentity : IDisposable
 
     public string Name => Sids.NameOf(User) ?? User.Value;
 
-    internal uint Uid => _uid;
-
     /// <summary>The token's groups: Administrators and the interactive logon for uid 0, Users and Authenticated Users for the rest.</summary>
     internal IEnumerable<SecurityIdentifier> GroupSids => Sids.GroupsOf(_uid);
 
@@ -88,15 +86,12 @@ public class WindowsPrincipal
 
     public WindowsPrincipal(WindowsIdentity ntIdentity) => _identity = ntIdentity;
 
-    public WindowsIdentity Identity => _identity;
-
     public bool IsInRole(SecurityIdentifier sid) =>
         _identity.User == sid || _identity.GroupSids.Contains(sid);
 
     public bool IsInRole(WindowsBuiltInRole role) => role switch
     {
         WindowsBuiltInRole.Administrator => IsInRole(new SecurityIdentifier(Sids.Administrators)),
-        WindowsBuiltInRole.User => IsInRole(new SecurityIdentifier(Sids.Users)),
         _ => false,
     };
 }

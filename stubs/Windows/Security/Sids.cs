@@ -27,11 +27,8 @@ internal static class Sids
         WellKnownSidType.AuthenticatedUserSid => AuthenticatedUsers,
         WellKnownSidType.InteractiveSid => Interactive,
         WellKnownSidType.NetworkSid => Network,
-        WellKnownSidType.WorldSid => Everyone,
         WellKnownSidType.CreatorOwnerSid => "S-1-3-0",
         WellKnownSidType.CreatorGroupSid => "S-1-3-1",
-        WellKnownSidType.LocalServiceSid => "S-1-5-19",
-        WellKnownSidType.NetworkServiceSid => "S-1-5-20",
         _ => throw new ArgumentOutOfRangeException(nameof(type), type, "no SID for this well-known type here"),
     };
 

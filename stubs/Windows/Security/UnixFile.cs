@@ -68,7 +68,7 @@ internal static class UnixFile
     }
 
     /// <summary>The owner: the SID code set, while the file system still gives it to that account; else the file's uid.</summary>
-    public static SecurityIdentifier OwnerOf(string path, in Stat st, SecurityDescriptorText? kept)
+    public static SecurityIdentifier OwnerOf(in Stat st, SecurityDescriptorText? kept)
     {
         if (kept?.Owner is { } owner && Sids.UidOf(owner) == st.Uid)
             return owner;
@@ -90,7 +90,7 @@ internal static class UnixFile
     {
         var st = LStat(path);
         var kept = Kept(path);
-        var owner = OwnerOf(path, st, kept);
+        var owner = OwnerOf(st, kept);
         var dacl = kept?.Dacl ?? FromMode(path, st, owner);
         return new SecurityDescriptorText(owner, dacl, kept?.Protected ?? false);
     }
@@ -107,7 +107,7 @@ internal static class UnixFile
         if (owner is not null && Sids.UidOf(owner) is { } uid && uid != st.Uid && lchown(path, uid, uint.MaxValue) != 0)
             throw Error(path);
         var merged = new SecurityDescriptorText(
-            owner ?? kept?.Owner ?? OwnerOf(path, st, kept),
+            owner ?? kept?.Owner ?? OwnerOf(st, kept),
             dacl ?? kept?.Dacl,
             isProtected ?? kept?.Protected ?? false);
         if (dacl is not null && !IsLink(st))
