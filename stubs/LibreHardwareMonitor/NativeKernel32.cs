@@ -25,7 +25,7 @@ internal static class NativeKernel32
 
     private static IntPtr Resolve(Assembly assembly, string name)
     {
-        if (!string.Equals(name, "kernel32.dll", StringComparison.OrdinalIgnoreCase) && !string.Equals(name, "kernel32", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(name, "kernel32.dll", StringComparison.OrdinalIgnoreCase))
             return IntPtr.Zero;
         string path = Path.Combine(AppContext.BaseDirectory, FileName);
         return File.Exists(path) && NativeLibrary.TryLoad(path, out IntPtr handle) ? handle : IntPtr.Zero;

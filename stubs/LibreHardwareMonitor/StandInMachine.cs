@@ -22,7 +22,7 @@ public static class StandInMachine
             : Path.Combine(AppContext.BaseDirectory, "machine.json");
 
     /// <summary>The whole machine file (an empty object where there is none).</summary>
-    public static JsonObject Root
+    private static JsonObject Root
     {
         get
         {

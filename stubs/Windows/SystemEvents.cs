@@ -1,7 +1,7 @@
 // Stand-in for Microsoft.Win32.SystemEvents.PowerModeChanged (Windows' suspend and resume
 // broadcasts). This machine's sleep is not seen by the service, so the events come from a file
 // named in the stand-in machine file, section "power": { "events": "<path>" }: each line appended
-// to it ("suspend", "resume", "statusChange") raises one event. The file is polled twice a second
+// to it ("suspend" or "resume") raises one event. The file is polled twice a second
 // while anyone listens; lines already there when listening starts are not replayed.
 using LibreHardwareMonitor.StandIn;
 
@@ -10,7 +10,6 @@ namespace Microsoft.Win32;
 public enum PowerModes
 {
     Resume = 1,
-    StatusChange = 2,
     Suspend = 3,
 }
 

@@ -172,7 +172,7 @@ BOOL CloseHandle(void *handle)
 }
 
 /* The process's executable path as UTF-16; size is the buffer in characters, then the length written. */
-BOOL QueryFullProcessImageNameW(void *process, uint32_t flags, WCHAR *name, int *size)
+BOOL QueryFullProcessImageName(void *process, uint32_t flags, WCHAR *name, int *size)
 {
     (void)flags;
     process_handle *h = as_process(process);
@@ -195,11 +195,6 @@ BOOL QueryFullProcessImageNameW(void *process, uint32_t flags, WCHAR *name, int 
     name[len] = 0;
     *size = (int)len;
     return 1;
-}
-
-BOOL QueryFullProcessImageName(void *process, uint32_t flags, WCHAR *name, int *size)
-{
-    return QueryFullProcessImageNameW(process, flags, name, size);
 }
 
 /* Creation time (FILETIME), exit time (none while running) and kernel/user time from /proc/<pid>/stat. */
@@ -264,9 +259,8 @@ void GetCurrentProcessorNumberEx(PROCESSOR_NUMBER *number)
     number->Reserved = 0;
 }
 
-/* LOAD_LIBRARY_SEARCH_* flags the call accepts; the directories are only remembered here. */
+/* LOAD_LIBRARY_SEARCH_* flags the call accepts; they are checked, and this machine's loader keeps its own order. */
 #define LOAD_LIBRARY_SEARCH_ALL 0x00001F00u
-static uint32_t default_dll_directories;
 
 BOOL SetDefaultDllDirectories(uint32_t flags)
 {
@@ -274,6 +268,5 @@ BOOL SetDefaultDllDirectories(uint32_t flags)
         errno = ERROR_INVALID_PARAMETER;
         return 0;
     }
-    default_dll_directories = flags;
     return 1;
 }

@@ -1,7 +1,7 @@
 // Stand-in for System.IO.Pipes pipe security (PipeSecurity, PipeAccessRule,
 // NamedPipeServerStreamAcl), which throws off Windows. The pipe is this machine's Unix socket
 // (<temp>/CoreFxPipe_<name>); the security given at creation becomes the socket file's mode (what
-// Authenticated Users, Users or Everyone may read and write decides whether other accounts may
+// Authenticated Users or Users may read and write decides whether other accounts may
 // connect) and is kept with it.
 using System.Security.AccessControl;
 using System.Security.Principal;

@@ -13,7 +13,6 @@ internal static class Sids
     public const string AuthenticatedUsers = "S-1-5-11";
     public const string Interactive = "S-1-5-4";
     public const string Network = "S-1-5-2";
-    public const string Everyone = "S-1-1-0";
     private const string UnixUserPrefix = "S-1-22-1-";
 
     [DllImport("libc", SetLastError = true)]
@@ -60,7 +59,6 @@ internal static class Sids
             case AuthenticatedUsers: return @"NT AUTHORITY\Authenticated Users";
             case Interactive: return @"NT AUTHORITY\INTERACTIVE";
             case Network: return @"NT AUTHORITY\NETWORK";
-            case Everyone: return "Everyone";
             case "S-1-3-0": return "CREATOR OWNER";
             case "S-1-3-1": return "CREATOR GROUP";
         }

@@ -97,7 +97,7 @@ internal static class UnixFile
 
     /// <summary>
     /// Sets owner and/or DACL: the owner becomes the file's uid where the SID has one, the DACL sets
-    /// the mode bits (what Users, Authenticated Users or Everyone may do becomes group and other),
+    /// the mode bits (what Users or Authenticated Users may do becomes group and other),
     /// and both are kept for later reads.
     /// </summary>
     public static void Write(string path, SecurityIdentifier? owner, RawAcl? dacl, bool? isProtected)
@@ -129,7 +129,7 @@ internal static class UnixFile
         {
             if (e.Current is not QualifiedAce { AceQualifier: AceQualifier.AccessAllowed } ace) continue;
             if ((ace.AceFlags & AceFlags.InheritOnly) != 0) continue;
-            if (ace.SecurityIdentifier.Value is not (Sids.Users or Sids.AuthenticatedUsers or Sids.Everyone)) continue;
+            if (ace.SecurityIdentifier.Value is not (Sids.Users or Sids.AuthenticatedUsers)) continue;
             var mask = ace.AccessMask;
             if ((mask & GenericAll) != 0) mask |= 0x1FF;
             if ((mask & GenericRead) != 0) mask |= ReadBit;
