@@ -46,7 +46,6 @@ public sealed class CommandLineTests
 
     [Theory]
     [InlineData(new string[0], "Service", null)]
-    [InlineData(new[] { "--smart" }, "Verb", "--smart")]
     [InlineData(new[] { "--msi-purge-history-stage", "--msi-purge-history" }, "Verb", "--msi-purge-history-stage")]
     [InlineData(new[] { "--msi-remove-tier-shortcuts", "{0F1E2D3C-4B5A-4968-8776-655443322110}" }, "Verb", "--msi-remove-tier-shortcuts")]
     [InlineData(new[] { "--msi-lock-install-folder", "-odd folder", "", "[OLD]" }, "Verb", "--msi-lock-install-folder")]

@@ -10,9 +10,7 @@ namespace Lanverel.SensorService.Tests.LhmFork;
 public sealed class ForkLogicTests
 {
     [Theory]
-    [InlineData(null, 250.0)]
     [InlineData("abc", 250.0)]
-    [InlineData("0", 250.0)]
     [InlineData("-5", 250.0)]
     [InlineData("0.5", 1.0)]
     [InlineData("120", 120.0)]

@@ -259,7 +259,7 @@ internal static class ChipFamilies
         "nuvoton-bank-select", "Nuvoton bank-select",
         Set("NCT6779D", "NCT6791D", "NCT6792D", "NCT6792D-A", "NCT6793D",
             "NCT6795D", "NCT6796D", "NCT6796D-R", "NCT6797D", "NCT6798D", "NCT6799D"),
-        bankSelect: true,
+        BankSelect: true,
         FamilyState.ReadingsOnly,
         // One statement per subject (D254).
         "Driver 1.2.0.0 and later carry its read and write tables. Readings checked on " +
@@ -273,7 +273,7 @@ internal static class ChipFamilies
     /// </summary>
     private static readonly ChipFamily NuvotonNct6701dOff = new(
         "nuvoton-nct6701d", "Nuvoton NCT6701D", Set("NCT6701D"),
-        bankSelect: false,
+        BankSelect: false,
         FamilyState.ReadingsOnly,
         // One statement per subject (D254).
         Nct6701dEvidence +
@@ -342,7 +342,7 @@ internal static class ChipFamilies
     /// </summary>
     private static readonly ChipFamily NuvotonEcRamReleased = new(
         "nuvoton-ec-ram", "Nuvoton EC-RAM", EcRamChips,
-        bankSelect: false,
+        BankSelect: false,
         FamilyState.ReadingsOnly,
         // Content for the owner's and pairing testers' confirmation only (D113).
         "Driver 1.4's write build bounds its writes (ADR 0017). D218 keeps its fan " +

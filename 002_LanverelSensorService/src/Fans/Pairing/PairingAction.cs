@@ -1,6 +1,6 @@
 namespace Lanverel.SensorService.Fans.Pairing;
 
 /// <summary>
-/// The kinds an action can take: raise the output, or hand it back to the board.
+/// The kinds an action can take.
 /// </summary>
-internal enum PairingActionKind { Raise, HandBack }
+internal enum PairingActionKind { Raise, RaiseNear, Lower, Fall, Recover, HandBack }
