@@ -16,7 +16,5 @@ public enum EcRamFanMap
     None = Unknown,
     Undecided = Unknown,
     PinOnly = Classic,
-    Frequency = Classic,
-    Series700 = Classic,
     ModeByte = Series800,
 };

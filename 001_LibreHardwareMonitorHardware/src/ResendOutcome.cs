@@ -9,6 +9,5 @@ public enum ResendOutcome
     NothingKept,
     BusBusy,
     // The names the service reads the outcomes under.
-    Done = Sent,
     Busy = BusBusy,
 }

@@ -111,7 +111,7 @@ internal class Program
                     : $"{n.State} {n.Vendor} {n.ChipId}{(n.Reason is { } r2 ? " (" + r2 + ")" : "")}"))));
             Console.WriteLine($"DRIVER={driver.Status} | PRESENT={driver.Present} | WRITE={driver.CanWriteFans} | FLOOR={driver.DutyFloorPercent}%");
             Console.WriteLine($"FOREIGN={(foreign.Found ? foreign.Name : "-")} | ADVISORY={foreign.Advisory}");
-            foreach (var ch in tempSource.EnumerateChannels(true))
+            foreach (var ch in tempSource.EnumerateChannels(refresh: true))
             {
                 // A channel the map does not know prints "not tested".
                 var paired = map.Output(ch.ChannelId);

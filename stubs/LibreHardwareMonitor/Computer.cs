@@ -76,13 +76,9 @@ public class Computer : IComputer
     {
         HardwareType.Cpu => IsCpuEnabled,
         HardwareType.GpuNvidia or HardwareType.GpuAmd or HardwareType.GpuIntel => IsGpuEnabled,
-        HardwareType.Memory => IsMemoryEnabled,
         HardwareType.Motherboard => IsMotherboardEnabled,
         HardwareType.Cooler => IsControllerEnabled,
-        HardwareType.Network => IsNetworkEnabled,
         HardwareType.Storage => IsStorageEnabled,
-        HardwareType.Battery => IsBatteryEnabled,
-        HardwareType.Psu => IsPsuEnabled,
         _ => false,
     };
 

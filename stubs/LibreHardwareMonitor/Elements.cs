@@ -12,16 +12,12 @@ public enum HardwareType
     Motherboard,
     SuperIO,
     Cpu,
-    Memory,
     GpuNvidia,
     GpuAmd,
     GpuIntel,
     Storage,
-    Network,
     Cooler,
-    EmbeddedController,
-    Psu,
-    Battery
+    EmbeddedController
 }
 
 public enum SensorType

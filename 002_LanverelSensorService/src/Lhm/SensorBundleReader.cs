@@ -194,26 +194,26 @@ internal static class SensorBundleReader
             // from the LHM failure. Example: a null lhmFailureReason gives
             // "lhm_init_failed_no_fallback".
             return new BundleResult(
-                4,
-                cpuOnly ?? new CpuTemperatureResult(
+                SchemaVersion: 4,
+                Cpu: cpuOnly ?? new CpuTemperatureResult(
                     null,
                     null,
                     "lanverel-sensor-service",
                     "none",
                     "unavailable",
                     (lhmFailureReason ?? "lhm_init_failed") + "_no_fallback"),
-                null,
-                gpuNull,
-                adaptersNull,
-                Array.Empty<StorageTempResult>(),
-                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                null,
-                readingsNull,
-                null,
-                null,
-                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                null,
-                null);
+                CpuPower: null,
+                Gpu: gpuNull,
+                Gpus: adaptersNull,
+                Storage: Array.Empty<StorageTempResult>(),
+                ProcessGpu: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                Sample: null,
+                Readings: readingsNull,
+                Fans: null,
+                FastLane: null,
+                ProcessGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                GpuSleep: null,
+                ThrottleHeld: null);
         }
 
         try
@@ -349,20 +349,20 @@ internal static class SensorBundleReader
             timer?.Mark("fans");
 
             var bundle = new BundleResult(
-                4,
-                cpu,
-                cpuPower,
-                gpu,
-                adapters,
-                storage,
-                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                null,
-                readings,
-                fans,
-                null,
-                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                null,
-                null);
+                SchemaVersion: 4,
+                Cpu: cpu,
+                CpuPower: cpuPower,
+                Gpu: gpu,
+                Gpus: adapters,
+                Storage: storage,
+                ProcessGpu: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                Sample: null,
+                Readings: readings,
+                Fans: fans,
+                FastLane: null,
+                ProcessGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                GpuSleep: null,
+                ThrottleHeld: null);
             return bundle;
         }
         catch (UnauthorizedAccessException)
@@ -371,20 +371,20 @@ internal static class SensorBundleReader
             // and storage, readings and fans are dropped. The GPU headline and adapters are still
             // rebuilt from the native sources and shared counters, as on the null-computer path.
             return new BundleResult(
-                4,
-                new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "requires_elevation", "requires_elevation"),
-                null,
-                MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
-                BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
-                Array.Empty<StorageTempResult>(),
-                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                null,
-                null,
-                null,
-                null,
-                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                null,
-                null);
+                SchemaVersion: 4,
+                Cpu: new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "requires_elevation", "requires_elevation"),
+                CpuPower: null,
+                Gpu: MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
+                Gpus: BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
+                Storage: Array.Empty<StorageTempResult>(),
+                ProcessGpu: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                Sample: null,
+                Readings: null,
+                Fans: null,
+                FastLane: null,
+                ProcessGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                GpuSleep: null,
+                ThrottleHeld: null);
         }
         catch (Exception ex)
         {
@@ -392,20 +392,20 @@ internal static class SensorBundleReader
             // "service_error:IOException", and otherwise returns the same reduced bundle as the
             // access-denied case.
             return new BundleResult(
-                4,
-                new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "unavailable", $"service_error:{ex.GetType().Name}"),
-                null,
-                MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
-                BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
-                Array.Empty<StorageTempResult>(),
-                sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
-                null,
-                null,
-                null,
-                null,
-                sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
-                null,
-                null);
+                SchemaVersion: 4,
+                Cpu: new CpuTemperatureResult(null, null, "lanverel-sensor-service", "none", "unavailable", $"service_error:{ex.GetType().Name}"),
+                CpuPower: null,
+                Gpu: MergeGpu(null, sharedPerf, gpuReads.Adl, gate),
+                Gpus: BuildAdapterArray(sharedPerf, adapterList, gpuReads.Adl, gpuVendorQuiet, sleepPlan),
+                Storage: Array.Empty<StorageTempResult>(),
+                ProcessGpu: sharedPerf?.PerProcessLoad ?? new Dictionary<uint, float>(),
+                Sample: null,
+                Readings: null,
+                Fans: null,
+                FastLane: null,
+                ProcessGpuBusiest: sharedPerf?.PerProcessBusiest ?? new Dictionary<uint, ProcessGpuReading>(),
+                GpuSleep: null,
+                ThrottleHeld: null);
         }
     }
 

@@ -21,7 +21,7 @@ internal static class DataDirectorySecurity
         ReadAndAddFiles,
     }
 
-    // FILE_LIST_DIRECTORY/READ_DATA, FILE_ADD_FILE/WRITE_DATA, FILE_APPEND_DATA, SYNCHRONIZE.
+    // FILE_ADD_FILE (0x2) and FILE_ADD_SUBDIRECTORY (0x4) on a folder.
     private const int AddFiles = 0x2 | 0x4;
 
     /// <summary>Data roots this start could not secure, compared without case.</summary>

@@ -1,5 +1,5 @@
 // Stand-in for the upstream LibreHardwareMonitor library's GPU nodes (GenericGpu, NvidiaGpu,
-// AmdGpu, and the Intel node), written from this repository's callers only. The machine file
+// AmdGpu), written from this repository's callers only. The machine file
 // entry's "deviceId" is the PCI device id string; "fastLane" lists, per fast-lane part
 // ("Clocks", "Load", "Power", "Throttle"), the milliseconds that part of the driver call takes.
 // The fast update advances the sensors whose type that lane reads (clock, load, power, factor).

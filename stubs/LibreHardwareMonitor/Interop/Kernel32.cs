@@ -34,10 +34,7 @@ public static class Kernel32
     public readonly struct IOControlCode
     {
         /// <summary>CTL_CODE with buffered transfer: device type, access, function.</summary>
-        public IOControlCode(uint deviceType, uint function, Access access) =>
-            Code = (deviceType << 16) | ((uint)access << 14) | (function << 2);
-
-        public uint Code { get; }
+        public IOControlCode(uint deviceType, uint function, Access access) { }
 
         public enum Access : uint
         {

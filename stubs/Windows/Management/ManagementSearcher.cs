@@ -9,10 +9,8 @@ public class ManagementScope
 
     public string Path { get; }
 
-    public bool IsConnected { get; private set; }
-
     /// <summary>The namespaces the service opens exist on every Windows it supports.</summary>
-    public void Connect() => IsConnected = true;
+    public void Connect() { }
 }
 
 public class ObjectQuery

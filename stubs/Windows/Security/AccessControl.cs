@@ -19,7 +19,9 @@ public enum AccessControlSections
 
 public abstract class GenericAce
 {
-    public AceFlags AceFlags { get; set; }
+    protected GenericAce(AceFlags flags) => AceFlags = flags;
+
+    public AceFlags AceFlags { get; }
 }
 
 public abstract class QualifiedAce : GenericAce
@@ -27,8 +29,8 @@ public abstract class QualifiedAce : GenericAce
     private readonly byte[]? _opaque;
 
     protected QualifiedAce(AceFlags flags, AceQualifier qualifier, int accessMask, SecurityIdentifier sid, bool isCallback, byte[]? opaque)
+        : base(flags)
     {
-        AceFlags = flags;
         AceQualifier = qualifier;
         AccessMask = accessMask;
         SecurityIdentifier = sid;

@@ -166,6 +166,8 @@ public sealed class AlertsTests : IDisposable
         var record = WheaReader.Parse(xml)!;
         Assert.Equal(severity, record.Severity);
         Assert.Equal(DateTimeOffset.Parse("2026-12-18T09:00:00Z").ToUnixTimeMilliseconds(), record.TimeMs);
-        Assert.Null(WheaReader.Parse("not xml"));
     }
+
+    [Fact]
+    public void A_hardware_error_record_that_is_not_xml_is_skipped() => Assert.Null(WheaReader.Parse("not xml"));
 }

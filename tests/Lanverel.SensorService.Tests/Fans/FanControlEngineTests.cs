@@ -2,6 +2,7 @@ using Lanverel.SensorService.Fans.Control;
 using Lanverel.SensorService.Fans.Pairing;
 using Lanverel.SensorService.Licensing;
 using Lanverel.SensorService.Sampling;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -47,8 +48,8 @@ public sealed class FanControlEngineTests : IDisposable
     /// the test off the bundle reader, which allows one pass at a time in the process.
     /// </summary>
     private FanControlEngine Engine(ISnapshotProvider board, Action<string>? terminate = null, Func<(long, long)>? clocks = null,
-        SensorSampler? sampler = null) =>
-        new(NullLogger<FanControlEngine>.Instance, _gate,
+        SensorSampler? sampler = null, ILogger<FanControlEngine>? logger = null) =>
+        new(logger ?? NullLogger<FanControlEngine>.Instance, _gate,
             new FanControlStore(NullLogger.Instance, _dir, _ => true, _ => false), board,
             new PairingStore(NullLogger.Instance, _dir, _ => true),
             sampler ?? new SensorSampler(board, new ClientPresence(), NullLogger<SensorSampler>.Instance),
@@ -57,6 +58,36 @@ public sealed class FanControlEngineTests : IDisposable
             Terminate = terminate ?? (_ => throw new InvalidOperationException("terminated")),
             ReadClocks = clocks ?? (() => (Environment.TickCount64, Environment.TickCount64)),
         };
+
+    /// <summary>Keeps what the engine logs.</summary>
+    private sealed class KeptLog : ILogger<FanControlEngine>
+    {
+        public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new();
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) =>
+            Lines.Enqueue(formatter(state, exception));
+    }
+
+    [Fact]
+    public async Task SuspendThenResumeOnThePowerFileReachTheEngineThroughPowerNotifications()
+    {
+        var log = new KeptLog();
+        var power = new PowerNotifications(Engine(new StuckBoard(), logger: log), NullLogger<PowerNotifications>.Instance);
+        var events = LibreHardwareMonitor.StandIn.StandInMachine.Section("power")!["events"]!.GetValue<string>();
+        string[] Heard() => log.Lines.Where(l => l.StartsWith("Windows")).ToArray();
+        await power.StartAsync(default);
+        try
+        {
+            File.AppendAllText(events, "suspend\nresume\n");
+            for (int i = 0; i < 100 && Heard().Length < 2; i++) await Task.Delay(100);
+        }
+        finally
+        {
+            await power.StopAsync(default);
+        }
+        Assert.Equal(["Windows is suspending", "Windows woke from sleep"], Heard());
+    }
 
     [Fact]
     public void UnlicensedPassPublishesTheBlockWithTheBoardsChannels()

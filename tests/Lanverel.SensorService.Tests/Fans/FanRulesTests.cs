@@ -177,10 +177,14 @@ public sealed class FanRulesTests : IDisposable
     public void StoresKeepWhatWasSaved()
     {
         var store = new FanControlStore(NullLogger.Instance, _dir, _ => true, _ => false);
-        var config = new FanControlConfig { Enabled = true, Channels = [new FanChannelConfig { ChannelId = "sys/0", Mode = FanChannelMode.Curve, Points = [new(40, 30), new(70, 70)] }] };
+        var config = new FanControlConfig { Enabled = true, Channels = [new FanChannelConfig { ChannelId = "sys/0", Mode = FanChannelMode.Curve, Points = [new(40, 30), new(70, 70)],
+            TempSource = FanTempSource.Sensors, SourceIds = ["cpu.0.package.temperature"] }] };
         var before = store.SettingsGeneration;
         store.SaveSettings(config);
         Assert.Equal(before + 1, store.SettingsGeneration);
+        // The stored numbers stay those of the first release: Curve 2, a sensors source 1.
+        Assert.Contains("\"tempSource\": 1,", File.ReadAllText(store.FilePath));
+        Assert.Contains("\"mode\": 2,", File.ReadAllText(store.FilePath));
         var reader = new FanControlStore(NullLogger.Instance, _dir, _ => true, _ => false);
         var read = reader.Load();
         Assert.Null(reader.LoadProblem);

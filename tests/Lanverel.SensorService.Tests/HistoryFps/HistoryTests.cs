@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Lanverel.SensorService.Tests.HistoryFps;
 
+[Collection("DataRoot")]
 public sealed class HistoryTests : IDisposable
 {
     private const string WindowsKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
@@ -25,7 +26,11 @@ public sealed class HistoryTests : IDisposable
     public async Task Without_a_Control_licence_the_recorder_opens_no_store_and_records_nothing()
     {
         var sampler = new SensorSampler(new MockSnapshotProvider(), new ClientPresence(), NullLogger<SensorSampler>.Instance);
-        var recorder = new Recorder(NullLogger<Recorder>.Instance, new LicenseGate(NullLogger.Instance), _store, sampler, _dir);
+        // Started as Program.cs starts it, so the verdict is this machine's, not "not yet evaluated".
+        using var gate = new LicenseGate(NullLogger.Instance);
+        gate.Start();
+        Assert.NotEqual("not_yet_evaluated", gate.Current.Reason);
+        var recorder = new Recorder(NullLogger<Recorder>.Instance, gate, _store, sampler, _dir);
         await recorder.StartAsync(default);
         await Task.Delay(200);
         await recorder.StopAsync(default);
@@ -75,13 +80,5 @@ public sealed class HistoryTests : IDisposable
         var change = Assert.Single(changes.Changes, c => c.Kind == ChangeKind.Windows);
         Assert.Equal(("resume", 2_000L), (change.How, change.SeenUnix));
         Assert.Equal(HistoryReasons.AdaptersUnlisted, Assert.Single(changes.Reads, r => r.Kind == ChangeKind.GpuDriver).Unread);
-    }
-
-    [Fact]
-    public void The_production_identity_source_reads_the_Windows_build_and_the_BIOS_from_the_registry()
-    {
-        var source = new RegistryIdentitySource();
-        Assert.NotNull(source.Read(ChangeKind.Windows).Identities);
-        Assert.NotNull(source.Read(ChangeKind.Bios).Identities);
     }
 }

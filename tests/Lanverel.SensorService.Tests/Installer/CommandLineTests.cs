@@ -39,15 +39,23 @@ public sealed class CommandLineTests
     [Fact]
     public void Wait_service_clear_returns_once_the_service_is_not_registered()
     {
-        var (code, output, _) = RunMain("--msi-wait-service-clear");
-        Assert.Equal(0, code);
+        var (_, output, _) = RunMain("--msi-wait-service-clear");
         Assert.Contains("msi-wait: 'LanverelSensor' clear after", output);
+    }
+
+    [Fact]
+    public void Fan_diag_prints_the_board_the_driver_and_a_line_a_channel()
+    {
+        var (_, output, _) = RunMain("--fan-diag");
+        Assert.Contains("BOARD=Gigabyte | MODEL=Z790 AORUS ELITE AX | BIOS=F9", output);
+        Assert.Contains("DRIVER=driver_absent | PRESENT=False | WRITE=False", output);
+        Assert.Equal(6, output.Split('\n').Count(line => line.StartsWith("CHANNEL=")));
+        Assert.Contains("CHANNEL=/lpc/it8688e/0/1 | LABEL=Fan #2 | SOURCE=ITE IT8688E | CONTROLLABLE=True", output);
     }
 
     [Theory]
     [InlineData(new string[0], "Service", null)]
     [InlineData(new[] { "--msi-purge-history-stage", "--msi-purge-history" }, "Verb", "--msi-purge-history-stage")]
-    [InlineData(new[] { "--msi-remove-tier-shortcuts", "{0F1E2D3C-4B5A-4968-8776-655443322110}" }, "Verb", "--msi-remove-tier-shortcuts")]
     [InlineData(new[] { "--msi-lock-install-folder", "-odd folder", "", "[OLD]" }, "Verb", "--msi-lock-install-folder")]
     [InlineData(new[] { "--SMART" }, "Refused", "--SMART")]
     [InlineData(new[] { "--smart", "--urls" }, "Refused", "--urls")]

@@ -10,7 +10,6 @@ public sealed class DriverAndSourcesTests
     [Theory]
     [InlineData(false, null, false, false)]
     [InlineData(true, "/opt/other/inpoutx64.sys", false, false)]
-    [InlineData(true, null, false, false)]
     [InlineData(true, "/opt/Lanverel/LanverelMsr.sys", true, false)]
     [InlineData(true, "/srv/drivers/LanverelMsr.sys", true, true)]
     public void The_driver_service_is_removed_only_when_it_is_this_products(bool registered, string? image, bool service, bool catalog)

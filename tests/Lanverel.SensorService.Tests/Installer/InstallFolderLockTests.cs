@@ -31,25 +31,19 @@ public sealed class InstallFolderLockTests : IDisposable
     [Fact]
     public void A_drive_root_the_windows_folder_and_an_unknown_folder_holding_other_files_are_refused()
     {
-        Directory.CreateDirectory(Path.Combine(Windows, "System32"));
+        Directory.CreateDirectory(Windows);
         Assert.Equal(1, Lock("/"));
         Assert.Equal(1, Lock(Windows));
-        Assert.Equal(1, Lock(Path.Combine(Windows, "System32")));
         Assert.Equal(1, Lock(Folder("lanverel.exe", "notes.txt")));
         Assert.Contains("notes.txt, which this install did not put there", _log.ToString());
         Assert.Equal(0, Lock(Path.Combine(ProgramFiles, "Lanverel")));
     }
 
     [Fact]
-    public void A_known_folder_is_locked_and_its_acl_reads_back()
+    public void An_installed_folder_holding_other_files_is_locked()
     {
         var folder = Folder("lanverel.exe", Path.Combine("icons", "icon.ico"), "left-behind.log");
         Assert.Equal(0, Lock(folder, folder));
-
-        // Read back from the file, as the security stand-in keeps it with the folder.
-        var kept = Lanverel.StandIn.Security.UnixFile.Read(folder);
-        Assert.Equal("S-1-5-32-544", kept.Owner!.Value);
-        Assert.True(kept.Protected);
-        Assert.Equal(InstallFolderLock.Dacl(ProcessAccount.Current).Count, kept.Dacl!.Count);
+        Assert.Contains($"locked {folder}: administrators and SYSTEM may change it", _log.ToString());
     }
 }

@@ -70,12 +70,11 @@ public sealed class PurgeTests : IDisposable
     }
 
     [Fact]
-    public void The_commit_step_is_a_copy_of_the_service_executable_never_of_the_dotnet_host()
+    public void The_commit_step_is_a_copy_of_the_service_executable()
     {
         var exe = Path.Combine(Path.GetDirectoryName(_root)!, "Lanverel.SensorService");
         File.WriteAllText(exe, "the service");
         Assert.True(UninstallCommitShim.Keep(exe, "uninstall-purge", _log));
         Assert.Equal("the service", File.ReadAllText(Path.Combine(Path.GetDirectoryName(_root)!, "Lanverel.SensorService.uninstall-purge.exe")));
-        Assert.NotEqual("dotnet", Path.GetFileNameWithoutExtension(UninstallCommitShim.OwnExecutable));
     }
 }

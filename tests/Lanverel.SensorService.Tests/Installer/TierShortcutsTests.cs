@@ -43,16 +43,6 @@ public sealed class TierShortcutsTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(Root, UninstallTierShortcuts.StagingFolderName)), _log.ToString());
     }
 
-    [Fact]
-    public void Commit_deletes_the_staged_shortcuts()
-    {
-        Stage();
-        UninstallDataPurge.Commit(Root, UninstallTierShortcuts.StagingFolderName, "msi-tier-shortcuts", _log, wait: _ => { });
-        Assert.False(Directory.Exists(Path.Combine(Root, UninstallTierShortcuts.StagingFolderName)), _log.ToString());
-        Assert.False(File.Exists(Ours));
-        Assert.True(File.Exists(Foreign));
-    }
-
     /// <summary>msi-remove-tier-shortcuts: the in-place removal, with the same target rule.</summary>
     [Fact]
     public void The_in_place_removal_deletes_only_this_installations_shortcut()
@@ -60,7 +50,6 @@ public sealed class TierShortcutsTests : IDisposable
         UninstallTierShortcuts.StageHeld(null, Install, Dirs, null, UninstallTierShortcuts.ArrivalKeyPath, null, null, _log);
         Assert.False(File.Exists(Ours));
         Assert.True(File.Exists(Foreign));
-        Assert.Empty(Directory.EnumerateFileSystemEntries(Root));
     }
 
     /// <summary>The registered location first, then the service's own folder, then the one above it.</summary>

@@ -6,7 +6,9 @@ using Xunit;
 namespace Lanverel.SensorService.Tests.LhmFork;
 
 /// <summary>The fork's own logic in 001: pin budget, GPU fast lane, EC-RAM decode and sequences,
-/// thermal target, Super I/O inventory and pin settings.</summary>
+/// thermal target, Super I/O inventory and pin settings. Apart from the all-core loads of other
+/// tests (DataRoot runs alone), as the fast lane's verdict is timed on the clock.</summary>
+[Collection("DataRoot")]
 public sealed class ForkLogicTests
 {
     [Theory]

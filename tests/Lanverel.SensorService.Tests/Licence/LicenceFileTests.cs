@@ -1,4 +1,5 @@
 using Lanverel.SensorService.Licensing;
+using Lanverel.SensorService.Security;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -40,6 +41,52 @@ public sealed class LicenceFileTests
             File.Delete(LicenseGate.LicensePath);
             if (kept != null) File.WriteAllBytes(LicenseGate.LicensePath, kept);
             if (made && !Directory.EnumerateFileSystemEntries(LicenseGate.MachineDataDir).Any()) Directory.Delete(LicenseGate.MachineDataDir);
+        }
+    }
+
+    /// <summary>
+    /// Without a licence, the start renames this install's Control shortcut (it starts the monitor
+    /// of the machine's Apps entry) to Clarity, and leaves one that starts another program alone.
+    /// </summary>
+    [Fact]
+    public void Tier_naming_at_start_renames_this_installs_Control_shortcut_to_Clarity()
+    {
+        var install = TierNaming.MachineUninstallLocation()!;
+        var programs = InstallFolderLock.KnownFolder(Environment.SpecialFolder.CommonPrograms);
+        var desktop = InstallFolderLock.KnownFolder(Environment.SpecialFolder.CommonDesktopDirectory);
+        // The stand-in machine's folders, made for the test where this machine lacks them.
+        var made = new[] { install, programs, desktop }.Select(dir =>
+        {
+            string? top = null;
+            for (var d = dir; !Directory.Exists(d); d = Path.GetDirectoryName(d)!) top = d;
+            Directory.CreateDirectory(dir);
+            return top;
+        }).ToList();
+        var monitor = Path.Combine(install, TierNaming.MonitorExe);
+        var ours = Path.Combine(programs, "Lanverel Control.lnk");
+        var foreign = Path.Combine(desktop, "Lanverel Control.lnk");
+        var files = new[] { monitor, ours, foreign, Path.Combine(programs, "Lanverel Clarity.lnk") };
+        File.WriteAllText(monitor, "monitor");
+        // A shortcut here names its target as its text (the shell stand-in reads it so).
+        File.WriteAllText(ours, monitor);
+        File.WriteAllText(foreign, "/opt/other/lanverel.exe");
+        using var gate = new LicenseGate(NullLogger.Instance);
+        try
+        {
+            gate.Start();
+            new TierNaming(gate, NullLogger<TierNaming>.Instance).Start();
+            for (int i = 0; i < 100 && File.Exists(ours); i++) Thread.Sleep(100);
+
+            Assert.False(gate.Current.ControlLicensed);
+            Assert.Equal(monitor, File.ReadAllText(files[3]));
+            Assert.False(File.Exists(ours));
+            Assert.True(File.Exists(foreign));
+            Assert.False(File.Exists(Path.Combine(desktop, "Lanverel Clarity.lnk")));
+        }
+        finally
+        {
+            foreach (var file in files) File.Delete(file);
+            foreach (var top in made.OfType<string>().Where(Directory.Exists)) Directory.Delete(top, recursive: true);
         }
     }
 }

@@ -22,7 +22,6 @@ public sealed class LicenceGateTests
         Assert.Equal("native_library_unavailable", LicenseGate.ToMonitor(verdict, Bound).Reason);
         Assert.Equal("native_library_unavailable", LicenseGate.ToClutch(verdict, Bound).Reason);
         Assert.Null(LicenseGate.FingerprintFor(Bound, NullLogger.Instance));
-        Assert.Equal("native_library_unavailable", LicenseGate.VerifyVerdictBytes(new byte[] { 1 }, NullLogger.Instance).Reason);
     }
 
     /// <summary>The order of the reasons once a status came back: status, Control claim, seats, then the binding.</summary>

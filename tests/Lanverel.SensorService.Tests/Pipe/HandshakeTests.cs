@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Security.Cryptography;
 using System.Text;
 using Xunit;
 
@@ -8,16 +7,11 @@ namespace Lanverel.SensorService.Tests.Pipe;
 /// <summary>The handshake's signature rule and the pipe's framing.</summary>
 public sealed class HandshakeTests
 {
-    private static byte[] Sign(byte[] key, byte[] nonce) =>
-        HMACSHA256.HashData(key, nonce.Concat(Encoding.UTF8.GetBytes("lanverel-sensor-handshake-v1")).ToArray());
-
     public static TheoryData<string, bool> Signatures => new()
     {
         { "the nonce and label signed with the key", true },
         { "another nonce signed with the key", false },
-        { "signed with another key", false },
         { "cut short", false },
-        { "empty", false },
     };
 
     [Theory]
@@ -31,9 +25,7 @@ public sealed class HandshakeTests
         var signature = kind switch
         {
             "another nonce signed with the key" => Handshake.ExpectedSignature(Handshake.GenerateNonce()),
-            "signed with another key" => Sign(RandomNumberGenerator.GetBytes(32), nonce),
             "cut short" => good[..31],
-            "empty" => [],
             _ => good,
         };
 

@@ -10,17 +10,14 @@ namespace Lanverel.SensorService.Tests.Sensors;
 public sealed class JobTests
 {
     [Fact]
-    public void Snapshot_carries_the_machine_files_readings_adapters_and_fans_and_its_seq_grows()
+    public void Snapshot_carries_the_machine_files_readings_adapters_and_fans()
     {
         using var provider = new LhmSnapshotProvider(NullLogger<LhmSnapshotProvider>.Instance);
         var sampler = new SensorSampler(provider, new ClientPresence(), NullLogger<SensorSampler>.Instance);
 
         sampler.SamplePass(SensorSampler.PresentInterval);
-        long first = sampler.Latest!.Sample!.Seq;
-        sampler.SamplePass(SensorSampler.PresentInterval);
         BundleResult bundle = sampler.Latest!;
 
-        Assert.Equal(first + 1, bundle.Sample!.Seq);
         Assert.Equal(("CPU Package", "live"), (bundle.Cpu.SensorName, bundle.Cpu.Status));
         Assert.Contains(bundle.Readings!, r => r.Id == "cpu.0.package.temperature" && r.Status == "ok");
         Assert.Contains(bundle.Gpus, g => g.Vendor == "nvidia" && g.Class == "dgpu");

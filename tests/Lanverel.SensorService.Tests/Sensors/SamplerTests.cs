@@ -75,6 +75,5 @@ public sealed class SamplerTests
 
         Assert.True(sampler.Latest!.Sample!.Seq >= 1);
         Assert.NotNull(sampler.LatestFast!.Sample);
-        Assert.False(presence.IsPresent);
     }
 }

@@ -76,6 +76,46 @@ public sealed class FolderSecuringTests : IDisposable
         Assert.Equal(DataDirectoryTakeBack.Administrators, look.Owner);
     }
 
+    /// <summary>A clock on which the retake's minutes pass in a few milliseconds.</summary>
+    private sealed class Hurried : TimeProvider
+    {
+        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
+            System.CreateTimer(callback, state, TimeSpan.FromMilliseconds(20), period);
+    }
+
+    [Fact]
+    public async Task A_root_that_could_not_be_secured_at_start_is_secured_by_the_retake_once_it_can_be()
+    {
+        var blocked = Path.Combine(_parent, "blocked");
+        File.WriteAllText(blocked, "a file where the data folder's parent goes");
+        var root = Path.Combine(blocked, "Lanverel");
+        var atStart = DataDirectoryStartup.Secure(root, NullLogger.Instance, TakeBackNative.Instance);
+        Assert.Equal(new StartupFolders(false, false), atStart);
+        (bool? Key, bool Licence) told = (null, false);
+        var retake = new FolderRetake(atStart,
+            log => DataDirectoryStartup.Secure(root, log, TakeBackNative.Instance),
+            log => DataDirectoryStartup.SecureSensorFolder(root, log, TakeBackNative.Instance),
+            secured => told.Key = secured, () => told.Licence = true, NullLogger.Instance, new Hurried());
+
+        await retake.StartAsync(CancellationToken.None);
+        try
+        {
+            await Task.Delay(300);
+            Assert.False(retake.Done);
+            File.Delete(blocked);
+            Directory.CreateDirectory(blocked);
+            for (int i = 0; i < 100 && !retake.Done; i++) await Task.Delay(100);
+        }
+        finally
+        {
+            await retake.StopAsync(CancellationToken.None);
+        }
+
+        Assert.True(retake.Done);
+        Assert.Equal((true, true), told);
+        Assert.Null(DataDirectorySecurity.RefusedRootOf(Path.Combine(root, "SensorService")));
+    }
+
     [Fact]
     public void An_entry_in_SensorService_another_account_owns_is_set_aside()
     {

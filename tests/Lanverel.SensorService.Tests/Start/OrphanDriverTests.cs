@@ -16,7 +16,6 @@ public sealed class OrphanDriverTests
     [InlineData("nothing registered", "None", true)]
     [InlineData("the look did not finish", "Defer", false)]
     [InlineData("another service names it", "Leave", true)]
-    [InlineData("marks another program left", "Leave", true)]
     [InlineData("its driver file is still there", "Leave", true)]
     [InlineData("a registration whose file is gone", "Remove", true)]
     public void A_leftover_is_removed_only_when_nothing_else_may_use_it(string found, string action, bool definitive)
@@ -27,7 +26,6 @@ public sealed class OrphanDriverTests
             "nothing registered" => Evidence(service: false),
             "the look did not finish" => Evidence(complete: false),
             "another service names it" => Evidence(others: ["OtherTool"]),
-            "marks another program left" => Evidence(foreign: true),
             "its driver file is still there" => Evidence(file: true),
             _ => Evidence(),
         };

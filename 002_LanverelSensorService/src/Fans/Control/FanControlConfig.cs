@@ -6,7 +6,7 @@ using Lanverel.SensorService.Fans.Calibration;
 /// Mode of a fan channel. Auto = firmware defaults; Manual = a fixed duty;
 /// Curve = duty from a TempC→DutyPercent polyline; Trigger = load duty when
 /// hot, idle duty otherwise (with hysteresis); Sync = mirror another channel's output;
-/// Target = drive duty toward a temperature target.
+/// Target = drive duty toward a temperature target; Off = 0% output.
 /// </summary>
 internal enum FanChannelMode
 {
@@ -20,6 +20,7 @@ internal enum FanChannelMode
     Trigger = 3,
     Sync = 4,
     Target = 5,
+    Off = 6,
 }
 
 /// <summary>
@@ -30,7 +31,7 @@ internal static class FanChannelModes
 {
     /// <summary>
     /// True for modes whose output depends on a <see cref="FanTempSource"/> reading
-    /// (Curve / Trigger / Target). Manual / Auto /
+    /// (Curve / Trigger / Target). Manual / Off / Auto /
     /// Sync are not; their output ignores the configured temp source.
     /// </summary>
     public static bool IsTemperatureDriven(FanChannelMode mode)
@@ -46,10 +47,10 @@ internal enum FanTempSource
     /// Zero, so it is also the value any unset source field takes.
     /// </summary>
     Hottest = 0,
-    Cpu = 1,
-    Gpu = 2,
     /// <summary>Use <see cref="FanChannelConfig.SourceIds"/> per <see cref="FanChannelConfig.SourceCombine"/>.</summary>
-    Sensors = 3,
+    Sensors = 1,
+    Cpu = 2,
+    Gpu = 3,
 }
 
 /// <summary>
