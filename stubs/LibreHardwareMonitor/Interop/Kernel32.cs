@@ -33,7 +33,7 @@ public static class Kernel32
 
     public readonly struct IOControlCode
     {
-        /// <summary>CTL_CODE with buffered transfer: device type, access, function.</summary>
+        /// <summary>A driver control code; no device here answers one, so it is not computed.</summary>
         public IOControlCode(uint deviceType, uint function, Access access) { }
 
         public enum Access : uint
