@@ -69,9 +69,9 @@ public static class BoardTableFanNames
         }
 
         var name = boardName.Trim().ToUpperInvariant();
-        // Strips trailing short hyphen suffixes one at a time: "B650M PG-CF-5G" loses "-5G", then
-        // "-CF", leaving "B650M PG". Upper-casing first lets lower-case suffixes match the regex.
-        while (s_suffix.IsMatch(name))
+        // Strips one trailing short hyphen suffix: "B650M PG-CF-5G" loses "-5G", leaving
+        // "B650M PG-CF". Upper-casing first lets lower-case suffixes match the regex.
+        if (s_suffix.IsMatch(name))
         {
             name = name.Substring(0, name.LastIndexOf('-'));
         }
