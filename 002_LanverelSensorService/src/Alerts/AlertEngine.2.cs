@@ -374,7 +374,7 @@ internal sealed partial class AlertEngine
         var ids = rule.FanId is null ? _fans.Keys.ToList() : new List<string> { rule.FanId };
         foreach (var id in ids)
         {
-            if (_fans.TryGetValue(id, out var t) && t.ZeroSince is { } zs && t.Expected)
+            if (_fans.TryGetValue(id, out var t) && t.ZeroSince is { } zs && t.Expected && now - t.LastSeenAt <= FanGoneMs)
                 return new MetV(0, "rpm", AlertFacts.FanMet(t.Label, t.Driven, t.LastRpm, t.LastTurningAt),
                     rule with { FanId = id, Label = t.Label }, zs);
         }

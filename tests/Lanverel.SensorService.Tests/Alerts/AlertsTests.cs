@@ -153,6 +153,22 @@ public sealed class AlertsTests : IDisposable
         Assert.Equal(id, (string)fired.Focused!["readingId"]!);
     }
 
+    [Fact]
+    public void A_stopped_fan_that_leaves_the_snapshots_clears_as_gone_and_does_not_fire_again()
+    {
+        var engine = new AlertEngine(new AlertStore(NullLogger.Instance, null));
+        var rule = new AlertRule { Id = "fan", Kind = AlertKinds.FanStopped };
+        AlertInputs Fans(long at, params AlertFan[] fans) => new([], [],
+            new AlertFanInput(fans, at, [new AlertFanChannel("f1", true, false, null, null, null)], false),
+            AlertSmartInput.None, AlertWheaInput.None);
+
+        Assert.Empty(engine.Evaluate([rule], true, Fans(100_000, new AlertFan("f1", "Fan #1", 1200)), 100_000));
+        Assert.Equal("fired", Assert.Single(engine.Evaluate([rule], true, Fans(110_000, new AlertFan("f1", "Fan #1", 0)), 110_000)).Type);
+        // The fan is no longer in the snapshots: a minute on, the rule clears, and stays clear.
+        Assert.Equal("cleared", Assert.Single(engine.Evaluate([rule], true, Fans(175_000), 175_000)).Type);
+        Assert.Empty(engine.Evaluate([rule], true, Fans(180_000), 180_000));
+    }
+
     [Theory]
     [InlineData("<Data Name='ErrorSeverity'>1</Data>", 3, "fatal")]
     [InlineData("<Data Name='ErrorSeverity'>0</Data>", 3, "recoverable")]
