@@ -186,7 +186,7 @@ internal static class FanCurve
         floorPercent = Math.Max(floorPercent, state.StopFloorPercent ?? 0);
 
         var targetDirection = 0;
-        var targetDutyPercent = 0.0;
+        var targetDutyPercent = state.TargetDuty ?? state.LastCommandedDuty ?? 0.0;
 
         // Target is proportional control: each tick steps the duty in proportion to the error,
         // with the elapsed time capped so a late tick does not jump. Above the target the duty
