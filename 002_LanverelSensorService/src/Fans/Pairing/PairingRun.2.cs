@@ -148,7 +148,7 @@ internal sealed class PairingRun
         var started = _samples.Count > 0 && _samples.Values.All(l => now - l[0].T >= PairingRules.Baseline && Flat(Window(l, now)));
         if (!started && now - _phaseSince!.Value < PairingRules.Baseline) return Array.Empty<PairingAction>();
 
-        var before = _samples.ToDictionary(kv => kv.Key, kv => LevelOf(Window(kv.Value, now)), StringComparer.Ordinal);
+        var before = _samples.Where(kv => Window(kv.Value, now).Any()).ToDictionary(kv => kv.Key, kv => LevelOf(Window(kv.Value, now)), StringComparer.Ordinal);
 
         // The first reading of this output is the one it was left at, which is what the result records.
         if (_attempts.Count == 0) _baselineDuty = outputChannel?.MeasuredDutyPercent;
@@ -295,7 +295,7 @@ internal sealed class PairingRun
 
         // A reading that did not come back after the hand-back did not rise because of the raise.
         foreach (var id in attempt.Answers.Keys.ToArray())
-            if (!Settled(id, attempt.Before[id].Noise, now))
+            if (!Settled(id, attempt.Before[id].Noise, now) || Latest(id) is { } up && Answers(attempt.Before[id], up))
             {
                 attempt.Answers.Remove(id);
                 _restless.Add(id);
@@ -513,6 +513,7 @@ internal sealed class PairingRun
         if (!_samples.TryGetValue(id, out var list) || list.Count == 0) return false;
         if (now - list[0].T < PairingRules.SettleWindow) return false;
         var window = list.Where(s => now - s.T <= PairingRules.SettleWindow).Select(s => s.Rpm).ToArray();
+        if (window.Length < 2) return false;
         // Average 3000 with noise 40 allows max(60, 50, 40) = 60 rpm.
         var allowed = Math.Max(Math.Max(0.02 * window.Average(), 50), noise);
         return window.Length >= 2 && window.Max() - window.Min() <= allowed;
