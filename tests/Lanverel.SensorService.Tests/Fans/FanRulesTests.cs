@@ -129,6 +129,23 @@ public sealed class FanRulesTests : IDisposable
         Assert.Equal(raw.Single(c => c.ChannelId == "/lpc/it8688e/0/3").Rpm, shown.Single(c => c.ChannelId == "/lpc/it8688e/0/2").Rpm);
     }
 
+    [Fact]
+    public void PairingRunRaisesAnOutputAfterAReadingGoesQuiet()
+    {
+        static FanControlChannel Channel(string id, bool controllable, int? rpm) =>
+            new(id, id, "chip", controllable, controllable ? 40 : null, rpm, false, null, null, null, true, false, null, false, false);
+        var run = new PairingRun(["o/0"]);
+        var at = T0;
+        var raised = false;
+        // The second reading answers twice, then reads nothing for the rest of the run.
+        for (var i = 0; i < 80 && !raised; i++, at += PairingRules.Step)
+        {
+            var actions = run.Step(at, [Channel("o/0", true, 1000), Channel("o/1", false, i < 2 ? 800 : null)]);
+            raised = actions.Any(a => a.Kind == PairingActionKind.Raise && a.OutputId == "o/0");
+        }
+        Assert.True(raised, run.AbortReason);
+    }
+
     [Theory]
     // a pump barely rises from a fast baseline; a case fan nearly doubles; the board's name alone
     [InlineData(2000, 2300, "Fan #5", "signature")]

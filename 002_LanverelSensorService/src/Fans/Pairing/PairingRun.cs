@@ -254,7 +254,8 @@ internal sealed class PairingRun
         if (!Ready() && now - _phaseSince!.Value < PairingRules.Baseline) return Array.Empty<PairingAction>();
 
         // The speeds as they read at that moment.
-        var before = _samples.ToDictionary(kv => kv.Key, kv => LevelOf(Window(kv.Value, now)), StringComparer.Ordinal);
+        var before = _samples.Where(kv => Window(kv.Value, now).Any())
+            .ToDictionary(kv => kv.Key, kv => LevelOf(Window(kv.Value, now)), StringComparer.Ordinal);
         // The duty the output was at before the first pass, for the narration.
         if (_attempts.Count == 0) _baselineDuty = outputChannel?.MeasuredDutyPercent;
         // A duty of 70% or more concludes without raising.
@@ -822,6 +823,7 @@ internal sealed class PairingRun
         if (!_samples.TryGetValue(id, out var list) || list.Count == 0) return false;
         if (now - list[0].At < PairingRules.SettleWindow) return false;
         var recent = list.Where(s => now - s.At <= PairingRules.SettleWindow).Select(s => s.Rpm).ToArray();
+        if (recent.Length < 2) return false;
         // The band is the largest of 2% of the mean, 50 rpm and the given noise: mean 1000 with
         // noise 30 gives 50.
         var band = Math.Max(Math.Max(0.02 * recent.Average(), 50), noise);
