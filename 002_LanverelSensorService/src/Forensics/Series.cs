@@ -61,7 +61,7 @@ internal sealed class Series
     /// <summary>
     /// Every point, in order, that falls within [from, to].
     ///
-    /// When no point falls inside the window, yields the value already in force at
+    /// It also yields the value already in force at
     /// <paramref name="fromMs"/>, because a state that held across the start of the
     /// window must count as present inside it.
     /// </summary>
@@ -75,11 +75,10 @@ internal sealed class Series
         {
             var p = Points[i];
             if (p.TMs > toMs) break;
-            // The point in force at fromMs is skipped here. It is only yielded by the fallback
-            // below, when no point lands inside the window.
-            if (p.TMs < fromMs) continue;
+            // The point in force at fromMs is yielded at fromMs, since its value holds into the
+            // window.
             any = true;
-            yield return p;
+            yield return p.TMs < fromMs ? new Point(fromMs, p.Value) : p;
         }
         // When the series starts after fromMs, nothing is yielded and every query on the window
         // returns null.
