@@ -244,13 +244,15 @@ internal sealed class RunRecorder : BackgroundService, IFpsRunSink
     /// <summary>A captured game's surface went quiet; end the run only when it was a present run.</summary>
     public void RunEnded(string reason)
     {
+        long id;
         lock (_lock)
         {
             // The trigger check takes the lock, but Stop takes it again itself, so the lock is
             // released before the call.
             if (_active?.Trigger != TriggerPresent) { return; }
+            id = _active.Id;
         }
-        Stop(reason);
+        Stop(reason, id);
     }
 
     /// <summary>
