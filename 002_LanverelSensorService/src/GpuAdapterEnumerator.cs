@@ -233,7 +233,7 @@ internal static class GpuAdapterEnumerator
         {
             long v => v,
 
-            int v => v,
+            int v => (uint)v,
 
             byte[] bytes when bytes.Length >= 8 => BitConverter.ToInt64(bytes, 0),
 
