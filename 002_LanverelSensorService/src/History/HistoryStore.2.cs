@@ -82,6 +82,8 @@ internal sealed class HistoryStore : IDisposable
             Mode = SqliteOpenMode.ReadWriteCreate,
         };
         var conn = new SqliteConnection(csb.ToString());
+        try
+        {
         conn.Open();
         using (var cmd = conn.CreateCommand())
         {
@@ -127,6 +129,13 @@ internal sealed class HistoryStore : IDisposable
                 ) WITHOUT ROWID;
                 """;
             cmd.ExecuteNonQuery();
+        }
+        }
+        catch
+        {
+            conn.Dispose();
+            SqliteConnection.ClearPool(conn);
+            throw;
         }
         _conn = conn;
         _dir = dir;
