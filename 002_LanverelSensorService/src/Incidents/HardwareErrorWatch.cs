@@ -42,9 +42,10 @@ internal sealed class HardwareErrorWatch : IDisposable
             return true;
         }
 
+        EventLogWatcher? watcher = null;
         try
         {
-            var watcher = new EventLogWatcher(new EventLogQuery(
+            watcher = new EventLogWatcher(new EventLogQuery(
                 "System", PathType.LogName, Query));
             // The handler is attached before Enabled is set, so records arriving as soon as the
             // watch begins are delivered.
@@ -57,6 +58,7 @@ internal sealed class HardwareErrorWatch : IDisposable
         }
         catch (Exception ex)
         {
+            watcher?.Dispose();
             _logger?.LogWarning(ex, "incidents: the hardware-error log cannot be watched; that trigger is off");
             return false;
         }
