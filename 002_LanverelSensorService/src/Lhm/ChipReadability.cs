@@ -364,7 +364,7 @@ internal static class ChipReadability
                 // arrive inside the quiet minute are therefore only reflected in the next logged
                 // total.
                 s_keepAliveFailuresSeen = failures;
-                if (nowMs - s_keepAliveLoggedAtMs >= 60_000)
+                if (s_keepAliveLoggedAtMs == long.MinValue || nowMs - s_keepAliveLoggedAtMs >= 60_000)
                 {
                     s_keepAliveLoggedAtMs = nowMs;
                     s_log.LogWarning(
