@@ -25,7 +25,7 @@ internal static class GpuAdapterPerfDataReader
     /// Caps the adapter buffer, so at most 16 adapters are ever examined.
     /// </summary>
     private const int MaxEnumAdapters = 16;
-    private const uint KMTQAITYPE_ADAPTERPERFDATA = 76;
+    private const uint KMTQAITYPE_ADAPTERPERFDATA = 62;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_ENUMADAPTERS2
@@ -79,9 +79,10 @@ internal static class GpuAdapterPerfDataReader
     [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_ADAPTER_PERFDATA
     {
-        public uint MemoryFrequency;
-        public uint MaxMemoryFrequency;
-        public uint MaxMemoryFrequencyOC;
+        public uint PhysicalAdapterIndex;
+        public ulong MemoryFrequency;
+        public ulong MaxMemoryFrequency;
+        public ulong MaxMemoryFrequencyOC;
         public ulong MemoryBandwidth;
         public ulong PCIEBandwidth;
         public uint FanRPM;
@@ -109,7 +110,7 @@ internal static class GpuAdapterPerfDataReader
     public static float? ReadHottestTemperatureC() => ReadPrimaryPerfData().TemperatureC;
 
     /// <summary>
-    /// Single-pass D3DKMT enum + per-adapter Q=76 PerfData query. Returns the sample of the hottest
+    /// Single-pass D3DKMT enum + per-adapter Q=62 PerfData query. Returns the sample of the hottest
     /// adapter that reports a positive temperature. Memory clock and fan RPM are opportunistic.
     /// </summary>
     public static GpuPerfDataSample ReadPrimaryPerfData()
