@@ -18,7 +18,7 @@ internal static class GpuAdapterPerfDataReader
     /// Sizes the enumeration buffer and is passed in as its capacity.
     /// </summary>
     private const int MaxEnumAdapters = 16;
-    private const uint KMTQAITYPE_ADAPTERPERFDATA = 76;
+    private const uint KMTQAITYPE_ADAPTERPERFDATA = 62;
 
     private static readonly ILogger s_log = ServiceLog.For(typeof(GpuAdapterPerfDataReader));
 
@@ -76,9 +76,10 @@ internal static class GpuAdapterPerfDataReader
     [StructLayout(LayoutKind.Sequential)]
     private struct D3DKMT_ADAPTER_PERFDATA
     {
-        public uint MemoryFrequency;
-        public uint MaxMemoryFrequency;
-        public uint MaxMemoryFrequencyOC;
+        public uint PhysicalAdapterIndex;
+        public ulong MemoryFrequency;
+        public ulong MaxMemoryFrequency;
+        public ulong MaxMemoryFrequencyOC;
         public ulong MemoryBandwidth;
         public ulong PCIEBandwidth;
         public uint FanRPM;
