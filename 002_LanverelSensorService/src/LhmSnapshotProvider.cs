@@ -242,6 +242,8 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
         bool borrowedBoard = BorrowedChipIds.HoldsBoard(machine.BoardVendor, machine.BoardModel);
         lock (_computerLock)
         {
+            if (_disposed)
+                return Array.Empty<FanControlChannel>();
             foreach (IHardware hw in Walk(_computer.Hardware))
             {
                 if (!CanCarryFans(hw.HardwareType)) continue;
@@ -655,6 +657,13 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
         lock (_computerLock)
         {
             timer.Mark("lock-wait");
+            if (_disposed)
+            {
+                sampledAtQpc = Stopwatch.GetTimestamp();
+                long lockedDisposedFinishedQpc;
+                return SensorBundleReader.Read(
+                    null, "provider_disposed", 0, out lockedDisposedFinishedQpc);
+            }
 
             int settleMs = _settled ? 0 : FirstReadSettleMs;
             string? gpuHoldReason = null;
@@ -978,8 +987,11 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
         if (_disposed) return;
         _disposed = true;
         try { _adapterWatcher?.Dispose(); } catch { /* already torn down */ }
-        TryClose(_computer);
-        CloseIsaBus();
+        lock (_computerLock)
+        {
+            TryClose(_computer);
+            CloseIsaBus();
+        }
         try { NvapiReader.Unload(); } catch { /* share already clear */ }
         try { AdlReader.Shutdown(); } catch { /* share already clear */ }
     }
@@ -1032,7 +1044,7 @@ internal sealed partial class LhmSnapshotProvider : Lanverel.SensorService.Fans.
     {
         hardware = null;
         controlSensor = null;
-        if (_computer is null) return null;
+        if (_computer is null || _disposed) return null;
 
         int split = channelId.LastIndexOf('/');
         if (split <= 0) return null;
