@@ -136,11 +136,11 @@ internal static class MemorySpdReader
     {
         if (string.IsNullOrEmpty(partNumber)) return null;
         // Take the first plausible 4-digit DDR speed.
-        foreach (Match m in Regex.Matches(partNumber, @"\d{4}"))
+        foreach (Match m in Regex.Matches(partNumber, @"\d{4}(?!\d)"))
         {
             // The first 4-digit run from 1600 to 8400 wins, and later runs are ignored. For
             // example, "DDR4-3200" gives 3200 and "2933MHz" gives 2933. Digit runs are taken left
-            // to right without overlap.
+            // to right, and only the last four digits of each run are considered.
             if (uint.TryParse(m.Value, out uint v) && v >= 1600 && v <= 8400)
                 return v;
         }
@@ -168,11 +168,11 @@ internal static class MemorySpdReader
 
     private static string? DdrGeneration(uint smbiosType)
     {
-        // Win32_PhysicalMemory.SMBIOSMemoryType (DMTF): 20=DDR, 21=DDR2, 24=DDR3, 26=DDR4, 34/35=DDR5.
+        // Win32_PhysicalMemory.SMBIOSMemoryType (DMTF): 18=DDR, 19=DDR2, 24=DDR3, 26=DDR4, 34/35=DDR5.
         return smbiosType switch
         {
-            20 => "DDR",
-            21 => "DDR2",
+            18 => "DDR",
+            19 => "DDR2",
             24 => "DDR3",
             26 => "DDR4",
             34 or 35 => "DDR5",
