@@ -249,8 +249,8 @@ internal static class MemorySpdReader
 
     private static string? DdrGeneration(uint smbiosType) => smbiosType switch
     {
-        20 => "DDR",
-        21 => "DDR2",
+        18 => "DDR",
+        19 => "DDR2",
         24 => "DDR3",
         26 => "DDR4",
         34 => "DDR5",
