@@ -160,7 +160,7 @@ internal class Program
                     {
                         // This tool can run from the same executable, so its own process can match
                         // the name. Killing it would end the wait before the service clears.
-                        if (p.Id == selfId) continue;
+                        if (p.Id == selfId) { p.Dispose(); continue; }
                         try
                         {
                             Console.WriteLine($"[msi-wait] terminating lingering old service process pid {p.Id}.");
