@@ -58,6 +58,10 @@ internal sealed class FolderRetake : BackgroundService
     /// Counts attempts that threw; it serves only to thin out the warnings.
     /// </summary>
     private int _failures;
+    /// <summary>
+    /// Held for the whole of an attempt, so the tick and the app's button never run one at the same time.
+    /// </summary>
+    private readonly object _gate = new();
 
     internal FolderRetake(
         StartupFolders atStart,
@@ -144,6 +148,14 @@ internal sealed class FolderRetake : BackgroundService
     /// </remarks>
     /// <returns>True when this attempt secured the data folder; false when it did not, or nothing was left to do.</returns>
     internal bool TryOnce()
+    {
+        lock (_gate)
+        {
+            return TryOnceHeld();
+        }
+    }
+
+    private bool TryOnceHeld()
     {
         if (Done)
         {
