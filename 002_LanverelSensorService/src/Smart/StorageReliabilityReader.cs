@@ -36,7 +36,7 @@ internal static class StorageReliabilityReader
             scope.Connect();
 
             using var searcher = new ManagementObjectSearcher(scope,
-                new ObjectQuery("SELECT DeviceId, FriendlyName, BusType, HealthStatus FROM MSFT_PhysicalDisk"));
+                new ObjectQuery("SELECT ObjectId, DeviceId, FriendlyName, BusType, HealthStatus FROM MSFT_PhysicalDisk"));
             using var disks = searcher.Get();
 
             foreach (ManagementObject disk in disks)
@@ -63,7 +63,8 @@ internal static class StorageReliabilityReader
                         // reads only the first one. Any exception from the association or its
                         // property reads is swallowed just here, so the disk still gets an entry
                         // with null wear and hours.
-                        foreach (ManagementBaseObject counter in disk.GetRelated("MSFT_StorageReliabilityCounter"))
+                        using var related = disk.GetRelated("MSFT_StorageReliabilityCounter");
+                        foreach (ManagementBaseObject counter in related)
                         {
                             using (counter)
                             {
