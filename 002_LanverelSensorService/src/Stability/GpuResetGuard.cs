@@ -218,7 +218,7 @@ internal sealed class GpuResetGuard
         lock (_lock)
         {
             long now = Environment.TickCount64;
-            if (now - _lastRefreshTicks < (long)RefreshCooldown.TotalMilliseconds) return;
+            if (_lastRefreshTicks != long.MinValue && now - _lastRefreshTicks < (long)RefreshCooldown.TotalMilliseconds) return;
             if (Interlocked.CompareExchange(ref _refreshInFlight, 1, 0) != 0) return;
             // The cooldown counts from when the refresh is claimed. RefreshNow later overwrites
             // this with the time the read completed.
