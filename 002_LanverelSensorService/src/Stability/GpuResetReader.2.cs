@@ -62,7 +62,7 @@ internal sealed class GpuResetReader
             "TimeCreated[@SystemTime>='" + Iso(since) + "']]]",
             ev => events.Add(new ResetEvent(
                 ToUtc(ev.TimeCreated), ResetKind.DisplayRecovered,
-                FirstToken(ev.FormatDescription()))));
+                FirstToken(SafeDescribe(ev)))));
         // This filter accepts Event 1001 from any provider. The description text below picks out
         // the LiveKernelEvent reports.
         any |= TryQuery("Application",
