@@ -130,9 +130,9 @@ internal sealed class GpuResetReader
             var systemRead = TryQuery("System", DisplayResetsXPath(now - Lookback),
                 ev =>
                 {
-                    // FormatDescription is called directly here, so if it throws, TryQuery skips
-                    // this one event; an unmatched description leaves the application name null.
-                    var app = FirstToken(ev.FormatDescription());
+                    // A description that cannot be rendered or matched leaves the application
+                    // name null; the reset is still counted.
+                    var app = FirstToken(SafeDescribe(ev));
                     events.Add(new ResetEvent(ToUtc(ev.TimeCreated), ResetKind.DisplayRecovered, app,
                         null, null, null));
                 });
@@ -472,7 +472,8 @@ internal sealed class GpuResetReader
     /// Formats with milliseconds and a trailing Z for the XPath SystemTime comparison; the caller
     /// must pass a UTC value, since the kind is not checked.
     /// </summary>
-    private static string Iso(DateTime utc) => utc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+    private static string Iso(DateTime utc) =>
+        utc.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>
     /// A record without TimeCreated is stamped with the current time, so it lands inside every
