@@ -192,7 +192,7 @@ internal class Program
                     {
                         // This tool runs from the same executable, so its own process must be
                         // skipped.
-                        if (pOld.Id == me) continue;
+                        if (pOld.Id == me) { pOld.Dispose(); continue; }
                         try
                         {
                             Console.WriteLine($"msi-wait: terminating lingering old service process pid {pOld.Id}.");
