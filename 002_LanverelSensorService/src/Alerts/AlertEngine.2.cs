@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace Lanverel.SensorService.Alerts;
 
 // =====================================================================
-// The rule engine — spec §6.
+// The rule engine.
 //
 // Every rule, every sweep (~1 s), Service thread, nothing awaits:
 //
@@ -53,8 +53,7 @@ internal sealed partial class AlertEngine
     /// How long the collector serves a stopped fan before letting it go.
     private const long FanGoneMs = 60_000;
 
-    /// The SSD thermal hysteresis margin (decision 2 — the brief left it to the
-    /// implementer): stay active until current < limit - margin; above that the
+    /// The SSD thermal hysteresis margin: stay active until current < limit - margin; above that the
     /// condition is still met (active stays). The firmware limit is
     /// not an invariant, so the margin is the safety floor.
     public const double NvmeClearMarginC = 2.0;
@@ -69,12 +68,12 @@ internal sealed partial class AlertEngine
     private bool _readingsPublishedBefore;
 
     // Smart-drive change detection state. Baseline survives restart through the log;
-    // each read is processed once, gated by its ReadAt (decision 3).
+    // each read is processed once, gated by its ReadAt.
     private long? _smartSeenAt;
     private (long SnapshotMs, List<SmartChangeRow> Rows, bool First)? _smartChanges;
 
     // Hardware error feed state. The cursor and count survive restart through the
-    // log (decision 2); each read is processed once, gated by its ReadAt (decision 3).
+    // log; each read is processed once, gated by its ReadAt.
     private long? _hardwareSeenAt;
     private (long SnapshotMs, int New, JsonObject? Evidence, string Level, bool First)? _hardwareNew;
 
@@ -86,7 +85,7 @@ internal sealed partial class AlertEngine
         _newId = newId ?? (() => "al-" + Guid.NewGuid().ToString("N")[..12]);
     }
 
-    // --- Fed once per sweep, before rules (spec §6.3) ------------------------
+    // --- Fed once per sweep, before rules ------------------------------------
     // Remembers which fans are turning and which channels are expected to stay
     // still. A zero reading's meaning is context, not level: a channel the service
     // drives (Controllable, NOT Auto, nothing blocking it) is one whose stop
@@ -178,7 +177,7 @@ internal sealed partial class AlertEngine
 
     // Drives that appeared later have no baseline and stay quiet that sweep.
     // Rows are rebuilt from current drives every sweep; Unavailable drives
-    // contribute no rows. Each read is processed once, gated by ReadAt (decision 3).
+    // contribute no rows. Each read is processed once, gated by ReadAt.
     private void FeedSmart(AlertSmartInput s)
     {
         if (s.Drives is null || s.ReadAt is not { } seen || seen == _smartSeenAt) return;
@@ -527,7 +526,7 @@ internal sealed partial class AlertEngine
         _ => Waiting("unknown-kind"),
     };
 
-    /// Honest running peak (spec §6.5.1): the worst value seen while active,
+    /// Honest running peak: the worst value seen while active,
     /// kind-appropriate — value-below records its running MINIMUM, never a max.
     private static double? PeakOf(AlertRule rule, double? current, double? value)
     {
@@ -706,7 +705,7 @@ internal sealed partial class AlertEngine
     {
         var rules = AlertRule.ForTier(allRules, control);
         var events = new List<AlertEngineEvent>();
-        FeedPresence(inputs, now); // after evaluate's inputs, before rules — §11
+        FeedPresence(inputs, now); // after evaluate's inputs, before rules
         FeedFans(inputs.Fans);     // and ahead of every rule, fan-stopped among them
 
         // Smart-drives and hardware error feeds: process only once per matching snapshot.
@@ -761,7 +760,7 @@ internal sealed partial class AlertEngine
     }
 
     /// <summary>
-    /// Restart wipes state only (spec §2.4): a met-but-not-yet-fired sustain
+    /// Restart wipes state only: a met-but-not-yet-fired sustain
     /// clock is gone, a still-met rule re-fires after another full sustain, a
     /// now-clear rule writes nothing. Active records stay open in the log — no
     /// new record appears for them, no clear either.
@@ -802,19 +801,19 @@ internal sealed partial class AlertEngine
         public RuleState(string ruleId) => Status = new AlertRuleStatus(ruleId, "clear", null);
     }
 
-    /// <summary>A fan's own zero window (spec §6.3), timed on the snapshot's stamps.</summary>
+    /// <summary>A fan's own zero window, timed on the snapshot's stamps.</summary>
     private sealed class FanTrack
     {
         public string Label = "";
         public long? LastTurningAt;  // the snapshot's `at` when this fan's rpm last read > 0
         public int? LastRpm;
-        public long? ZeroSince;      // that `at` when it was first seen at 0 — not now (spec §6.3)
+        public long? ZeroSince;      // that `at` when it was first seen at 0 — not now
         public bool Expected;        // the zero counts: a driven channel, or a fan seen turning just before
         public bool Driven;          // service owns the output
         public long LastSeenAt;
     }
 
-    /// <summary>One reading's presence through the snapshot stream (spec §11).</summary>
+    /// <summary>One reading's presence through the snapshot stream.</summary>
     private sealed class Presence
     {
         public string Label = "";

@@ -19,7 +19,7 @@ using Microsoft.Extensions.Logging;
 namespace Lanverel.SensorService.Fps;
 
 /// <summary>
-/// The run recorder (FPS-1): records hardware readings and frame points of a run into an SQLite run database, and owns and prunes that database.
+/// The run recorder records hardware readings and frame points of a run into an SQLite run database, and owns and prunes that database.
 ///
 /// It subscribes to <see cref="SensorSampler.SampleReady"/> and <see cref="SensorSampler.FastSampleReady"/>: for as long as a run is
 /// active, each reading becomes a point stamped on the run's timeline. Frame points arrive through <see cref="IFpsRunSink"/>.
@@ -237,7 +237,7 @@ internal sealed class RunRecorder : BackgroundService, IFpsRunSink
         }
     }
 
-    /// <summary>One capture's frame counters for the run in progress, on the capture clock (FPS-4).</summary>
+    /// <summary>One capture's frame counters for the run in progress, on the capture clock.</summary>
     public void FramePoints(IReadOnlyList<(long Qpc, string MetricId, float Value)> points)
         => IngestPoints(LaneFrame, points);
 
@@ -339,7 +339,7 @@ internal sealed class RunRecorder : BackgroundService, IFpsRunSink
 
     /// <summary>
     /// Ends the active run, if any: flushes the pending chunks, closes it, stores its summary (so history needs nothing derived),
-    /// then prunes the control store's runs beyond <see cref="Retention"/> (FPS-6). Returns the ended run, or null.
+    /// then prunes the control store's runs beyond <see cref="Retention"/>. Returns the ended run, or null.
     /// With <paramref name="onlyId"/> the stop is conditional: only the run with that id ends, so a cap that fired for a run
     /// already stopped and replaced ends nothing; a mismatch returns null with the new run untouched.
     /// </summary>

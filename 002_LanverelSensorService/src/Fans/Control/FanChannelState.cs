@@ -10,43 +10,42 @@
 using System;
 
 /// <summary>Interaction models 3 + 4 — lanverel.fans.channels[], lanverel.fans.take_back. The per-channel
-/// view promoted and extended (got-plan §7 C), and the App's re-assertion action.</summary>
+/// view promoted and extended, and the App's re-assertion action.</summary>
 namespace Lanverel.SensorService.Fans.Control;
 
 /// <summary>One named fan channel in the fans channel model (interaction model 3) — plus the two fields the
-/// server fills: the RPM reading identity, and the floor rows the fans controller reads (got-plan §6).
+/// server fills: the RPM reading identity, and the floor rows the fans controller reads.
 /// Current fan-control answered "can we set this" with one boolean (<c>CpuFanSkipReason</c> non-null or an
 /// empty <c>ControllableHeaders</c>) — model 3 answers "can we watch and set this channel, and can we take
 /// back", per channel, and supersedes the trinary.</summary>
 internal sealed record FanChannelState
 {
     /// <summary>The stable channel key: the physical FAN header on a known model (<c>"45"</c>..<c>"50"</c>),
-    /// or a synthetic <c>"&lt;product&gt;:&lt;name&gt;"</c> id off the lab unit (AC-042). The bridge answers this key
+    /// or a synthetic <c>"&lt;product&gt;:&lt;name&gt;"</c> id off the lab unit. The bridge answers this key
     /// from <c>lanverel.fans.set</c> and echoes it in every channel in this answer.</summary>
     public string ChannelId { get; init; } = "";
 
-    /// <summary>The flat fan-channel reading's id in the sensors set — <c>"&lt;device&gt;::fans::&lt;remote-key&gt;"</c>
-    /// (got-plan §6). The fan curves screen's RPM is just this reading's old-state value; "who watches
+    /// <summary>The flat fan-channel reading's id in the sensors set — <c>"&lt;device&gt;::fans::&lt;remote-key&gt;"</c>.
+    /// The fan curves screen's RPM is just this reading's old-state value; "who watches
     /// temperature sources" asks whether this id is named in any group member.</summary>
     public string? RpmReadingId { get; init; }
 
-    /// <summary>The header's name, as the hardware calls it (Q-051: "Channel {N}" out of the catalog) — the
+    /// <summary>The header's name, as the hardware calls it ("Channel {N}" out of the catalog) — the
     /// App shows <c>Label</c> on every replica verbatim.</summary>
     public string Label { get; init; } = "";
 
     /// <summary>The backend, named from <c>lanverel.sensors</c>'s vocabulary. <c>"ec"</c> when
-    /// <see cref="Controllable"/>; <c>kernel-driver</c>/<c>gpu-driver</c>/<c>unknown</c> is visibility-only, never writable
-    /// (US-207).</summary>
+    /// <see cref="Controllable"/>; <c>kernel-driver</c>/<c>gpu-driver</c>/<c>unknown</c> is visibility-only, never writable.</summary>
     public string Source { get; init; } = "";
 
     /// <summary>Whether this channel accepts a duty write — the bridge's per-header verdict (the ASUS Q-equivalent
-    /// whitelist on the asus-ec branch; lhm-spans-15 on the lab branch). Replaces the trinary's
-    /// <c>CpuFanSkipReason</c> — fewer backend codes, bounded role vocabulary (got-plan §7 C).</summary>
+    /// whitelist on the asus-ec branch, and its lab-branch counterpart). Replaces the trinary's
+    /// <c>CpuFanSkipReason</c> — fewer backend codes, bounded role vocabulary.</summary>
     public bool Controllable { get; init; }
 
     /// <summary>The device family this channel lives on — <c>"motherboard"</c> today (the live source is closed at
-    /// N == 1); promoted in the same atomic wave as the visible board row and the chassis catalog entry
-    /// (plan §7 C, Q-013). Never hardcode this client-side.</summary>
+    /// N == 1); promoted in the same atomic wave as the visible board row and the chassis catalog entry.
+    /// Never hardcode this client-side.</summary>
     public string? DeviceClass { get; init; }
 
     /// <summary>
@@ -57,7 +56,7 @@ internal sealed record FanChannelState
     /// </summary>
     public FanChannelPairing Pairing { get; init; }
 
-    /// <summary>Tach derived-by-running, named for the UI (Q-054) — LibreHardwareMonitor "shows the tach inside the
+    /// <summary>Tach derived-by-running, named for the UI — LibreHardwareMonitor "shows the tach inside the
     /// motherboard device because it is the same chip." Present (non-null) exactly when the tach reading lives OUTSIDE
     /// this <c>device-class</c> — on the motherboard device for a <c>chassis</c> channel; <c>null</c> when the tach is on
     /// this channel's own device.</summary>
@@ -126,25 +125,25 @@ internal sealed record FanChannelState
     /// </summary>
     public FanHeader? Header { get; init; }
 
-    /// <summary>The proven stop-floor percent (got-plan §6) — null until the bench sweep measures one; where
+    /// <summary>The proven stop-floor percent — null until the bench sweep measures one; where
     /// <c>hold-current-percent</c> falls back when it has no current percent to hold, and where a hold that can
-    /// never find one floors (AC-055). Way bench fact for asus-ec / W620ACV6: floor 25%, conservative between
-    /// the observed silent 23.5% and noisy 29.7% (DECISIONS/0002).</summary>
+    /// never find one floors. Way bench fact for asus-ec / W620ACV6: floor 25%, conservative between
+    /// the observed silent 23.5% and noisy 29.7%.</summary>
     public int? StopFloorPercent { get; init; }
 
     /// <summary>The temperature this channel's driver acts on, °C — null when this channel has no curve
-    /// (<c>monitor</c>), or before the CPU-family probes have acted (got-plan §7 G). Temperature-tracking
+    /// (<c>monitor</c>), or before the CPU-family probes have acted. Temperature-tracking
     /// drivers publish their decision honestly; curve-chasing drivers publish their HUB demand (what the CPU
     /// decision consumes), not a per-channel temperature in the same slot.</summary>
     public double? DrivingTempC { get; init; }
 
-    /// <summary>Whether this channel is inside a cpu-fan emergency override (US-210). Inside one, the channel's
+    /// <summary>Whether this channel is inside a cpu-fan emergency override. Inside one, the channel's
     /// emergency duty leads this show — <see cref="TargetDutyPercent"/> and, for a targeted channel,
     /// <see cref="CurveDutyPercent"/> both carry that duty, because it IS what the flex is set to and the duty
     /// every restore returns the channel to; <see cref="DrivingTempC"/> stays the sensor reading that chose it.</summary>
     public bool EmergencyOverride { get; init; }
 
-    /// <summary>The driver's behaviour for this channel (got-plan §12) — one of, bounded by
+    /// <summary>The driver's behaviour for this channel — one of, bounded by
     /// <c>docs/CONTRACT.md</c>:
     /// <list type="bullet">
     ///   <item><c>discrete-cpu-steps</c> — the CPU-tied channel writing discrete temperature-decided steps;</item>
@@ -152,14 +151,14 @@ internal sealed record FanChannelState
     ///       mode — so Auto holds the controller's current percent inside its envelope (or floors when there
     ///       is none), the CPU controller's one floor writer, and a chassis mirror rides along;</item>
     ///   <item><c>one-writer-sweep</c> — a floor-less CPU-tied channel riding one writer per sample;</item>
-    ///   <item><c>follow-cpu</c> — a chassis-class channel mirroring the CPU fan's MEASURED duty (US-205 path a)
+    ///   <item><c>follow-cpu</c> — a chassis-class channel mirroring the CPU fan's MEASURED duty
     ///       while Auto;</item>
     ///   <item><c>curve-to-enclosure-sensor</c> — a chassis-class channel driving its own curve from an
-    ///       enclosure/board temperature probe (europa Q4);</item>
+    ///       enclosure/board temperature probe;</item>
     ///   <item><c>monitor-only</c> — read-only, no curve.</item>
     /// </list>
-    /// Replaces AC-052's inferred label: AC-052's reconciliation held CTS-parity BEFORE shipping, so these
-    /// labels describe a behaviour the build ships (got-plan §7 C, §12 row 3). Null = unknown.</summary>
+    /// Replaces an inferred label: the reconciliation held CTS-parity BEFORE shipping, so these
+    /// labels describe a behaviour the build ships. Null = unknown.</summary>
     public string? Behaviour { get; init; }
 
     /// <summary>For follow channels, the canonical <c>cpu-fan</c> catalog channel label named by the server —
@@ -170,30 +169,30 @@ internal sealed record FanChannelState
 
     /// <summary>The signals this channel WOULD use that are unusable right now — reading registry indexes or
     /// labels in English, as in <c>"temperature-sensors:cpu-soc-temp"</c> (the sensor came up but no longer answers)
-    /// or <c>"cpu-fan-channels"</c> (the group was deleted or its identity words no longer name one). Rule 8a's fallback
+    /// or <c>"cpu-fan-channels"</c> (the group was deleted or its identity words no longer name one). The fallback
     /// ladder skipped them; the human can see why the lower rungs acted.</summary>
     public string[]? SourcesUnavailable { get; init; }
 
-    /// <summary>iwctl-5 BUG-005 — the LIVE CPU thermal curve's own duty at the human's temperature, percent 1..100.
+    /// <summary>The LIVE CPU thermal curve's own duty at the human's temperature, percent 1..100.
     /// Targets AND follow channels run a curve; for a target this repeats <see cref="TargetDutyPercent"/> (kept as is
-    /// for the section-13 App reader). Null where no curve reading is live.</summary>
+    /// for the App reader). Null where no curve reading is live.</summary>
     public int? CurveDutyPercent { get; init; }
 
     /// <summary>A CPU-family channel under otherwise correct duty that has stopped spinning — its RPM stays 1 for 4s
     /// followed by a 10s cooling-down period, during which no minds are changed and the flex stays where it is.</summary>
     public bool Stalled { get; init; }
 
-    /// <summary>US-210 Rule 8d readiness: true when Stay-small can give THIS channel back — the heal ladder's
+    /// <summary>Take-back readiness: true when Stay-small can give THIS channel back — the heal ladder's
     /// target rungs (measured duty, the silence baseline's duty, the arbiter's cached duty) publish one, or the
     /// channel's own control is rewritable (ranged, or discrete-and-answering) and the band floor inside
-    /// the last-known configuration describes the silent point. On which the mistral-vii fans sheet (mistral-vii-10 C2′)
-    /// activates its Restore (mistral-vii-3) — banner, section-name badge, body line — for that channel.</summary>
+    /// the last-known configuration describes the silent point. On which the fans sheet
+    /// activates its Restore — banner, section-name badge, body line — for that channel.</summary>
     public bool CanTakeBack { get; init; }
 
-    /// <summary>iwctl-5 BUG-003 (AC-214) — where each enabled zoned SUB-FAN header lands inside its device's own
-    /// measured travel, read from the last-known-config row (iwctl-5-1 C). Target channels only, Auto only
-    /// (got-plan §11) — null on follow channels, under a manual target, and wherever the row carries no measured
-    /// travel for that header. See the device class for the F8 marks.</summary>
+    /// <summary>Where each enabled zoned SUB-FAN header lands inside its device's own
+    /// measured travel, read from the last-known-config row. Target channels only, Auto only
+    /// — null on follow channels, under a manual target, and wherever the row carries no measured
+    /// travel for that header. See the device class for the marks.</summary>
     public int? CalibratedFloorPercent { get; init; }
 
     /// <summary>
@@ -205,34 +204,34 @@ internal sealed record FanChannelState
     /// </summary>
     public DateTime? CalibratedUtc { get; init; }
 
-    /// <summary>iwctl-5 BUG-005 — when the CPU probe last gave the human a duty that the channel should have followed;
+    /// <summary>When the CPU probe last gave the human a duty that the channel should have followed;
     /// null on target channels and while the follow has never landed. A channel that applies the follower duty but rejects
     /// the follower skip bookkeeping shows happy RPM and duty while its calibration is four months out of date (sample 8
     /// normal: the CPU fan tracks 7-60% duty with RPM responding, the chassis sat at 44%, setDuty=False).</summary>
     public string? CalibrationStale { get; init; }
 
     /// <summary>The channel's own effective floor percent — what it squeezed down to in the last 5s, per the last fan
-    /// tick — published even while the channel is UNCONTROLLABLE (got-plan §7 C: a chassis/board channel that can be MEASURED must
+    /// tick — published even while the channel is UNCONTROLLABLE (a chassis/board channel that can be MEASURED must
     /// be able to be an HONEST floor). The LOW pill derives only from this number, wherever the floor was measured, not
     /// from who rides the channel and not from accepting writes; null where the channel hasn't reported yet.</summary>
     public int? FloorPercent { get; init; }
 
     /// <summary>The channel the floor came from, with the floor percent and when it was measured. Names the
-    /// channel for the HUMAN; the reason stays on the channel (got-plan §6). Null exactly when
+    /// channel for the HUMAN; the reason stays on the channel. Null exactly when
     /// <see cref="FloorPercent"/> is null.</summary>
     public FanFloorSource? FloorFrom { get; init; }
 
-    /// <summary>Whether the channel's own last writes come from the CPU controller (true while WATCHING, US-205/Rule 8f
-    /// phase 2 — and on a CPU-tied DISCRETE-steps channel, whose steps are the CPU curve's own decisions: the
+    /// <summary>Whether the channel's own last writes come from the CPU controller (true while WATCHING
+    /// — and on a CPU-tied DISCRETE-steps channel, whose steps are the CPU curve's own decisions: the
     /// newest <c>cpu</c>, or a CPU write held within the same pause window the RPM dictates, including the one behind
     /// a comfort fallback inside a cpu-fan emergency override's own writes) — false while TAKEN, false before any
     /// write, AND false on a dutyless channel: manual-enter records the changed terms and the App's Take back
-    /// whatever they are (got-plan §15 AC-100), so a temperature that happens to be CPU-silent proves nothing.
-    /// FloorFrom stays null in the same cases, and for the same reason (got-plan §6). (On the lab branch the CPU's own
+    /// whatever they are, so a temperature that happens to be CPU-silent proves nothing.
+    /// FloorFrom stays null in the same cases, and for the same reason. (On the lab branch the CPU's own
     /// writes are recorded under the sensors-channel key <c>"sources.lhm_spans"</c>, and a lab CPU-tied channel is
-    /// LEVEL — the dell-cpu reconciliation already shipped, got-plan §15 AC-91 — so its CPU-authored badge comes from
+    /// LEVEL — the dell-cpu reconciliation already shipped — so its CPU-authored badge comes from
     /// <see cref="Behaviour"/> == <c>hold-current-percent</c>, or on a lucky translated step, not from this flag.)
     /// A true flag is a writer-ACTION claim, not a calibration guarantee — cpu-fan writes the discrete steps
-    /// WITHOUT a floor-claim, so FloorFrom can still be null (got-plan §7 C).</summary>
+    /// WITHOUT a floor-claim, so FloorFrom can still be null.</summary>
     public bool CpuSide { get; init; }
 }

@@ -6,7 +6,7 @@
 namespace Lanverel.SensorService.Fans.Control;
 
 /// <summary>Only Ok=true leaves fans.take_back unwrapped — every refused Generic gets the wrapper, with Code
-/// doubling as GenericSource (BUG-003). Message is the fans-page-to-8d-spine enum map.</summary>
+/// doubling as GenericSource. Message is the fans-page-to-8d-spine enum map.</summary>
 internal readonly record struct FanTakeBackResult(
     bool Ok, string? Code, string? Message, Said? MessageSay = null)
 {
@@ -21,7 +21,7 @@ internal readonly record struct FanTakeBackResult(
     public static FanTakeBackResult Refuse(string code, string message) =>
         new(false, code, message);
 
-    /// <summary>A refusal the FANS SHEET can state in its own voice (rev-3 §A1-b1): the dialog takes the
+    /// <summary>A refusal the FANS SHEET can state in its own voice: the dialog takes the
     /// Said, the wire keeps Message. The three refusal codes Mise phrases arrive through this.</summary>
     public static FanTakeBackResult Refuse(string code, string message, Said say) =>
         new(false, code, message, say);
