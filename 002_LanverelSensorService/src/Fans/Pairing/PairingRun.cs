@@ -259,7 +259,7 @@ internal sealed class PairingRun
         // The duty the output was at before the first pass, for the narration.
         if (_attempts.Count == 0) _baselineDuty = outputChannel?.MeasuredDutyPercent;
         // A duty of 70% or more concludes without raising.
-        if (outputChannel?.MeasuredDutyPercent is { } onDuty && onDuty >= 70)
+        if (outputChannel?.MeasuredDutyPercent is { } onDuty && onDuty >= PairingRules.NearFullDutyPercent)
         {
             // Already running near full, so a raise would show nothing.
             return Conclude(now, PairingOutcome.Of(output, PairingOutcomeKind.AlreadyNearFull, null, null, null,
@@ -330,7 +330,7 @@ internal sealed class PairingRun
             _lowered = new Said("fanSetup.service.pairing.lowered",
                     $"a speed reading fell from {low.From} to {low.To} rpm when it was raised to 80%, "
                     + "and came back when it was handed back, so the board already ran it faster")
-                .With("from", low.From).With("to", low.To).With("raise", 80);
+                .With("from", low.From).With("to", low.To).With("raise", PairingRules.RaiseDutyPercent);
             // With _lowered set, the falling phase takes its fall branch rather than judging
             // answers.
             Enter(Phase.Falling, now);
@@ -555,7 +555,7 @@ internal sealed class PairingRun
             return PairingOutcome.Of(output, PairingOutcomeKind.NoFanFound, null, null, null,
                 _baselineDuty is { } d
                     ? new Said("fanSetup.service.pairing.noneMovedFrom", $"no speed reading moved from {d}% to 80%")
-                        .With("from", d).With("to", 80)
+                        .With("from", d).With("to", PairingRules.RaiseDutyPercent)
                     : new Said("fanSetup.service.pairing.noneMoved", "no speed reading moved"));
         }
         // Each pass needs a dominant reading at least twice the runner-up, answering in time, and
