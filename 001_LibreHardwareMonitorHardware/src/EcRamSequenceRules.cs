@@ -59,7 +59,7 @@ namespace LibreHardwareMonitor.Hardware
                 // 0x0a28 and index 7 gives 0x0a2f, never 0x0a29.
                 case EcRamFanMap.Classic when index == 0 || (index >= 2 && index <= 7):
                     return (ushort)(ClassicDutyCpu + index);
-                case EcRamFanMap.Series800 when index >= 2 && index <= 3:
+                case EcRamFanMap.Series800 when index >= Series800ProvenFirst && index <= Series800ProvenLast:
                     // The numbering runs backwards: index 2 gives 0x0265 and index 3 gives 0x0264.
                     return (ushort)(Series800DutyLast + 2 - index);
                 default:
@@ -76,7 +76,7 @@ namespace LibreHardwareMonitor.Hardware
             {
                 case EcRamFanMap.Classic when index == 0 || (index >= 2 && index <= 7):
                     return index;
-                case EcRamFanMap.Series800 when index >= 2 && index <= 3:
+                case EcRamFanMap.Series800 when index >= Series800ProvenFirst && index <= Series800ProvenLast:
                     // As in DutyRegister, the order is reversed: index 2 takes bit 7 and index 3
                     // takes bit 6.
                     return 9 - index;

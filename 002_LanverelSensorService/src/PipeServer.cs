@@ -1290,7 +1290,7 @@ internal sealed partial class PipeServer : BackgroundService
                         // The gate is released before the cooldown reply is written, so it is
                         // never held across a pipe write that may stall.
                         _smartGate.Exit();
-                        var retry = ((long)SmartCooldownMs - smartElapsed) / 1000 + 1;
+                        var retry = (SmartCooldownMs - smartElapsed) / 1000 + 1;
                         await WireProtocol.WriteMessageAsync(pipe, SmartErr.For(id, "cooldown",
                             $"SMART scan on cooldown; retry in ~{retry}s"), ct);
                         continue;
@@ -1329,7 +1329,7 @@ internal sealed partial class PipeServer : BackgroundService
                     if (_cpuBoostLastCompletedTicks != 0 && boostElapsed < CpuBoostCooldownMs)
                     {
                         _cpuLoadGate.Exit();
-                        var retry = ((long)CpuBoostCooldownMs - boostElapsed) / 1000 + 1;
+                        var retry = (CpuBoostCooldownMs - boostElapsed) / 1000 + 1;
                         await WireProtocol.WriteMessageAsync(pipe, CpuBoostErr.For(id, "cooldown",
                             $"CPU boost test on cooldown; retry in ~{retry}s"), ct);
                         continue;
@@ -1368,7 +1368,7 @@ internal sealed partial class PipeServer : BackgroundService
                     {
                         // Releases the in-flight latch even though no read ran.
                         Interlocked.Exchange(ref _memorySpdInFlight, 0);
-                        var retry = ((long)MemorySpdCooldownMs - memoryElapsed) / 1000 + 1;
+                        var retry = (MemorySpdCooldownMs - memoryElapsed) / 1000 + 1;
                         await WireProtocol.WriteMessageAsync(pipe, MemorySpdErr.For(id, "cooldown",
                             $"memory SPD read on cooldown; retry in ~{retry}s"), ct);
                         continue;

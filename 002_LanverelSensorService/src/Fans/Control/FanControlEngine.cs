@@ -643,7 +643,7 @@ internal sealed partial class FanControlEngine : BackgroundService
             // Holds the first blind tick only; with a first blind tick at 0 s, the tick at 6 s or
             // later aborts, and any readable tick in between resets the spell.
             _calibrationBlindSinceAt ??= at;
-            if (at - _calibrationBlindSinceAt.Value >= TickInterval * 3) return "temperatures_quiet";
+            if (at - _calibrationBlindSinceAt.Value >= TickInterval * MaxMissedTempReads) return "temperatures_quiet";
         }
         return null;
     }
@@ -1981,7 +1981,7 @@ internal sealed partial class FanControlEngine : BackgroundService
         {
             _pairingBlindSinceAt ??= at;
             // Three tick intervals blind, 6 s, end the run; a readable tick resets the spell.
-            if (at - _pairingBlindSinceAt.Value >= TickInterval * 3) return "temperatures_quiet";
+            if (at - _pairingBlindSinceAt.Value >= TickInterval * MaxMissedTempReads) return "temperatures_quiet";
         }
         else
         {
