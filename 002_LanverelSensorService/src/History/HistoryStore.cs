@@ -490,14 +490,14 @@ internal sealed class HistoryStore : IDisposable
                 }
                 // Sized for the most the loop can keep: up to maxPoints stride points, the newest
                 // record, and two per gap mark.
-                var current = new List<long>(maxPoints + 2 * gapIdx.Count + 1);
-                var ts2 = new List<double>(current.Capacity);
+                var keptTs = new List<long>(maxPoints + 2 * gapIdx.Count + 1);
+                var keptVals = new List<double>(keptTs.Capacity);
                 for (var i = 0; i < ts.Count; i++)
                 {
-                    if (keep[i]) { current.Add(ts[i]); ts2.Add(vals[i]); }
+                    if (keep[i]) { keptTs.Add(ts[i]); keptVals.Add(vals[i]); }
                 }
-                ts = current;
-                vals = ts2;
+                ts = keptTs;
+                vals = keptVals;
                 thinned = true;
             }
             // recorded_since is read under the same lock, so it matches the rows just returned.
@@ -1411,22 +1411,22 @@ internal sealed class HistoryStore : IDisposable
                 // 6, 9, then the newest, index 10, is added, 5 points in all. With 10 points,
                 // index 9 is already the last and nothing is added.
                 var stride = (int)Math.Ceiling((double)ts.Count / maxPoints);
-                var current = new List<long>(maxPoints + 1);
-                var current2 = new List<double>(maxPoints + 1);
+                var keptTs = new List<long>(maxPoints + 1);
+                var keptVals = new List<double>(maxPoints + 1);
                 for (var i = 0; i < ts.Count; i += stride)
                 {
-                    current.Add(ts[i]);
-                    current2.Add(vals[i]);
+                    keptTs.Add(ts[i]);
+                    keptVals.Add(vals[i]);
                 }
                 // Timestamps are compared, not indices, so an earlier kept point with the same
                 // time as the last one also counts as reaching the end.
-                if (current[^1] != ts[^1])
+                if (keptTs[^1] != ts[^1])
                 {
-                    current.Add(ts[^1]);
-                    current2.Add(vals[^1]);
+                    keptTs.Add(ts[^1]);
+                    keptVals.Add(vals[^1]);
                 }
-                ts = current;
-                vals = current2;
+                ts = keptTs;
+                vals = keptVals;
                 downsampled = true;
             }
             return new SessionSeriesData(ts.ToArray(), vals.ToArray(), downsampled);

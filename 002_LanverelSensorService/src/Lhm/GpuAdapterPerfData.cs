@@ -116,8 +116,8 @@ internal static class GpuAdapterPerfDataReader
     public static GpuPerfDataSample ReadPrimaryPerfData()
     {
         // The buffer is one D3DKMT_ADAPTERINFO slot per possible adapter, zeroed before use.
-        var ksz = Marshal.SizeOf<D3DKMT_ADAPTERINFO>();
-        var arrBytes = ksz * MaxEnumAdapters;
+        var slotSize = Marshal.SizeOf<D3DKMT_ADAPTERINFO>();
+        var arrBytes = slotSize * MaxEnumAdapters;
         var adapters = Marshal.AllocHGlobal(arrBytes);
         try
         {
@@ -129,10 +129,10 @@ internal static class GpuAdapterPerfDataReader
 
             GpuPerfDataSample? hottest = null;
 
-            // Each slot sits at an offset of ksz * i from the start of the buffer.
+            // Each slot sits at an offset of slotSize * i from the start of the buffer.
             for (var i = 0; i < en.NumAdapters; i++)
             {
-                var p = nint.Add(adapters, ksz * i);
+                var p = nint.Add(adapters, slotSize * i);
                 var info = Marshal.PtrToStructure<D3DKMT_ADAPTERINFO>(p);
                 try
                 {

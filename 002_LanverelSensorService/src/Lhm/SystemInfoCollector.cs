@@ -768,7 +768,7 @@ public static class SystemInfoCollector
             // A bankLabels array shorter than slots counts as a missing label, which forces the
             // numeric suffix for that group.
             var orders = all.Select(i => i < bankLabels.Length ? bankLabels[i]?.Trim() : null).ToArray();
-            var all2 = orders.All(o => !string.IsNullOrEmpty(o))
+            var useBankLabels = orders.All(o => !string.IsNullOrEmpty(o))
                        && orders.Distinct(StringComparer.OrdinalIgnoreCase).Count() == orders.Length;
             for (var i = 0; i < all.Count; i++)
             {
@@ -776,7 +776,7 @@ public static class SystemInfoCollector
                 // "ChannelA-DIMM0" entries with banks "BANK 0" and "BANK 2" become "ChannelA-DIMM0
                 // (BANK 0)" and "ChannelA-DIMM0 (BANK 2)". With "BANK 0" twice, they become "(slot
                 // 0)" and "(slot 1)".
-                result[all[i]] = all2 ? $"{slots[all[i]]} ({orders[i]})" : $"{slots[all[i]]} (slot {i})";
+                result[all[i]] = useBankLabels ? $"{slots[all[i]]} ({orders[i]})" : $"{slots[all[i]]} (slot {i})";
             }
         }
         return result;

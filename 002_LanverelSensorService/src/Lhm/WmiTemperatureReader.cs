@@ -38,15 +38,15 @@ public static class WmiTemperatureReader
                     // A zone with no temperature value is skipped and not counted.
                     if (raw == null) continue;
 
-                    ulong centieleKelvin;
+                    ulong deciKelvin;
                     // A value that can't become a ulong skips only that zone.
-                    try { centieleKelvin = Convert.ToUInt64(raw); }
+                    try { deciKelvin = Convert.ToUInt64(raw); }
                     catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) { continue; }
 
                     // WMI gives Kelvin in tenths; convert to Celsius.
-                    var celsius = (float)centieleKelvin / 10f - 273.15f;
+                    var celsius = (float)deciKelvin / 10f - 273.15f;
                     // For example, a raw value of 3182 gives 318.2 − 273.15 = 45.05°C.
-                    s_log.LogInformation($"[wmi] ThermalZone '{name}': {celsius:F1}°C (raw={centieleKelvin})");
+                    s_log.LogInformation($"[wmi] ThermalZone '{name}': {celsius:F1}°C (raw={deciKelvin})");
                     // Every converted zone is counted, whatever its value, so count > 0 only shows
                     // that something was read.
                     count++;

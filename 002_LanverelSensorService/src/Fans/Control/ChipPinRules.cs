@@ -77,7 +77,7 @@ internal static class ChipPinRules
         // Inputs 1 and 2 are always present; the CR 0x1C bits give inputs 3
         // to 5, and each derivative's case adds its own gates.
         var overridden = Bit(r.Cr2F, 3);
-        var byte2FIsZero = Bit(r.Cr2F, 4);
+        var cr2FBit4Set = Bit(r.Cr2F, 4);
         var siliconC = Bit(r.Cr2F, 7);
         var legacyC = Bit(r.Cr2F, 0);
         // Clear bits enable: a Cr1C of 0x20 gives f1 false and f2 and f3 true. The 0xD800 case
@@ -118,7 +118,7 @@ internal static class ChipPinRules
                 f5 = !Bit(r.Cr2B, 2);
                 break;
             case 0xD450:
-                f3 |= !byte2FIsZero && Bit(r.Cr1B, 5) || Bit(r.Ldn12EB, 5);
+                f3 |= !cr2FBit4Set && Bit(r.Cr1B, 5) || Bit(r.Ldn12EB, 5);
                 f4 = Bit(r.Cr2A, 4) || Bit(r.Ldn12EB, 3);
                 f5 = Bit(r.Cr1A, 1);
                 break;
