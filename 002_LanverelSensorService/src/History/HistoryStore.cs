@@ -1220,7 +1220,7 @@ internal sealed class HistoryStore : IDisposable
     }
 
     /// <summary>
-    /// Creates a session row and returns its id (D28). The anchor maps
+    /// Creates a session row and returns its id. The anchor maps
     /// performance-counter ticks to Unix milliseconds, together with the
     /// counter's frequency.
     /// </summary>
@@ -1272,7 +1272,7 @@ internal sealed class HistoryStore : IDisposable
     }
 
     /// <summary>
-    /// Appends one chunk of one metric on one lane (D28): deltas are the
+    /// Appends one chunk of one metric on one lane: deltas are the
     /// int32 millisecond offsets from <paramref name="startMs"/>, values the
     /// matching float32s. Same key replaces, so a re-run of a failed flush
     /// is idempotent.
@@ -1308,7 +1308,7 @@ internal sealed class HistoryStore : IDisposable
     }
 
     /// <summary>
-    /// Sessions newest first (D28), at most <paramref name="max"/> (at least
+    /// Sessions newest first, at most <paramref name="max"/> (at least
     /// one), each with its total point count.
     /// </summary>
     public List<SessionInfo> ListSessions(int max)
@@ -1347,7 +1347,7 @@ internal sealed class HistoryStore : IDisposable
     }
 
     /// <summary>
-    /// Points of one metric within one session's one lane (D28),
+    /// Points of one metric within one session's one lane,
     /// oldest first, optionally limited to [fromMs, toMs], with the same
     /// stride downsampling as <see cref="QueryRange"/>.
     /// </summary>
@@ -1434,7 +1434,7 @@ internal sealed class HistoryStore : IDisposable
     }
 
     /// <summary>
-    /// Per-lane stats of one session (D28): (lane, distinct metric
+    /// Per-lane stats of one session: (lane, distinct metric
     /// names, total points, total stored bytes), lanes that recorded anything
     /// only, ordered by lane.
     /// </summary>
@@ -1468,7 +1468,7 @@ internal sealed class HistoryStore : IDisposable
     public string? DirectoryPath { get { lock (_lock) return _dir; } }
 
     /// <summary>
-    /// Distinct recorded series of one session (D28): the (metric, lane)
+    /// Distinct recorded series of one session: the (metric, lane)
     /// pairs of its chunks, ordered by lane, then metric.
     /// </summary>
     public List<(string Metric, string Lane)> ListSessionMetrics(long sessionId)
@@ -1489,7 +1489,7 @@ internal sealed class HistoryStore : IDisposable
     }
 
     /// <summary>
-    /// Auto-retention (D28): deletes the closed sessions beyond the newest
+    /// Auto-retention: deletes the closed sessions beyond the newest
     /// <paramref name="maxSessions"/>, and every closed session from the
     /// point where the running total of stored bytes, newest first, passes
     /// <paramref name="maxBytes"/>. A session still open is never touched.

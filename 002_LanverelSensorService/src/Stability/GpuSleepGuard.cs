@@ -22,7 +22,7 @@ internal sealed class GpuSleepGuard
     /// <summary>The trace vocabulary: WDDM's own D3Cold at the sampled power-state read.</summary>
     public const string AsleepReason = "gpu_asleep";
 
-    /// <summary>The prior-record branch of the spec's lease posture: a past busy record was trusted longer than the responsiveness window, so a card with that for a record was read once every <see cref="IdleReadInterval" /> while no consumer was on it - the rich store and its inspector are the destination the one field's 30 s cadence feeds.</summary>
+    /// <summary>The prior-record branch: a past busy record was trusted longer than the responsiveness window, so a card with that for a record was read once every <see cref="IdleReadInterval" /> while no consumer was on it - the rich store and its inspector are the destination the one field's 30 s cadence feeds.</summary>
     public const string RestingReason = "gpu_resting";
 
     /// <summary>The busyness cut that bars a read: anything at or above 1% of an interval since the last sample counts a card busy, held or not, and renews the in-use window.</summary>
@@ -211,7 +211,7 @@ internal sealed class GpuSleepGuard
     public static readonly TimeSpan InUseWindow = TimeSpan.FromSeconds(5);
 
     /// <summary>
-    /// The asset spec's 30 s rich-field cadence: one fresh read per window is the proof
+    /// The 30 s rich-field cadence: one fresh read per window is the proof
     /// that a card the rich store is keeping warm is still awake, printed as
     /// <see cref="RestingReason" />.
     /// </summary>

@@ -143,8 +143,7 @@ internal static class ChipPinRules
 
     /// <summary>
     /// The chip's own pin contribution for a provider identifier of
-    /// /lpc/&lt;chip&gt;/..., under the directions' safe rule (ADR 0015
-    /// Decision 8): NotCovered on a subject the answers cannot attest — not an
+    /// /lpc/&lt;chip&gt;/..., under the directions' safe rule: NotCovered on a subject the answers cannot attest — not an
     /// LPC chip, or one LibreHardwareMonitor's settings do not cover — so the
     /// reading's safety stays the switches'; Answered with an exactness flag the
     /// rendering may show once; Silent when the chip's settings set no marks;

@@ -8,8 +8,7 @@ namespace Lanverel.SensorService.Fans.Control;
 /// What the kernel driver says it can do for fan control, read from its
 /// status page fields (ABI 1.5). Absent for a 1.0 driver or when the status
 /// read fails. Present means the fields said so, including that this build
-/// does not write: the single-writer flags still take effect (ADR 0015
-/// Decision 6), and the floor reads zero until a writing build supplies one.
+/// does not write: the single-writer flags still take effect, and the floor reads zero until a writing build supplies one.
 /// </summary>
 internal sealed record DriverFanCapabilities(
     bool Present,

@@ -18,12 +18,12 @@ internal enum ChipPinState { NotCovered, Answered, Silent, NotRead }
 internal enum FamilyState { ReadingsOnly, Controllable }
 
 /// <summary>
-/// The NCT6701D release gate (D252): closed until rig check Z has passed in full. Records whether
+/// The NCT6701D release gate: closed until its hardware check has passed in full. Records whether
 /// the chip was met, and in which state, for the status and the logs.
 /// </summary>
 internal static class BankSelectReleasedPath
 {
-    /// <summary>Check Z9 is owed, so the gate stays closed.</summary>
+    /// <summary>The check is owed, so the gate stays closed.</summary>
     public static bool Nct6701dOpen => false;
 
     /// <summary>Null until an NCT6701D was looked up; then whether the driven entry matched.</summary>
@@ -33,9 +33,8 @@ internal static class BankSelectReleasedPath
 }
 
 /// <summary>
-/// The EC-RAM released path (D287, amending D218 and D237): the 800-series system fans are driven
-/// in released builds. The classic-layout boards wait for their own decision (D-next, rig check
-/// M4). Whether the driver serves the control is checked apart from this (EcRamControlMissing).
+/// The EC-RAM released path: the 800-series system fans are driven
+/// in released builds. The classic-layout boards wait for their own decision. Whether the driver serves the control is checked apart from this (EcRamControlMissing).
 /// </summary>
 internal static class EcRamReleasedPath
 {

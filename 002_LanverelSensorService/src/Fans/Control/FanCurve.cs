@@ -17,13 +17,13 @@ namespace Lanverel.SensorService.Fans.Control;
 /// and nothing it could use to act differently.
 /// </summary>
 /// <param name="DutyPercent">Percent to write.</param>
-/// <param name="SpinUpActive">Step 1 windowed kick is in flight.</param>
-/// <param name="RampLimited">Step 6 limited the change.</param>
-/// <param name="HysteresisHeld">Step 7 held the previous target.</param>
+/// <param name="SpinUpActive">The windowed spin-up kick is in flight.</param>
+/// <param name="RampLimited">The ramp limit cut the change.</param>
+/// <param name="HysteresisHeld">Hysteresis held the previous target.</param>
 /// <param name="CurveDutyPercent">The curve point before holds and ramps, for logs.</param>
 /// <param name="TriggerLatched">A Trigger channel's edge latch. False for other modes.</param>
-/// <param name="RaiseActive">A Raise is holding full speed, waiting for RPM to follow (step 3.5).</param>
-/// <param name="NotTurning">The Raise window elapsed without the tach reporting a spin (step 3.5). False while RaiseActive.</param>
+/// <param name="RaiseActive">A Raise is holding full speed, waiting for RPM to follow.</param>
+/// <param name="NotTurning">The Raise window elapsed without the tach reporting a spin. False while RaiseActive.</param>
 /// <param name="TargetDirection">Sign of the tick's change to a Target channel's duty: one when it rose, minus one when it fell, zero when held.</param>
 internal readonly record struct FanCurveDecision(
     int DutyPercent,
