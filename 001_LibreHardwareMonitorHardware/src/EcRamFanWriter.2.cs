@@ -254,7 +254,7 @@ public sealed class EcRamFanWriter
 
 			// A held lane keeps the map it was opened with; a new lane uses the caller's map.
 			EcRamFanMap prefixMap = heldBefore ? _heldMap[index] : map;
-			if (prefixMap is not (EcRamFanMap.Series700 or EcRamFanMap.Series800) || (prefixMap == EcRamFanMap.Series800 && index == Cpu))
+			if (prefixMap is not (EcRamFanMap.Classic or EcRamFanMap.Series800) || (prefixMap == EcRamFanMap.Series800 && index == Cpu))
 			{
 				PortIoBackend.CountRefusal();
 				return;
@@ -282,7 +282,7 @@ public sealed class EcRamFanWriter
 				_leaseExpiriesAtTake = _port.KeepAlive(out DWORD keptAlive) ? keptAlive : null;
 			}
 
-			EcRamSequenceOp op = heldBefore ? EcRamSequenceOp.Refresh : EcRamSequenceOp.Open;
+			EcRamSequenceOp op = heldBefore ? EcRamSequenceOp.SetDuty : EcRamSequenceOp.Take;
 
 			if (!_sequences().TryExpand(prefixMap, op, index, value.Value, modeA00, enable80F, _steps, out int count, out _))
 			{
