@@ -159,6 +159,6 @@ internal sealed class PresentingProcessDetector
     }
 
     public static bool IsFlip(PresentMode mode) =>
-        mode is PresentMode.HardwareIndependentFlip or PresentMode.HardwareComposed
-            or PresentMode.ComposedCompositionAtlas;
+        mode is PresentMode.HardwareLegacyFlip or PresentMode.HardwareIndependentFlip
+            or PresentMode.ComposedFlip;
 }
