@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Lanverel.SensorService.Fans;
 using Lanverel.SensorService.Lhm;
-using Lanverel.SensorService.Throttle;
+using Lanverel.SensorService.Incidents;
 
 namespace Lanverel.SensorService;
 
@@ -23,46 +23,46 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
             new SensorReadingResult(
                 "cpu.0.package.temperature", "temperature", "C", "ok",
                 42.0f, null,
-                Backend: "lhm/cpu", DeviceId: "/mockcpu/0", Name: "CPU Package"),
+                Source: "lhm/cpu", Device: "/mockcpu/0", Label: "CPU Package"),
             new SensorReadingResult(
                 "cpu.0.package.temperature.tjmax", "limit", "C", "ok",
                 100.0f, null,
-                Backend: "lhm/cpu", DeviceId: "/mockcpu/0", Name: "TjMax"),
+                Source: "lhm/cpu", Device: "/mockcpu/0", Label: "TjMax"),
             new SensorReadingResult(
                 "cpu.0.package.temperature.tjmax-offset", "limit", "C", "ok",
                 0.0f, null,
-                Backend: "lhm/cpu", DeviceId: "/mockcpu/0", Name: "TjMax offset"),
+                Source: "lhm/cpu", Device: "/mockcpu/0", Label: "TjMax offset"),
             new SensorReadingResult(
                 "cpu.0.package.power", "power", "W", "ok",
                 28.5f, null,
-                Backend: "lhm/cpu", DeviceId: "/mockcpu/0", Name: "CPU Package"),
+                Source: "lhm/cpu", Device: "/mockcpu/0", Label: "CPU Package"),
             new SensorReadingResult(
                 "gpu.0.temperature.hotspot", "temperature", "C", "ok",
                 61.0f, null,
-                Backend: "lhm/nvapi", DeviceId: "/gpu-mock/0", Name: "GPU Hot Spot"),
+                Source: "lhm/nvapi", Device: "/gpu-mock/0", Label: "GPU Hot Spot"),
             new SensorReadingResult(
                 "gpu.0.temperature.memory-junction", "temperature", "C", "unavailable",
                 null, "no_reading",
-                Backend: "lhm/nvapi", DeviceId: "/gpu-mock/0", Name: "GPU Memory Junction"),
+                Source: "lhm/nvapi", Device: "/gpu-mock/0", Label: "GPU Memory Junction"),
             new SensorReadingResult(
                 "storage.0.temperature", "temperature", "C", "ok",
                 38.0f, null,
-                Backend: "lhm/storage", DeviceId: "/nvme-mock/0", Name: "Temperature"),
+                Source: "lhm/storage", Device: "/nvme-mock/0", Label: "Temperature"),
             new SensorReadingResult(
                 "storage.0.temperature.warning", "limit", "C", "ok",
                 84.0f, null,
-                Backend: "lhm/storage", DeviceId: "/nvme-mock/0", Name: "Warning temperature"),
+                Source: "lhm/storage", Device: "/nvme-mock/0", Label: "Warning temperature"),
             new SensorReadingResult(
                 "board.0.fan.1.rpm", "fan", "rpm", "ok",
                 1180.0f, null,
-                Backend: "lhm/superio", DeviceId: "/lpc/mock/0", Name: "Fan #1"),
+                Source: "lhm/superio", Device: "/lpc/mock/0", Label: "Fan #1"),
         };
 
         // Reusing QueryFanSnapshot keeps the bundle's fans identical to the standalone fan query.
         var fans = QueryFanSnapshot();
 
         // The bundle schema version is 4, separate from the version 2 used by QuerySystemSpecs.
-        // GpuHotspotTemps is empty and Sample is null, so consumers get those fields without data.
+        // ProcessGpu is empty and Sample is null, so consumers get those fields without data.
         return new BundleResult(
             SchemaVersion: 4,
             Cpu: new CpuTemperatureResult(
@@ -78,12 +78,12 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
                 7000.0f,
                 1200.0f,
                 null),
-            GpuAdapters: new[]
+            Gpus: new[]
             {
                 new GpuAdapterResult(
-                    AdapterKey: "mock-adapter-0",
-                    Role: "dgpu", Vendor: "mock", Name: "Mock GPU", AdapterIndex: 1000u,
-                    IsPrimary: true, IsLhmTracked: true,
+                    Luid: "mock-adapter-0",
+                    Class: "dgpu", Vendor: "mock", Name: "Mock GPU", TierScore: 1000u,
+                    Present: true, InUse: true,
                     Status: "live",
                     12.0f,
                     51.0f,
@@ -94,11 +94,11 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
                     1200.0f,
                     null),
             },
-            StorageTemps: new[]
+            Storage: new[]
             {
                 new StorageTempResult("Mock NVMe", 38.0f),
             },
-            GpuHotspotTemps: new Dictionary<uint, float>(),
+            ProcessGpu: new Dictionary<uint, float>(),
             Sample: null,
             Readings: readings,
             Fans: fans,
@@ -112,18 +112,18 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
     public FastLaneResult ReadFastLane(out long sampledAtQpc)
     {
         sampledAtQpc = Stopwatch.GetTimestamp();
-        // These readings use Backend "mock" rather than the "lhm/..." backends of ReadBundle. The
+        // These readings use Source "mock" rather than the "lhm/..." sources of ReadBundle. The
         // flag reading has an empty unit string.
         var readings = new[]
         {
             new SensorReadingResult(
                 "gpu.0.clock.core", "clock", "MHz", "ok",
                 1500.0f, null,
-                Backend: "mock", DeviceId: "/gpu-mock/0", Name: "GPU Core"),
+                Source: "mock", Device: "/gpu-mock/0", Label: "GPU Core"),
             new SensorReadingResult(
                 "gpu.0.throttle.power-cap", "flag", "", "ok",
                 0.0f, null,
-                Backend: "mock", DeviceId: "/gpu-mock/0", Name: "Throttle Power Cap"),
+                Source: "mock", Device: "/gpu-mock/0", Label: "Throttle Power Cap"),
         };
         // Sample is null here, so this path supplies readings only.
         return new FastLaneResult(Sample: null, Readings: readings);
@@ -140,49 +140,49 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
     };
 
     /// <summary>
-    /// These are fixed figures. PollIntervalMs is only reported, nothing here is scheduled by it.
+    /// These are fixed figures. SampleCount is only reported, nothing here takes samples.
     /// </summary>
     public CpuBoostResult QueryCpuBoost() => new(
-        ClusterPresent: true,
+        Available: true,
         null,
-        MaxFreqMhz: 4800f,
-        AvgFreqMhz: 4750f,
-        MaxClockMhz: 4400f,
+        RatedBoostMhz: 4800f,
+        PeakObservedMhz: 4750f,
+        SustainedMhz: 4400f,
         PerCoreMhz: new[] { 4400f, 4380f, 4410f, 4395f },
-        PollIntervalMs: 30);
+        SampleCount: 30);
 
     /// <summary>
-    /// The summary fields must agree with Modules. Both modules carry SPD, so the counts are 2 and
-    /// 2. Each runs 6000 MT/s with a 4800 MHz performance clock, and 2 x 16384 MiB gives 32768 MiB
-    /// in total.
+    /// The summary fields must agree with Modules. Two modules fill two slots on two channels, so
+    /// the counts are 2 and 2. Each is rated 6000 MHz and runs at 4800 MHz, and 2 x 16384 MiB
+    /// gives 32768 MiB in total.
     /// </summary>
     public MemorySpdResult QueryMemorySpd() => new(
-        SpdPresent: true, null, ModuleCount: 2, ModuleCountWithSpd: 2,
-        PerformanceMemoryClockMhz: 4800, MaxMemoryClockMhz: 6000,
-        ClockSourceSummary: "partNumber",
-        TechnologyFamilySummary: "DDR5",
+        Available: true, null, PopulatedSlots: 2, PopulatedChannels: 2,
+        RunningSpeedMhz: 4800, RatedSpeedMhz: 6000,
+        RatedSpeedSource: "partNumber",
+        Generation: "DDR5",
         Modules: new[]
         {
             new MemorySpdModule(
-                DimmSlotKey: "DIMM 0",
-                BankLabel: "P0 CHANNEL A",
+                Slot: "DIMM 0",
+                ChannelLabel: "P0 CHANNEL A",
                 PartNumber: "MOCK-DDR5-6000",
-                Vendor: "MockRAM",
-                CapacityMiB: 16384,
-                SpdTransferMts: 6000,
-                ClockSource: "partNumber",
-                PerformanceClockMhz: 4800,
-                TechnologyFamily: "DDR5"),
+                Manufacturer: "MockRAM",
+                CapacityMb: 16384,
+                RatedSpeedMhz: 6000,
+                RatedSpeedSource: "partNumber",
+                RunningSpeedMhz: 4800,
+                Generation: "DDR5"),
             new MemorySpdModule(
-                DimmSlotKey: "DIMM 1",
-                BankLabel: "P0 CHANNEL B",
+                Slot: "DIMM 1",
+                ChannelLabel: "P0 CHANNEL B",
                 PartNumber: "MOCK-DDR5-6000",
-                Vendor: "MockRAM",
-                CapacityMiB: 16384,
-                SpdTransferMts: 6000,
-                ClockSource: "partNumber",
-                PerformanceClockMhz: 4800,
-                TechnologyFamily: "DDR5"),
+                Manufacturer: "MockRAM",
+                CapacityMb: 16384,
+                RatedSpeedMhz: 6000,
+                RatedSpeedSource: "partNumber",
+                RunningSpeedMhz: 4800,
+                Generation: "DDR5"),
         });
 
     /// <summary>
@@ -190,10 +190,10 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
     /// Fan's 1180 rpm matches the board.0.fan.1.rpm reading in ReadBundle.
     /// </summary>
     public FanSnapshotResult QueryFanSnapshot() => new(
-        Sources: new[]
+        Groups: new[]
         {
             new FanGroupResult(
-                Name: "Nuvoton NCT6798D (mock)",
+                Source: "Nuvoton NCT6798D (mock)",
                 Fans: new[]
                 {
                     new FanResult("mock/sio/0", "CPU Fan", 1180, 42),
@@ -202,13 +202,13 @@ internal sealed class MockSnapshotProvider : ISnapshotProvider
                     new FanResult("mock/sio/3", "Chassis Fan", 940, null),
                 }),
             new FanGroupResult(
-                Name: "Mock GPU",
+                Source: "Mock GPU",
                 Fans: new[]
                 {
                     new FanResult("mock/gpu/0", "GPU Fan", 1650, null),
                 }),
         },
-        HotReadCount: 5,
+        TotalFans: 5,
         null);
 
     /// <summary>
